@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SkiaSharp;
+
+namespace PridaRen
+{
+    /// <summary>Settings read from the computer the application runs on.</summary>
+    public static class ConfigApplication
+    {
+        static readonly string[] FontExtensions = [".ttf", ".otf", ".ttc"];
+
+        /// <summary>
+        /// The installed fonts: lower-cased family name → file path (the first file found for a
+        /// family), case-insensitive. Linux: /usr/share/fonts, /usr/local/share/fonts, ~/.fonts
+        /// and ~/.local/share/fonts; Windows: the Windows fonts folder.
+        /// </summary>
+        public static Dictionary<string, string> GetComputerFont()
+        {
+            Dictionary<string, string> fonts = new(StringComparer.OrdinalIgnoreCase);
+            List<string> folders = [];
+            if (OperatingSystem.IsWindows())
+            {
+                folders.Add(Environment.GetFolderPath(Environment.SpecialFolder.Fonts));
+                string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                if (local != "") folders.Add(Path.Combine(local, "Microsoft", "Windows", "Fonts"));
+            }
+            else
+            {
+                string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                folders.Add("/usr/share/fonts");
+                folders.Add("/usr/local/share/fonts");
+                if (home != "")
+                {
+                    folders.Add(Path.Combine(home, ".fonts"));
+                    folders.Add(Path.Combine(home, ".local", "share", "fonts"));
+                }
+                if (OperatingSystem.IsMacOS())
+                {
+                    folders.Add("/System/Library/Fonts");
+                    folders.Add("/Library/Fonts");
+                    if (home != "") folders.Add(Path.Combine(home, "Library", "Fonts"));
+                }
+            }
+            foreach (string folder in folders)
+            {
+                if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
+                IEnumerable<string> files;
+                try { files = Directory.EnumerateFiles(folder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }); }
+                catch { continue; }
+                foreach (string f in files)
+                {
+                    if (Array.IndexOf(FontExtensions, Path.GetExtension(f).ToLowerInvariant()) < 0) continue;
+                    try
+                    {
+                        using SKTypeface? tf = SKTypeface.FromFile(f);
+                        string? family = tf?.FamilyName;
+                        if (string.IsNullOrWhiteSpace(family)) continue;
+                        fonts.TryAdd(family.ToLowerInvariant(), f);
+                    }
+                    catch { }
+                }
+            }
+            return fonts;
+        }
+    }
+}

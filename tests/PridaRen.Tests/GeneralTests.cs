@@ -1,0 +1,378 @@
+using Xunit;
+using System.Data;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
+using netDumbster.smtp;
+using PridaRen;
+using PridaRen.Mails;
+
+namespace PridaRen.Tests;
+
+public class GeneralTests
+{
+    static List<DataRow> Rows()
+    {
+        var client = new DataTable("CLIENT");
+        client.Columns.Add("NOM", typeof(string));
+        client.Columns.Add("MONTANT", typeof(decimal));
+        client.Columns.Add("VIDE", typeof(string));
+        client.Columns.Add("ECHEANCE", typeof(DateTime));
+        client.Rows.Add("O'Brien", 1234.5m, DBNull.Value, new DateTime(2025, 12, 31));
+        var parent = new DataTable("SOCIETE");
+        parent.Columns.Add("NOM", typeof(string));
+        parent.Columns.Add("VILLE", typeof(string));
+        parent.Rows.Add("Landevik", "L'Haÿ");
+        return [client.Rows[0], parent.Rows[0]];
+    }
+
+    static T InCulture<T>(string culture, Func<T> f)
+    {
+        var old = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try { return f(); } finally { CultureInfo.CurrentCulture = old; }
+    }
+
+    // ---- Placeholder substitution ----
+
+    [Theory]
+    [InlineData("{NOM}", true, false, "O''Brien")]                  // quotes doubled for SQL
+    [InlineData("{NOM}", false, false, "O'Brien")]                  // address fields keep them
+    [InlineData("{VILLE} / {nom}", true, false, "L''Haÿ / O''Brien")] // parent row; names ignore case
+    [InlineData("{SOCIETE.NOM} {CLIENT.NOM}", false, false, "Landevik O'Brien")]
+    [InlineData("{VIDE}", true, false, "ȝNULLȝ")]                   // NULL marker…
+    [InlineData("[{VIDE}]", true, true, "[]")]                      // …or nothing
+    [InlineData("{MONTANT;N2} {ECHEANCE;dd/MM/yyyy}", false, false, "1,234.50 31/12/2025")]
+    [InlineData("{getdate} {INCONNU;N2} {AUTRE.NOM} {dispatch}", true, false, "{getdate} {INCONNU;N2} {AUTRE.NOM} {dispatch}")]
+    [InlineData("{ {NOM} }", false, false, "{ O'Brien }")]
+    public void ReplaceAcc_substitutes_known_tokens_only(string text, bool doubleCot, bool notNull, string expected)
+        => Assert.Equal(expected, InCulture("en-US", () => General.ReplaceAcc(Rows(), text, doubleCot, "{", "}", notNull, true)));
+
+    [Fact]
+    public void ReplaceAcc_reports_whether_a_token_got_a_value_and_takes_other_markers()
+    {
+        bool got = false;
+        Assert.Equal("ȝNULLȝ {X}", General.ReplaceAcc(Rows(), "{VIDE} {X}", ref got));
+        Assert.False(got);
+        Assert.Equal(" O'Brien", General.ReplaceAcc(Rows(), " ¥NOMÐ", ref got, false, "¥", "Ð", true, true));
+        Assert.True(got);
+        Assert.Equal("{NOM}", General.ReplaceAcc(null, "{NOM}"));
+        Assert.Equal(["X", "Y;N2"], General.GetAcc("a {X} {Y;N2}", "{", "}"));
+        Assert.True(General.IsFieldName("{NOM}"));
+        Assert.False(General.IsFieldName("{NOM} {X}"));
+    }
+
+    [Fact]
+    public void CompileFunction_sends_the_substituted_expression()
+    {
+        using var api = new ScriptedApi((q, _) => ScriptedApi.Scalar(q));
+        var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
+        var sql = pold.CompileFunction(Rows(), "IIF('{NOM}' = '{VILLE}' OR {INCONNU} = 1, 1, 0)");
+        Assert.Equal("SELECT (IIF('O''Brien' = 'L''Haÿ' OR {INCONNU} = 1, 1, 0))", sql);
+    }
+
+    // ---- Truth tests ----
+
+    [Theory]
+    [InlineData("true", true, false, false)]
+    [InlineData("VRAI", true, false, false)]
+    [InlineData(" Oui ", true, false, false)]
+    [InlineData("1", true, false, false)]
+    [InlineData("False", false, true, false)]
+    [InlineData("faux", false, true, false)]
+    [InlineData("NON", false, true, false)]
+    [InlineData("0", false, true, false)]
+    [InlineData("Quitter", false, false, true)]
+    [InlineData("quit", false, false, true)]
+    [InlineData("", false, false, false)]
+    [InlineData(null, false, false, false)]
+    [InlineData("yes", false, false, false)]
+    public void Truth_words(string? v, bool isTrue, bool isFalse, bool isQuit)
+    {
+        Assert.Equal(isTrue, General.IsTrue(v));
+        Assert.Equal(isFalse, General.IsFalse(v));
+        Assert.Equal(isQuit, General.IsQuit(v));
+        // Through the caller: CompileFunction answers the true and false words without a server.
+        if (isTrue || isFalse) Assert.Equal(isTrue, new PolyData().CompileFunction(v!, false));
+    }
+
+    [Theory]
+    [InlineData("12", true)]
+    [InlineData("12,5", true)]
+    [InlineData("-12.5", true)]
+    [InlineData("13 ", true)]
+    [InlineData("12a", false)]
+    [InlineData("1e5", false)]
+    [InlineData("", false)]
+    public void IsNumeric_takes_dot_or_comma(string v, bool expected) => Assert.Equal(expected, General.IsNumeric(v));
+
+    [Fact]
+    public void GetTraduction_reads_the_table_once_through_Pold()
+    {
+        var tr = new DataTable();
+        foreach (var c in new[] { "LANGUE", "TEXTE", "TRADUCTION" }) tr.Columns.Add(c, typeof(string));
+        tr.Rows.Add("english", "Facture", "Invoice");
+        tr.Rows.Add("deutsch", "Facture", "Rechnung");
+        using var api = new ScriptedApi((q, _) => q == "SELECT LANGUE, TEXTE, TRADUCTION FROM TRADUCTION" ? tr.Copy() : null);
+        var old = General.Pold;
+        General.Pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
+        try
+        {
+            Assert.Equal("Invoice", General.GetTraduction("Facture", "English"));
+            Assert.Equal("Rechnung", General.GetTraduction("Facture", "deutsch"));
+            Assert.Equal("Avoir", General.GetTraduction("Avoir", "english"));
+            Assert.Single(api.Queries);
+        }
+        finally { General.Pold = old; }
+    }
+
+    // ---- Parameter strings ----
+
+    [Fact]
+    public void Parameter_string_loads_typed_columns_by_position()
+    {
+        var dt = TablesDefinition.GetQueryParams();
+        General.LoadDatatableWithStringValue(dt, "SELECT 1¶Fichier texte¶out.csv¶,¶¶a@b.fr¶¶¶¶¶¶¶oui¶0¶VRAI", "¦", "¶");
+        var dr = Assert.Single(dt.Rows.Cast<DataRow>());
+        Assert.Equal("SELECT 1", dr["SQL"]);
+        Assert.Equal("", dr["FILE_ENCODING"]);
+        Assert.Equal(true, dr["MAIL_DISPATCH"]);
+        Assert.Equal(false, dr["FILE_APPEND"]);
+        Assert.Equal(true, dr["FILE_HEADER"]);
+        Assert.Equal(DBNull.Value, dr["FILE_WITHSCHEMA"]);      // missing values stay DBNull
+        Assert.Equal(DBNull.Value, dr["MAIL_DIRECTSEND"]);
+
+        var typed = new DataTable();
+        typed.Columns.Add("N", typeof(int));
+        typed.Columns.Add("D", typeof(decimal));
+        typed.Columns.Add("T", typeof(DateTime));
+        typed.Columns.Add("B", typeof(bool));
+        General.LoadDatatableWithStringValue(typed, "3¶12,5¶2025-12-31¶vrai¦¶x¶¶non¦", "¦", "¶");
+        Assert.Equal(2, typed.Rows.Count);
+        Assert.Equal(new object[] { 3, 12.5m, new DateTime(2025, 12, 31), true }, typed.Rows[0].ItemArray);
+        Assert.Equal(new object[] { DBNull.Value, DBNull.Value, DBNull.Value, false }, typed.Rows[1].ItemArray);
+    }
+
+    static XmlElement ActionList(params (string Action, string Condition, string Parameters, bool Inactif)[] rows)
+    {
+        var dt = TablesDefinition.GetActionListDt();
+        int id = 1;
+        foreach (var r in rows) dt.Rows.Add($"{id++}", r.Action, r.Condition, r.Parameters, r.Inactif);
+        var sw = new StringWriter();
+        dt.WriteXml(sw);
+        var doc = new XmlDocument();
+        doc.LoadXml($"<action><actionlist>{sw}</actionlist></action>");
+        return doc.DocumentElement!;
+    }
+
+    [Fact]
+    public void Actions_query_writes_the_file_its_parameter_row_describes()
+    {
+        string file = Path.Combine(Path.GetTempPath(), $"h1-query-{Guid.NewGuid():N}.csv");
+        var result = new DataTable();
+        result.Columns.Add("NOM", typeof(string));
+        result.Columns.Add("QTE", typeof(int));
+        result.Rows.Add("O'Brien; Ltd", 3);
+        result.Rows.Add("Landevik", DBNull.Value);
+        using var api = new ScriptedApi((q, _) => q == "SELECT NOM, QTE FROM CLIENT" ? result.Copy() : ScriptedApi.Literal(q));
+        var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
+        string pars(string sql) => $"{sql}¶fichier texte¶'{file}'¶;¶¶¶¶¶¶¶¶¶non¶non¶oui¶non¶non";
+        try
+        {
+            new Actions(pold).Action(null!, ActionList(
+                ("Requête", "", pars("SELECT NOM, QTE FROM CLIENT"), false),
+                ("Requête", "", pars("SELECT 'inactive'"), true),
+                ("Requête", "non", pars("SELECT 'false condition'"), false),
+                ("Requête", "'quitter'", pars("SELECT 'after quit'"), false),
+                ("Requête", "", pars("SELECT 'never'"), false)), []);
+            Assert.Equal("NOM;QTE\nO'Brien; Ltd;3\nLandevik;\n".Replace("O'Brien; Ltd", "\"O'Brien; Ltd\"").Replace("\n", Environment.NewLine), File.ReadAllText(file));
+            Assert.DoesNotContain(api.Queries, q => q.Contains("inactive") || q.Contains("false condition") || q.Contains("after quit") || q.Contains("never"));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void Actions_polyreport_reads_its_parameter_row_from_PARAMETERS()
+    {
+        using var api = new ScriptedApi((q, _) => { var dt = new DataTable(); dt.Columns.Add("NUM", typeof(int)); return dt; });
+        var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
+        new Actions(pold).Action(null!, ActionList(
+            ("PolyReport", "", "RPT1¶NUM = {dispatch}¶SELECT NUM FROM CLIENT WHERE VILLE = '{VILLE}'¶Imprimer", false)), Rows());
+        // The dispatch query (position 2) reached the server with its placeholders replaced; no
+        // row came back, so no report was built.
+        Assert.Equal(["SELECT NUM FROM CLIENT WHERE VILLE = 'L''Haÿ'"], api.Queries);
+    }
+
+    // ---- SQL literals ----
+
+    public static TheoryData<object, string> Literals => new()
+    {
+        { "O'Brien", " = 'O''Brien'" },
+        { 12.5m, " = 12.5" },
+        { 3.25d, " = 3.25" },
+        { 42, " = 42" },
+        { true, " = 1" },
+        { new DateTime(2025, 12, 31, 14, 30, 0), " = '2025-12-31T14:30:00.000'" },
+        { new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), " = '0f8fad5b-d9cb-469f-a165-70867728950e'" },
+        { DBNull.Value, " IS NULL" },
+    };
+
+    [Theory, MemberData(nameof(Literals))]
+    public void ProtoTypedata_gives_operator_and_invariant_literal(object value, string expected)
+    {
+        var key = new DataColumn("K", value is DBNull ? typeof(string) : value.GetType());
+        Assert.Equal(expected, InCulture("fr-FR", () => General.ProtoTypedata(key, value, false)));
+
+        // Through the caller: the WHERE on the primary key of the main table.
+        if (value is DBNull) return;
+        var main = new DataTable("T");
+        main.Columns.Add("K", value.GetType());
+        main.PrimaryKey = [main.Columns[0]];
+        var dt = main.Clone();
+        dt.ExtendedProperties["TableMain"] = main;
+        dt.Rows.Add(value);
+        dt.AcceptChanges();
+        Assert.Equal(" WHERE [K]" + expected, InCulture("fr-FR", () => new PolyData().GetPrimaryWhere(dt.Rows[0])));
+    }
+
+    // ---- Dates ----
+
+    [Theory]
+    [InlineData("31/12/24", "2024-12-31 00:00")]
+    [InlineData("31/12/2024", "2024-12-31 00:00")]
+    [InlineData("311224", "2024-12-31 00:00")]
+    [InlineData("31122024", "2024-12-31 00:00")]
+    [InlineData("1/2/2025", "2025-02-01 00:00")]
+    [InlineData("31-12-2024", "2024-12-31 00:00")]
+    [InlineData("31/12/2024 14:30", "2024-12-31 14:30")]
+    [InlineData("311224 1430", "2024-12-31 14:30")]
+    [InlineData("14:30", "today 14:30")]
+    [InlineData("1430", "today 14:30")]
+    [InlineData("14h30", "today 14:30")]
+    [InlineData("31/02/2024", null)]
+    [InlineData("32122024", null)]
+    [InlineData("25:00", null)]
+    [InlineData("abc", null)]
+    [InlineData("", null)]
+    public void GetValidSequoiaDate_reads_typed_dates(string typed, string? expected)
+    {
+        DateTime? d = General.GetValidSequoiaDate(typed);
+        if (expected == null) { Assert.Null(d); return; }
+        string want = expected.Replace("today", DateTime.Today.ToString("yyyy-MM-dd"));
+        Assert.Equal(want, d?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
+    }
+
+    // ---- Colours, bytes, texts, fonts ----
+
+    [Theory]
+    [InlineData("red", "FFFF0000", new[] { 255, 0, 0 })]
+    [InlineData("#1a2B3c", "FF1A2B3C", new[] { 26, 43, 60 })]
+    [InlineData("10, 20,30", "FF0A141E", new[] { 10, 20, 30 })]
+    [InlineData("Transparent", null, null)]
+    [InlineData("nimportequoi", null, null)]
+    public void Colours(string color, string? hex, int[]? rgb)
+    {
+        Assert.Equal(hex, General.GetHexBinaryRgbColor(color, null)?.Value);
+        Assert.Equal(rgb, General.GetRgbColor(color, "transparent")!);
+        Assert.Equal(new[] { 0, 0, 0 }, General.GetRgbColor("", "black"));
+    }
+
+    [Fact]
+    public void Bytes_texts_and_fonts()
+    {
+        Assert.Equal([0x89, 0x50, 0x4E, 0x47], General.GetQRCode("https://landevik.example", 20)![..4]);
+        Assert.Equal([0x89, 0x50], General.GetBytesFromHexString("89 50\r\n"));
+        Assert.Empty(General.GetBytesFromHexString("zz"));
+        Assert.Equal([137, 80, 78], General.GetBytesFromString("137 80 78", " "));
+        Assert.Null(General.GetBytesFromString("137 800", " "));
+        Assert.Equal("12,5|12|1200", InCulture("fr-FR", () => $"{General.NumberWithoutRightZero("12,500")}|{General.NumberWithoutRightZero("12,000")}|{General.NumberWithoutRightZero("1200")}"));
+        Assert.Equal("Ete a L'Hay-les-Roses", General.RemoveDiacritics("Été à L'Haÿ-les-Roses"));
+        Assert.True(General.IsValidFileName(@"..\temp\Facture 12.pdf"));
+        Assert.False(General.IsValidFileName(@"..\temp\Facture?.pdf"));
+        Assert.Equal("SELECT R.* FROM (x) R ORDER BY NOM DESC, [DATE]", "SELECT R.* FROM (x) R ORDER BY " + General.GetSQLStringWithoutAlias("C.NOM DESC, T.[DATE]"));
+        var fonts = ConfigApplication.GetComputerFont();
+        Assert.All(fonts, f => { Assert.Equal(f.Key.ToLowerInvariant(), f.Key); Assert.True(File.Exists(f.Value)); });
+        // Where fontconfig's folders hold fonts, they are found and looked up in any case.
+        if (Directory.Exists("/usr/share/fonts") && Directory.EnumerateFiles("/usr/share/fonts", "*.ttf", SearchOption.AllDirectories).Any())
+            Assert.NotEmpty(fonts);
+        if (fonts.Count > 0) Assert.True(fonts.ContainsKey(fonts.Keys.First().ToUpperInvariant()));
+    }
+
+    // ---- Decrypt, through SmtpImapConnect and Mail ----
+
+    /// <summary>AES-256-CBC/PKCS7, key SHA-256("&lt;your_key&gt;"), Base64(IV + cipher text).</summary>
+    internal static string Encrypt(string plain)
+    {
+        using var aes = Aes.Create();
+        aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes("<your_key>"));
+        aes.GenerateIV();
+        return Convert.ToBase64String([.. aes.IV, .. aes.EncryptCbc(Encoding.UTF8.GetBytes(plain), aes.IV)]);
+    }
+
+    [Theory]
+    [InlineData("s3cret")]
+    [InlineData("mot de passe é€ ' ;")]
+    [InlineData("")]
+    public void Decrypt_reads_what_AES_with_the_placeholder_key_wrote(string plain)
+        => Assert.Equal(plain, General.Decrypt(Encrypt(plain)));
+
+    [Theory]
+    [InlineData("not base64!")]
+    [InlineData("AAAA")]
+    [InlineData("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=")]
+    public void Decrypt_gives_null_when_it_cannot(string text) => Assert.Null(General.Decrypt(text));
+
+    static DataTable Tiers(string server, int port, string user, string pwd)
+    {
+        var dt = new DataTable();
+        foreach (var c in new[] { "SMTP_NAME", "SMTP_SIGNATURE", "SMTP" }) dt.Columns.Add(c, typeof(string));
+        dt.Columns.Add("SMTP_PORT", typeof(int));
+        dt.Columns.Add("IMAP", typeof(string));
+        dt.Columns.Add("IMAP_PORT", typeof(int));
+        dt.Columns.Add("SMTP_USER", typeof(string));
+        dt.Columns.Add("SMTP_PWD", typeof(string));
+        dt.Rows.Add("Service Compta", "", server, port, "", DBNull.Value, user, pwd);
+        return dt;
+    }
+
+    [Fact]
+    public void SmtpImapConnect_decrypts_the_password_and_Mail_sends_with_its_settings()
+    {
+        int port = ScriptedApi.FreePort();
+        using var smtp = SimpleSmtpServer.Start(port);
+        string pwd = Encrypt("s3cret");
+        using var api = new ScriptedApi((q, _) => q.StartsWith("SELECT ISNULL(SMTP_NAME") ? Tiers("127.0.0.1", port, "compta@example.com", pwd) : null);
+        var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "compta" };
+
+        var siC = new SmtpImapConnect(pold);
+        Assert.Equal(("127.0.0.1", port, "compta@example.com", "s3cret", 993), (siC.SmtpServer, siC.SmtpPort, siC.SmtpUsername, siC.SmtpPassword, siC.ImapPort));
+
+        string attachment = Path.Combine(Path.GetTempPath(), $"h1-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(attachment, "pièce jointe");
+        try
+        {
+            Assert.Equal("OK", Mail.SendMail(siC, "client@example.com; autre@example.com", "Facture", "Bonjour", [attachment], "cc@example.com", "", false, true, "High"));
+        }
+        finally { File.Delete(attachment); }
+        var mail = Assert.Single(smtp.ReceivedEmail);
+        Assert.Equal("compta@example.com", mail.FromAddress.Address);
+        Assert.Contains("autre@example.com", mail.Headers["To"]);
+        Assert.Contains("cc@example.com", mail.Headers["Cc"]);
+        Assert.Contains("Facture", mail.Headers["Subject"]);
+        Assert.Equal("compta@example.com", mail.Headers["Disposition-Notification-To"]);
+        Assert.Contains("pièce jointe", string.Concat(mail.MessageParts.Select(p => p.BodyData)));
+    }
+
+    [Fact]
+    public void Undecryptable_password_is_empty_and_Mail_returns_the_error_text()
+    {
+        using var api = new ScriptedApi((q, _) => Tiers("127.0.0.1", ScriptedApi.FreePort(), "compta@example.com", "pas chiffré"));
+        var siC = new SmtpImapConnect(new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "compta" });
+        Assert.Equal("", siC.SmtpPassword);
+        string result = Mail.SendMail(siC, "client@example.com", "Sujet", "Corps", []);
+        Assert.StartsWith("ERR:", result);
+        Assert.NotEqual("OK", result);
+        Assert.StartsWith("ERR:", Mail.SendMail(new SmtpImapConnect(new PolyData { ApiUrl = api.Url, ApiKey = "k" }) { SmtpServer = "" }, "a@b.fr", "s", "b", []));
+    }
+}

@@ -41,8 +41,14 @@ namespace PridaRen
                             Query(siC, dr);
                             break;
                         case "polyreport":
-                            PolyReport(siC, dr, ReplaceDatas);
+                        {
+                            // As for a query, PARAMETERS holds the report parameter row: it is
+                            // loaded into its own table and only a single row is accepted.
+                            DataTable dtReport = TablesDefinition.GetPolyReportParams();
+                            General.LoadDatatableWithStringValue(dtReport, $"{dr["PARAMETERS"]}", "¦", "¶");
+                            if (dtReport.Rows.Count == 1) PolyReport(siC, dtReport.Rows[0], ReplaceDatas);
                             break;
+                        }
                         case "fusion excel":
                             XlsFusion(siC, Pold, dr, ReplaceDatas);
                             break;
@@ -257,17 +263,17 @@ namespace PridaRen
             else
             {
                 fileDest = General.ReplaceAcc(rDatas, fileDest, false);
-                if (!fileDest.Contains('\\')) fileDest = Path.GetFullPath(fileDest);
+                if (!fileDest.Contains(Path.DirectorySeparatorChar)) fileDest = Path.GetFullPath(fileDest);
                 // Only the file name part is cleaned of reserved characters; the folder part is
                 // kept so its separators and drive colon survive.
-                string directory = fileDest[..fileDest.LastIndexOf('\\')];
-                fileDest = fileDest[(fileDest.LastIndexOf('\\') + 1)..];
+                string directory = fileDest[..fileDest.LastIndexOf(Path.DirectorySeparatorChar)];
+                fileDest = fileDest[(fileDest.LastIndexOf(Path.DirectorySeparatorChar) + 1)..];
 
                 fileDest = fileDest.Replace("\\", " ").Replace("/", " ").Replace(":", " ").Replace("*", " ").Replace("?", " ").Replace("\"", " ").Replace("<", " ").Replace(">", " ").Replace("|", " ");
-                fileDest = directory + "\\" + fileDest;
+                fileDest = directory + Path.DirectorySeparatorChar + fileDest;
 
             }
-            General.TestDirectory(fileDest[..fileDest.LastIndexOf('\\')]);
+            General.TestDirectory(fileDest[..fileDest.LastIndexOf(Path.DirectorySeparatorChar)]);
             try
             {
                 // The template is copied first and then filled, so the source file itself is never
@@ -309,12 +315,12 @@ namespace PridaRen
                     // becomes ["B2",""] and the end cell is null, while "B2:D9" keeps D9.
                     string[] cellRef = $"{drL["CELL"]}:".Split(":");
                     // In pivot mode only the first data row is written, one column per cell from
-                    // left to right starting at the given cell; an empty result throws on Rows[0].
+                    // left to right starting at the given cell.
                     if ($"{drL["PIVOT"]}" == "True")
                     {
                         foreach (DataColumn dtC in data.Columns)
                         {
-                            (int col, int row) = XlsExport.GetRowColumnFromCell(cellRef[0]);
+                            (int row, int col) = XlsExport.GetRowColumnFromCell(cellRef[0]);
                             DataTable dtColument = new(data.TableName);
                             dtColument.Columns.Add(dtC.ColumnName, dtC.DataType);
                             DataRow drNew = dtColument.NewRow();
@@ -322,7 +328,7 @@ namespace PridaRen
                             dtColument.Rows.Add(drNew);
                             XlsExport.InsertData(fileDest, dtColument, null, $"{drL["SHEET"]}", cellRef[0], cellRef[0], false, false, false, true);
                             col++;
-                            cellRef[0] = XlsExport.GetCellRef(row, col, false);
+                            cellRef[0] = XlsExport.GetCellRef(col, row, false);
                         }
                     }
                     else
@@ -488,8 +494,8 @@ namespace PridaRen
                 if (fileDest == "") continue;
                 try
                 {
-                    string directory = fileDest[.. fileDest.LastIndexOf('\\')];
-                    fileDest = fileDest[(fileDest.LastIndexOf('\\') + 1)..].Replace("\\", " ").Replace("/", " ").Replace(":", " ").Replace("?", " ").Replace("*", " ").Replace("<", " ").Replace(">", " ").Replace("|", " ");
+                    string directory = fileDest[.. fileDest.LastIndexOf(Path.DirectorySeparatorChar)];
+                    fileDest = fileDest[(fileDest.LastIndexOf(Path.DirectorySeparatorChar) + 1)..].Replace("\\", " ").Replace("/", " ").Replace(":", " ").Replace("?", " ").Replace("*", " ").Replace("<", " ").Replace(">", " ").Replace("|", " ");
                     string extension;
                     if (fileDest.Contains('.'))
                     {
@@ -501,7 +507,7 @@ namespace PridaRen
                         extension = ".jpg";
                     }
 
-                    fileDest = directory + "\\" + fileDest;
+                    fileDest = directory + Path.DirectorySeparatorChar + fileDest;
                     var fileData = (byte[]?)dr["IMAGE"];
                     if (fileData == null) continue;
                     MemoryStream byteReader = new(fileData);

@@ -209,7 +209,7 @@ namespace PridaRen
                 {
                     DataTable df = new();
                     df.ReadXml(new StringReader(gz));
-                    return df.Columns.Contains("__ERR") ? null : df;
+                    return df.Columns.Contains("__ERR") || (nothingIfZero && df.Rows.Count == 0) ? null : df;
                 }
                 catch  { return null; }
             }

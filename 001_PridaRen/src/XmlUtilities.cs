@@ -84,10 +84,8 @@ namespace PridaRen
             xmltw.Close();
             string txt = System.IO.File.ReadAllText(filename);
             var tx = txt;
-            // Drops everything up to the first line break, which is the declaration line when
-            // indented.
-            int idx = txt.IndexOf("\r\n") + 2; //supprime l'entête <?xml version="1.0" encoding="UTF-8" ?>
-            txt = tx.Substring(idx, tx.Length - idx);
+            int idx = txt.IndexOf("?>") + 2; //supprime l'entête <?xml version="1.0" encoding="UTF-8" ?>
+            txt = tx.Substring(idx, tx.Length - idx).TrimStart('\r', '\n');
             System.IO.File.Delete(filename);
             return txt;
         }
@@ -103,10 +101,8 @@ namespace PridaRen
             xmltw.Close();
             string txt = System.IO.File.ReadAllText(filename);
             var tx = txt;
-            // Without indentation there may be no line break; IndexOf then gives -1, idx becomes 1
-            // and only the first character is dropped.
-            int idx = txt.IndexOf("\r\n") + 2; //supprime l'entête <?xml version="1.0" encoding="UTF-8" ?>
-            txt = tx.Substring(idx, tx.Length - idx);
+            int idx = txt.IndexOf("?>") + 2; //supprime l'entête <?xml version="1.0" encoding="UTF-8" ?>
+            txt = tx.Substring(idx, tx.Length - idx).TrimStart('\r', '\n');
             System.IO.File.Delete(filename);
             return txt;
         }

@@ -96,8 +96,8 @@ namespace PridaRen.Export
 				List<string> lNumberFormats = [];
 				foreach (NumberingFormat nf in numberingFormats.Cast<NumberingFormat>())
 					lNumberFormats.Add(nf.FormatCode!);
-				// A non-empty list means a format string's list index can serve as its
-				// NumberFormatId. Index 0 is then "General".
+				// A format string's list index is its element's index in numberingFormats.
+				// An empty list gets "General" first.
 				if (lNumberFormats.Count == 0)
 				{
 					numberingFormats.Append(new NumberingFormat() { NumberFormatId = 0, FormatCode = "General" });
@@ -439,10 +439,9 @@ namespace PridaRen.Export
 										int d = lNumberFormats.IndexOf(xlsFormat);
 										if (d == -1)
 										{
-											// A new format gets the current entry count as its id.
-											// This keeps ids in step with list indexes, which the
-											// lookup below depends on.
-											cellIndex = (uint)numberingFormats.ChildElements.Count;
+											// A new format gets the next custom id (custom ids
+											// start at 164, above the built-in ones).
+											cellIndex = Math.Max(163u, numberingFormats.Elements<NumberingFormat>().Max(n => n.NumberFormatId?.Value ?? 0u)) + 1;
                                             NumberingFormat nf = new()
                                             {
                                                 NumberFormatId = cellIndex,
@@ -452,7 +451,7 @@ namespace PridaRen.Export
 											lNumberFormats.Add(xlsFormat);
 										}
 										else
-											cellIndex = (uint)d;
+											cellIndex = numberingFormats.Elements<NumberingFormat>().ElementAt(d).NumberFormatId?.Value ?? 0u;
 									}
 								}
 								else
@@ -461,13 +460,13 @@ namespace PridaRen.Export
 									// the same order as fill and font: cell, then row, then
 									// column.
 									if (c1?.StyleIndex != null)
-										cellIndex = (uint)((cellFormats.ChildElements[(int)c1.StyleIndex.Value] as CellFormat)?.FormatId ?? 0u);
+										cellIndex = (uint)((cellFormats.ChildElements[(int)c1.StyleIndex.Value] as CellFormat)?.NumberFormatId ?? 0u);
 									else
 										if (row?.StyleIndex != null)
-											cellIndex = (uint)((cellFormats.ChildElements[(int)row.StyleIndex.Value] as CellFormat)?.FormatId ?? 0u);
+											cellIndex = (uint)((cellFormats.ChildElements[(int)row.StyleIndex.Value] as CellFormat)?.NumberFormatId ?? 0u);
 										else
 											if (c2?.Style != null)
-												cellIndex = (uint)((cellFormats.ChildElements[(int)c2.Style.Value] as CellFormat)?.FormatId ?? 0u);
+												cellIndex = (uint)((cellFormats.ChildElements[(int)c2.Style.Value] as CellFormat)?.NumberFormatId ?? 0u);
 											else
 												isFormatDefaultStyle = true;
 								}
@@ -598,7 +597,7 @@ namespace PridaRen.Export
 								columns.Append(new Column { Min = (uint)kvp.Key, Max = (uint)kvp.Key, Width = kvp.Value + 3d, BestFit = true });
 
 							if (columns.ChildElements.Count > 0)
-								wsPart.Worksheet!.InsertAt(columns, 0);
+								wsPart.Worksheet!.InsertBefore(columns, sheetData);
 						}
 
 						// Rows below the range come last, keeping row order ascending.

@@ -36,15 +36,41 @@ namespace PridaRen.PolyReport
 
 		public string GetHtml()
 		{
-			string ret = "";
+			StringBuilder ret = new("<p>");
+			// Mise en forme courante (police, taille en demi-points, couleur, gras, italique, souligné) : copiée sur "{", rétablie sur "}"
+			List<(string f, int fs, string cf, bool b, bool i, bool ul)> st = [("", 0, "", false, false, false)];
+			string link = "";
 			foreach (RtfElement el in Elts)
 			{
-				if (el.Config == "par")
-					continue;
-				// Split result is unused and the method always returns an empty string.
-				var tabConfig = el.Config.Split(@"\");
+				switch (el.Config)
+				{
+					case "par": ret.Append("</p><p>"); continue;
+					case "{": st.Add(st[^1]); continue;
+					case "}": if (st.Count > 1) st.RemoveAt(st.Count - 1); continue;
+					case "hyperlink": link = el.Text; continue;
+				}
+				if (el.Config.StartsWith(@"\pict")) continue;
+				var s = st[^1];
+				foreach (string c in el.Config.Split('\\'))
+				{
+					if (c.StartsWith("fs") && int.TryParse(c[2..], out int n)) s.fs = n;
+					else if (c.StartsWith('f') && int.TryParse(c[1..], out n) && n < Fonts.Count) s.f = Fonts[n];
+					else if (c.StartsWith("cf") && int.TryParse(c[2..], out n) && n < Colors.Count) s.cf = n == 0 ? "" : Colors[n];
+					else if (c is "b" or "b0") s.b = c == "b";
+					else if (c is "i" or "i0") s.i = c == "i";
+					else if (c is "ul" or "ul0" or "ulnone") s.ul = c == "ul";
+				}
+				st[^1] = s;
+				string text = XmlUtilities.GetEscapeXml(el.Text.Replace("\n", ""));
+				if (text == "") continue;
+				string style = (s.f != "" ? $"font-family:{s.f};" : "") + (s.fs > 0 ? $"font-size:{s.fs / 2}.{s.fs % 2 * 5}pt;" : "") + (s.cf != "" ? $"color:rgb({s.cf});" : "")
+					+ (s.b ? "font-weight:bold;" : "") + (s.i ? "font-style:italic;" : "") + (s.ul ? "text-decoration:underline;" : "");
+				if (style != "") text = $"<span style=\"{style}\">{text}</span>";
+				if (link != "") text = $"<a href=\"{XmlUtilities.GetEscapeXml(link)}\">{text}</a>";
+				link = "";
+				ret.Append(text);
 			}
-			return ret;
+			return ret.Append("</p>").ToString().Replace("<p></p>", "");
 		}
 		public string GetText()
 		{

@@ -9,6 +9,12 @@ public partial class Actions : ContentPage
 		InitializeComponent();
     }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        Init();
+    }
+
 
     //*****************************************************************
     /// <summary>

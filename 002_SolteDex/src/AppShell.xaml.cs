@@ -4,7 +4,7 @@ namespace SolteDex
     {
         public AppShell()
         {
-            // Loads the markup: a single MainPage route with no flyout.
+            // Loads the markup: the MainPage and Actions routes, with no flyout.
             InitializeComponent();
         }
     }

@@ -497,7 +497,7 @@ namespace SolteDex
                         }
                         else if (o.GetType() == typeof(DatePicker))
                         {
-                            SQL += $"{row["VALEUR"]}" + $" = '{((DatePicker)o).Date.ToString("dd/MM/yyyy")}', ";
+                            SQL += $"{row["VALEUR"]}" + $" = '{((DatePicker)o).Date?.ToString("dd/MM/yyyy")}', ";
                         }
                     }
                 }
@@ -505,7 +505,7 @@ namespace SolteDex
                 if (ApiIsConnected())
                 {
                     while (ExecWaitDatas) { await Task.Delay(100); }
-                    LblResult.Text = $"{GF.Pold.GetDataScalar(SQL.Substring(0, SQL.Length - 2))}";
+                    LblResult.Text = $"{GF.Pold.GetDataScalar(SQL.TrimEnd(' ', ','))}";
                     LblResult.TextColor = (LblResult.Text ?? "").StartsWith("ERR:") ? Colors.Red : 
                                         (LblResult.Text ?? "").StartsWith("ATT:") ? Colors.Orange : Colors.Green;
                     await Vibrate(LblResult.Text??"");
@@ -514,7 +514,7 @@ namespace SolteDex
                 {
                     LblResult.Text = "Serveur non connecté.\r\nDonnées enregistrées";
                     LblResult.TextColor = Colors.Pink;
-                    Preferences.Set(PDatas, Preferences.Get(PDatas, "") + "¥" + SQL[0..^2]);
+                    Preferences.Set(PDatas, Preferences.Get(PDatas, "") + "¥" + SQL.TrimEnd(' ', ','));
                 }
 
                 Entry? FocusEntry = null;
@@ -627,7 +627,7 @@ namespace SolteDex
                 string Lib4 = $"{img.Dr["LIBRE_4"]}";
                 if (Lib4 != "")
                 {
-                    IImage image = PlatformImage.FromStream(stream);
+                    Microsoft.Maui.Graphics.IImage image = PlatformImage.FromStream(stream);
                     if (float.TryParse(Lib4, out float max))
                     {
                         stream = image.Downsize(max).AsStream(ImageFormat.Jpeg, 0.5f);

@@ -1,0 +1,3 @@
+-- Rows the example reads (README command 4): a list and the report that prints it.
+INSERT INTO SYS_LISTE (SYS_LISTE, CODIFICATION, VALEUR, OBSERVATION) VALUES ('Exemple', 1, 'A100', 'Clé plate'), ('Exemple', 2, 'B200', 'Écrou M8');
+INSERT INTO POLYREPORT (ID, XML) VALUES ('exemple', '<polyreport><params defaultfont="arial,10,"><sql>SELECT VALEUR, OBSERVATION FROM SYS_LISTE</sql><printersetting><page width="210" height="297"/><marge left="10" top="10" right="10" bottom="10"/></printersetting></params><details><detail height="8"><cell left="0" top="0" width="40" height="6">{VALEUR}</cell><cell left="40" top="0" width="120" height="6">{OBSERVATION}</cell></detail></details></polyreport>');

@@ -1,0 +1,264 @@
+// Issue 7: the Flash form jobs through the host stand-in, then the rules they rest on.
+using MauiHost;
+using Microsoft.Maui.Graphics;
+using SkiaSharp;
+using Xunit;
+
+namespace SolteDex.Tests;
+
+[Collection("Landevik")]
+public class FlashTests(Flash flash)
+{
+    [Fact]
+    public void Job1_Form_FieldsByKind_HelpToggle_Refresh()
+    {
+        var h = flash.Start();
+        var screen = h.Execute("pick PicFlash Reception");
+        string[] titles = ["Article", "Quantité", "Lieu", "Date", "Remarque", "Signature"];
+        Assert.Equal(titles, titles.OrderBy(t => screen.IndexOf($"Label \"{t}\"")));
+        Assert.Contains("Label \"Code ou désignation\" {Gray}", screen);
+        Assert.Contains("Label \".\" {Red}", screen);
+        Assert.Equal(Keyboard.Numeric, h.Find<Entry>("Quantité").Keyboard);
+        h.Find<DatePicker>("Date");
+        h.Find<Editor>("Remarque");
+        h.Find<Image>("Signature");
+        Assert.True(h.Label("LblGps").IsVisible);
+        Assert.Contains("Bouton [Enregistrer]", screen);
+
+        Assert.DoesNotContain("Code ou désignation", h.Execute("tap ?"));
+        Assert.DoesNotContain("Code ou désignation", flash.Start(fresh: false).Screen());
+
+        h = flash.Start("Reception");
+        h.Execute("type Article xyz");
+        h.Execute("tap refresh.png");
+        Assert.Equal("", h.Find<Entry>("Article").Text ?? "");
+    }
+
+    [Fact]
+    public void Job2_EntryList_DependsFiltersAndKeepsTheId()
+    {
+        var h = flash.Start("Reception");
+        Assert.Equal(["Écrou inox", "Rondelle"], h.Execute("type Article m8").Items());
+        h.Execute("pick Article Rondelle");
+        Assert.Equal("Rondelle", h.Find<Entry>("Article").Text);
+        Assert.Equal(["C300-1", "C300-2", "C300-3"], h.Execute("tap Lieu").Items());
+        h.Execute("pick Lieu C300-2");
+        h.Execute("tap Enregistrer");
+        Assert.StartsWith("Reçu 1 x C300 en C300-2", h.Label("LblResult").Text);
+    }
+
+    [Fact]
+    public void Job3_DefaultsAndChecks()
+    {
+        var h = flash.Start("Reception");
+        Assert.Equal("1", h.Find<Entry>("Quantité").Text);
+        h.Execute("type Quantité 150");
+        h.Execute("complete Quantité");
+        Assert.Contains("Label \"ATT:Grosse quantité\" {Orange}", h.Screen());
+        h.Execute("type Quantité 0");
+        h.Execute("complete Quantité");
+        Assert.Contains("Label \"ERR:Quantité nulle\" {Red}", h.Screen());
+        Assert.Equal("", h.Find<Entry>("Quantité").Text);
+
+        h = flash.Start("Inventaire");
+        h.Execute("type Heure 25h");
+        h.Execute("complete Heure");
+        Assert.Contains("Label \"ERR:Date invalide\" {Red}", h.Screen());
+        Assert.Equal("", h.Find<Entry>("Heure").Text);
+    }
+
+    [Fact]
+    public void Job4_Submit_AnswerColourSoundAndReset()
+    {
+        var h = flash.Start("Reception");
+        h.Execute("type Article B200");
+        h.Execute("complete Article");
+        h.Execute("type Lieu L1");
+        h.Execute("pick Date 01/02/2025");
+        h.Execute("type Remarque C'est livré");
+        h.Execute("tap Enregistrer");
+        Assert.Equal("Reçu 1 x B200 en L1 le 01/02/2025 rem C'est livré signature NULL gps NULL", h.Label("LblResult").Text);
+        Assert.Equal(Colors.Green, h.Label("LblResult").TextColor);
+        Assert.Equal("", h.Find<Entry>("Article").Text);
+        Assert.Equal("1", h.Find<Entry>("Quantité").Text);
+        Assert.Equal("L1", h.Find<Entry>("Lieu").Text);
+        Assert.Equal("", h.Find<Editor>("Remarque").Text);
+
+        int sounds = Plugin.Maui.Audio.AudioManager.Played.Count, vibrations = HostPlatform.Vibration.Done.Count;
+        h.Execute("type Quantité 13");
+        h.Execute("tap Enregistrer");
+        Assert.Equal("ERR:Quantité refusée", h.Label("LblResult").Text);
+        Assert.Equal(Colors.Red, h.Label("LblResult").TextColor);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "AppPackage/err.mp3")), Plugin.Maui.Audio.AudioManager.Played[sounds]);
+        Assert.Equal(vibrations + 1, HostPlatform.Vibration.Done.Count);
+    }
+
+    [Fact]
+    public void Job5_Offline_KeepsTheCommandAndSendsItOnceTheApiAnswers()
+    {
+        var h = flash.Start("Inventaire");
+        flash.Server.Stop();
+        try
+        {
+            h.Execute("type Emplacement HORS-LIGNE");
+            h.Execute("complete Emplacement");
+            h.Execute("complete Compte");
+            Assert.Equal("Serveur non connecté.\r\nDonnées enregistrées", h.Label("LblResult").Text);
+            Assert.Equal("¥EXEC Flash_Inventaire @EMP = 'HORS-LIGNE', @HEURE = NULL, @PHOTO = '', @QTE = NULL", HostPlatform.Preferences.Get("pendingDatas", ""));
+        }
+        finally { flash.Server.Start(); }
+        string sent() => flash.Server.Sql("SELECT MESSAGE FROM PASSAGES WHERE MESSAGE LIKE '%HORS-LIGNE%'");
+        for (int i = 0; i < 30 && sent() == ""; i++) h.Loop.PumpUntil(() => false, 500);
+        Assert.Equal("Inventaire HORS-LIGNE NULL photo 0 qte NULL", sent());
+        Assert.Equal("", HostPlatform.Preferences.Get("pendingDatas", "x"));
+    }
+
+    [Fact]
+    public void Job6_Scan_FillsAndCompletesTheCurrentEntry()
+    {
+        var h = flash.Start("Reception");
+        h.Execute("tap scanv.png");
+        Assert.IsType<CB_QR>(h.CurrentPage);
+        h.Execute("scan B200");
+        Assert.Same(h.MainPage, h.CurrentPage);
+        Assert.Equal("B200", h.Find<Entry>("Article").Text);
+        Assert.True(h.Find<Entry>("Quantité").IsFocused);
+    }
+
+    [Fact]
+    public void Job7_PhotoAndSignature_ReachTheProcedure()
+    {
+        var photo = Path.Combine(Path.GetTempPath(), "soltedex-photo.png");
+        using (var bmp = new SKBitmap(8, 6)) using (var f = File.Create(photo)) bmp.Encode(f, SKEncodedImageFormat.Png, 100);
+        var h = flash.Start("Inventaire");
+        HostPlatform.MediaPicker.Photo = photo;
+        h.Execute("type Emplacement E1");
+        h.Execute("tap Photo");
+        Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(photo)), Result(h.Find<Image>("Photo")));
+        Assert.True(h.Find<Entry>("Compte").IsFocused);
+        h.Execute("complete Compte");
+        Assert.Equal($"Inventaire E1 NULL photo {new FileInfo(photo).Length} qte NULL", h.Label("LblResult").Text);
+
+        h = flash.Start("Reception");
+        h.Execute("tap Signature");
+        Assert.Equal("Signature", h.CurrentPage.GetType().Name);
+        h.Execute("draw 10,10 300,150");
+        h.Execute("tap Effacer");
+        Assert.Contains("0 points", h.Screen());
+        h.Execute("draw 20,100 340,100");
+        h.Execute("tap Valider");
+        Assert.Same(h.MainPage, h.CurrentPage);
+        using var png = SKBitmap.Decode(Convert.FromBase64String(Result(h.Find<Image>("Signature"))));
+        Assert.Equal((360, 200), (png.Width, png.Height));
+        Assert.True(png.GetPixel(180, 100).Red < 64);
+        Assert.Equal(SKColors.White, png.GetPixel(180, 20));
+        h.Execute("type Article A100");
+        h.Execute("tap Enregistrer");
+        Assert.Contains("signature PNG", h.Label("LblResult").Text);
+    }
+
+    static string Result(Image img) => (string)img.GetType().GetField("result")!.GetValue(img)!;
+
+    [Fact]
+    public void Job8_Gps_FromTheHostPosition_NullWithout()
+    {
+        var h = flash.Start("Reception");
+        HostPlatform.Geolocation.Position = new(48.8566, 2.3522);
+        h.Execute("type Article A100");
+        h.Execute("tap Enregistrer");
+        Assert.Contains("gps Latitude: 48.8566, Longitude: 2.3522", h.Label("LblResult").Text);
+        HostPlatform.Geolocation.Position = null;
+        h.Execute("type Article A100");
+        h.Execute("tap Enregistrer");
+        Assert.EndsWith("gps NULL", h.Label("LblResult").Text);
+    }
+
+    [Fact]
+    public void Job9_Actions_ListsTheUsersOpenActions()
+    {
+        var h = flash.Start();
+        var screen = h.Execute("go Actions");
+        Assert.IsType<Actions>(h.CurrentPage);
+        Assert.Equal(["Appeler", "Relancer client"], screen.Items().Order());
+        Assert.Contains("Relancer client — Facture 42", screen);
+    }
+
+    // The rules the jobs rest on.
+
+    [Theory]
+    [InlineData("ecrou", new[] { "Écrou inox" })]
+    [InlineData("V*bois", new[] { "Vis à bois" })]
+    [InlineData("r%e", new[] { "Écrou inox", "Rondelle" })]
+    [InlineData("4X40", new[] { "Vis à bois" })]
+    [InlineData("zzz", new string[0])]
+    public void Rule_Filtering(string typed, string[] shown)
+    {
+        var h = flash.Start("Reception");
+        Assert.Equal(shown, h.Execute("type Article " + typed).Items());
+    }
+
+    [Theory]
+    [InlineData("0", "0")]
+    [InlineData("1", "1")]
+    [InlineData("SELECT 'abc'", "abc")]
+    [InlineData("'x' || 'y'", "xy")]
+    [InlineData("SELECT 'w-{@V}'", "w-B")]
+    public void Rule_Defaults(string dflt, string expected)
+    {
+        flash.Rule(wDefault: dflt);
+        var h = flash.Start("Regle");
+        h.Execute("type Valeur B");
+        h.Execute("complete Valeur");
+        Assert.Equal(expected, h.Find<Entry>("Autre").Text);
+    }
+
+    [Theory]
+    [InlineData("ERR:non", "Red", "")]
+    [InlineData("ATT:vérifier", "Orange", "v1")]
+    [InlineData("vu {NewValue}", "Green", "v1")]
+    public void Rule_ControlColours(string answer, string colour, string left)
+    {
+        flash.Rule(control: $"SELECT Flash_Echo('{answer}')");
+        var h = flash.Start("Regle");
+        h.Execute("type Valeur v1");
+        var screen = h.Execute("complete Valeur");
+        Assert.Contains($"Label \"{answer.Replace("{NewValue}", "v1")}\" {{{colour}}}", screen);
+        Assert.Equal(left, h.Find<Entry>("Valeur").Text);
+    }
+
+    [Theory]
+    [InlineData(null, null, "A'1", "v=A'1;w=NULL")]
+    [InlineData(null, null, "", "v=NULL;w=NULL")]
+    [InlineData("multi-lignes", null, "deux\nlignes", "v=deux\nlignes;w=NULL")]
+    [InlineData("date", null, "03/04/2025", "v=03/04/2025;w=NULL")]
+    [InlineData(null, "SELECT 'ID7' AS ID, 'Sept' AS Title", "Sept", "v=ID7;w=NULL")]
+    [InlineData("sans", null, "", "sans paramètre")]
+    public void Rule_ExecText(string? kind, string? list, string value, string answer)
+    {
+        flash.Rule(kind: kind, list: list);
+        if (kind == "sans") flash.Server.Sql("UPDATE SYS_LISTE SET VALEUR = NULL WHERE SYS_LISTE = 'Flash_Regle'");
+        try
+        {
+            var h = flash.Start("Regle");
+            if (kind == "date") h.Execute("pick Valeur " + value);
+            else if (list != null) { h.Execute("tap Valeur"); h.Execute("pick Valeur " + value); }
+            else if (value != "") h.Find<InputView>("Valeur").Text = value;
+            h.Execute("tap Envoyer");
+            Assert.Equal(answer, h.Label("LblResult").Text);
+        }
+        finally { flash.Server.Sql("UPDATE SYS_LISTE SET VALEUR = CASE CODIFICATION WHEN 10 THEN '@V' ELSE '@W' END WHERE SYS_LISTE = 'Flash_Regle'"); }
+    }
+
+    [Theory]
+    [InlineData("ERR:COM:coupure", true)]
+    [InlineData("ERR:INI base", true)]
+    [InlineData("ERR:refusé", false)]
+    [InlineData("OK", false)]
+    public void Rule_PendingQueue_KeepsOnlyComAndIni(string answer, bool kept)
+    {
+        var sql = $"SELECT Flash_Echo('{answer}')";
+        var h = flash.Start(pending: "¥" + sql);
+        Assert.True(h.Loop.PumpUntil(() => HostPlatform.Preferences.Get("pendingDatas", "") != "¥" + sql, 5000));
+        Assert.Equal(kept ? sql + "¥" : "", HostPlatform.Preferences.Get("pendingDatas", ""));
+    }
+}

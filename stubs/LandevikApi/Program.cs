@@ -91,11 +91,11 @@ static partial class Tsql
         return r;
     }
 
-    // Only what SQL cannot define: CONVERT(type, x) -> convert_type(x) outside string literals,
+    // Only what SQL cannot define: CONVERT(type, x) -> convert_type(x) and [NAME] -> NAME outside string literals,
     // and a whole EXEC[UTE] name @P = v, ... -> SELECT * FROM name("p" => v, ...). The rest runs as sent.
     public static string Translate(string sql)
     {
-        sql = ConvertRx().Replace(sql, m => m.Groups[1].Success ? "convert_" + m.Groups[1].Value + "(" : m.Value);
+        sql = ConvertRx().Replace(sql, m => m.Groups[1].Success ? "convert_" + m.Groups[1].Value + "(" : m.Groups[2].Success ? m.Groups[2].Value : m.Value);
         var ex = Exec().Match(sql);
         if (!ex.Success) return sql;
         var args = SplitArgs(ex.Groups[2].Value).Select(a =>
@@ -125,7 +125,7 @@ static partial class Tsql
         return list;
     }
 
-    [GeneratedRegex(@"'(?:[^']|'')*'|\bCONVERT\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"'(?:[^']|'')*'|\bCONVERT\s*\(\s*(\w+)\s*,|\[([A-Za-z_]\w*)\]", RegexOptions.IgnoreCase)]
     private static partial Regex ConvertRx();
     [GeneratedRegex(@"^\s*EXEC(?:UTE)?\s+([\w.""]+)\s*(.*?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex Exec();

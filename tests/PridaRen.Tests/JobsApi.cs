@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Landevik.Testing;
 using netDumbster.smtp;
 using Xunit;
@@ -13,7 +11,7 @@ namespace PridaRen.Tests;
 public sealed class JobsApi : IDisposable
 {
     public LandevikServer Server { get; } = new("SQPX_PRIDAREN_JOBS", "k-mdurand=mdurand", "k-sansmail=sansmail");
-    public SimpleSmtpServer Smtp { get; } = SimpleSmtpServer.Start(FreePort());
+    public SimpleSmtpServer Smtp { get; } = SimpleSmtpServer.Start(ScriptedApi.FreePort());
     public PolyData Pold { get; }
 
     public JobsApi()
@@ -31,23 +29,6 @@ public sealed class JobsApi : IDisposable
               VALUES ('mdurand', true, 'Cordialement', '127.0.0.1', {Smtp.Configuration.Port}, 'imap.landevik.fr', 993, 'mdurand@landevik.fr', '{GeneralTests.Encrypt("s3cret")}');
             """);
         Pold = new PolyData(Server.Url, "k-mdurand", 30000);
-    }
-
-    /// <summary>A TIERS.SMTP_PWD as General.Decrypt reads it: Base64 of IV + AES-CBC with key SHA-256("&lt;your_key&gt;").</summary>
-    static string Encrypt(string text)
-    {
-        using var aes = System.Security.Cryptography.Aes.Create();
-        aes.Key = System.Security.Cryptography.SHA256.HashData("<your_key>"u8);
-        return Convert.ToBase64String([.. aes.IV, .. aes.EncryptCbc(System.Text.Encoding.UTF8.GetBytes(text), aes.IV)]);
-    }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     /// <summary>The mails received so far, parsed; waits up to 5 s for <paramref name="count"/>.</summary>

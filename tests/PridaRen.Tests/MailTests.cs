@@ -48,7 +48,7 @@ public class MailTests : IDisposable
         Assert.Contains("Bonjour", m.TextBody);
         Assert.Contains("Cordialement", m.TextBody);
 
-        siC.SmtpPort = JobsApi.FreePort();
+        siC.SmtpPort = ScriptedApi.FreePort();
         Assert.StartsWith("ERR:", Mail.SendMail(siC, "client@exemple.fr", "Votre bon", "Bonjour", []));
     }
 }

@@ -128,8 +128,8 @@ namespace PridaRen.PolyReport
 				value = value.Replace("{SUBJECT}", subject);
 				value = value.Replace("{AUTHOR}", author);
 				value = value.Replace("{CREATOR}", creator);
-				value = value.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy - MM - ddT23: HH:mm + 00:00"));
-				value = value.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy - MM - ddT23: HH:mm + 00:00"));
+				value = value.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+				value = value.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 				byte[] buffer = System.Text.Encoding.UTF8.GetBytes(value);
 				// Parsing happens before SetXmpMetadata, so malformed XMP throws here and no
 				// metadata is set.

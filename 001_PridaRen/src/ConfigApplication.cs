@@ -11,8 +11,8 @@ namespace PridaRen
         static readonly string[] FontExtensions = [".ttf", ".otf", ".ttc"];
 
         /// <summary>
-        /// The installed fonts: lower-cased family name → file path (the first file found for a
-        /// family), case-insensitive. Linux: /usr/share/fonts, /usr/local/share/fonts, ~/.fonts
+        /// The installed fonts: lower-cased family name → file path (its regular face, else the first
+        /// file found), case-insensitive. Linux: /usr/share/fonts, /usr/local/share/fonts, ~/.fonts
         /// and ~/.local/share/fonts; Windows: the Windows fonts folder.
         /// </summary>
         public static Dictionary<string, string> GetComputerFont()
@@ -56,7 +56,10 @@ namespace PridaRen
                         using SKTypeface? tf = SKTypeface.FromFile(f);
                         string? family = tf?.FamilyName;
                         if (string.IsNullOrWhiteSpace(family)) continue;
-                        fonts.TryAdd(family.ToLowerInvariant(), f);
+                        // The regular face stands for the family; another face only while none is found.
+                        if (tf!.FontStyle.Weight == (int)SKFontStyleWeight.Normal && tf.FontStyle.Width == (int)SKFontStyleWidth.Normal && tf.FontStyle.Slant == SKFontStyleSlant.Upright)
+                            fonts[family.ToLowerInvariant()] = f;
+                        else fonts.TryAdd(family.ToLowerInvariant(), f);
                     }
                     catch { }
                 }

@@ -1405,8 +1405,8 @@ public partial class PolyReport
             AddInfo("i", elt, _image, x, y,
                 fix ? w : _image.GetWidth(), fix ? h : _image.GetHeight(), plan, rotation);
 
-            if (elt.GetAttribute("border_left") != "" || elt.GetAttribute("border-top") != "" ||
-                elt.GetAttribute("border_right") != "" || elt.GetAttribute("border-bottom") != "")
+            if (elt.GetAttribute("border-left") != "" || elt.GetAttribute("border-top") != "" ||
+                elt.GetAttribute("border-right") != "" || elt.GetAttribute("border-bottom") != "")
                 AddInfo("r", elt, _image, x, y,
                     w, h, plan, rotation);
             return h;

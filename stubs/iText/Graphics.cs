@@ -122,7 +122,7 @@ namespace iText.Kernel.Font
         }
     }
 
-    public sealed class PdfFontFactory
+    public static class PdfFontFactory
     {
         public enum EmbeddingStrategy { FORCE_EMBEDDED, FORCE_NOT_EMBEDDED, PREFER_EMBEDDED, PREFER_NOT_EMBEDDED }
         private const string Liberation = "/usr/share/fonts/truetype/liberation2/", DejaVu = "/usr/share/fonts/truetype/dejavu/";

@@ -78,7 +78,6 @@ namespace iText.Kernel.Pdf
         }
         internal override PS.PdfItem ToSharp()
         {
-            if (Sharp != null) return Sharp.Reference!;
             var d = new PS.PdfDictionary();
             foreach (var (k, v) in Items) d.Elements["/" + k.Value] = v.ToSharp();
             return d;
@@ -277,6 +276,7 @@ namespace iText.Kernel.Pdf.Action
     public class PdfAction
     {
         internal string Uri = "";
+        private PdfAction() { }
         public static PdfAction CreateURI(string uri) => new() { Uri = uri };
     }
 }
@@ -315,6 +315,7 @@ namespace iText.Kernel.Pdf.Filespec
 {
     public class PdfFileSpec : PdfObjectWrapper<PdfObject>
     {
+        private PdfFileSpec() { }
         /// <summary>
         /// /F and /UF = fileDisplay, /Desc, /AFRelationship, and /EF pointing to an embedded file stream
         /// with the MIME type as /Subtype and /Params (the given entries plus /Size).

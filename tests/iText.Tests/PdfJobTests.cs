@@ -75,7 +75,9 @@ public sealed class PdfJobTests : IDisposable
     public void MergePdfsAndAttachFiles_PagesInOrderAndAttachment(int insertAt, bool attach, string expected)
     {
         var main = MakePdf("main.pdf", "M1", "M2", "M3");
-        string[] merge = [MakePdf("x.pdf", "X1"), MakePdf("y.pdf", "Y1", "Y2"), Path.Combine(dir, "missing.pdf")];
+        var broken = Path.Combine(dir, "broken.pdf"); // a missing or broken file is skipped
+        File.WriteAllText(broken, "pas un PDF");
+        string[] merge = [MakePdf("x.pdf", "X1"), broken, Path.Combine(dir, "missing.pdf"), MakePdf("y.pdf", "Y1", "Y2")];
         var xml = Path.Combine(dir, "factur-x.xml");
         File.WriteAllText(xml, "<invoice>42</invoice>");
 

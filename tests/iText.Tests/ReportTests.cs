@@ -52,7 +52,7 @@ public sealed class ReportTests : IClassFixture<ReportDb>, IDisposable
     PdfDocument Run(string id, string xml, string[]? merge = null)
     {
         db.Sql($"DELETE FROM POLYREPORT WHERE ID = '{id}'; INSERT INTO POLYREPORT VALUES ('{id}', '{xml.Replace("'", "''")}')");
-        var pr = new Report("", @"out\" + id + ".pdf", "P1"); // the code cuts paths at \
+        var pr = new Report("", Path.Combine(dir, "out", id + ".pdf"), "P1");
         pr.Pold = new PolyData(db.Url, "k-itext");
         var file = pr.Load(id, "", merge!);
         Assert.EndsWith(".pdf", file);
@@ -142,6 +142,7 @@ public sealed class ReportTests : IClassFixture<ReportDb>, IDisposable
     [Theory]
     [InlineData("wrap")]
     [InlineData("heights")]
+    [InlineData("indent")]
     [InlineData("justify")]
     [InlineData("shrink")]
     [InlineData("overflow")]
@@ -154,6 +155,8 @@ public sealed class ReportTests : IClassFixture<ReportDb>, IDisposable
             "wrap" => Run(rule, Definition($"SELECT '{Long}' AS t", """<cell left="0" top="0" width="30" height="5">{t}</cell>""")),
             "heights" => Run(rule, Definition("SELECT n, 'L1' || chr(10) || 'L2' || chr(10) || 'L3' AS t FROM generate_series(1, 2) n",
                 """<cell left="0" top="0" width="30" height="5">{t}</cell>""")),
+            "indent" => Run(rule, Definition($@"SELECT n, '{{\rtf1\ansi{{\fonttbl{{\f0 Arial;}}}}\pard\li1440\f0\fs20 {Long}\par}}' AS t FROM generate_series(1, 2) n",
+                """<cell left="0" top="0" width="60" height="5">{t}</cell>""")),
             "justify" => Run(rule, Definition($"SELECT '{Long}' AS t", """<cell left="0" top="0" width="30" height="5" text-align="justify">{t}</cell>""")),
             "shrink" => Run(rule, Definition($"SELECT '{Long}' AS t", """<cell left="0" top="0" width="30" height="5" fixedsize="true" font="arial,20">{t}</cell>""")),
             "overflow" => Run(rule, Definition("SELECT n, 'Ligne ' || n AS t FROM generate_series(1, 40) n",
@@ -181,6 +184,10 @@ public sealed class ReportTests : IClassFixture<ReportDb>, IDisposable
                 var l1 = page.Letters.Where(l => l.Value == "1" && page.Letters.Any(o => o.Value == "L")).Select(l => l.StartBaseLine.Y).ToList();
                 Assert.Equal(2, l1.Count);
                 Assert.Equal(3 * 11.1 + 0.1, l1[0] - l1[1], 0.01);
+                break;
+            case "indent": // an RTF \li paragraph is measured at the width it is drawn in, so rows do not overlap
+                Assert.Equal(Long + " " + Long, string.Join(" ", lines.SelectMany(l => l).Select(w => w.Text)));
+                Assert.All(lines, l => Assert.True(l[0].BoundingBox.Left >= left + 72 - 0.5 && l[^1].BoundingBox.Right <= left + 60 * Mm + 0.01));
                 break;
             case "justify": // every line but the last fills the width
                 Assert.Equal(Long, string.Join(" ", lines.SelectMany(l => l).Select(w => w.Text)));

@@ -124,7 +124,7 @@ public partial class PolyReport
         Pold = new PolyData(connectionString);
         if (string.IsNullOrEmpty(filename))
             filename = @"..\temp\" + Guid.NewGuid() + ".pdf";
-        General.TestDirectory(filename[..filename.LastIndexOf('\\')]);
+        General.TestDirectory(Path.GetDirectoryName(filename) ?? "");
         Filename = filename;
         General.TestDirectory(@"..\temp");
         try

@@ -12,19 +12,14 @@ namespace PridaRen
 
         /// <summary>
         /// The installed fonts: lower-cased family name → file path (its regular face, else the first
-        /// file found), case-insensitive. Linux: /usr/share/fonts, /usr/local/share/fonts, ~/.fonts
-        /// and ~/.local/share/fonts; Windows: the Windows fonts folder.
+        /// file found), case-insensitive. Linux: fontconfig's folders /usr/share/fonts,
+        /// /usr/local/share/fonts, ~/.fonts and ~/.local/share/fonts; Windows: the Windows fonts folder.
         /// </summary>
         public static Dictionary<string, string> GetComputerFont()
         {
             Dictionary<string, string> fonts = new(StringComparer.OrdinalIgnoreCase);
             List<string> folders = [];
-            if (OperatingSystem.IsWindows())
-            {
-                folders.Add(Environment.GetFolderPath(Environment.SpecialFolder.Fonts));
-                string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                if (local != "") folders.Add(Path.Combine(local, "Microsoft", "Windows", "Fonts"));
-            }
+            if (OperatingSystem.IsWindows()) folders.Add(Environment.GetFolderPath(Environment.SpecialFolder.Fonts));
             else
             {
                 string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -34,12 +29,6 @@ namespace PridaRen
                 {
                     folders.Add(Path.Combine(home, ".fonts"));
                     folders.Add(Path.Combine(home, ".local", "share", "fonts"));
-                }
-                if (OperatingSystem.IsMacOS())
-                {
-                    folders.Add("/System/Library/Fonts");
-                    folders.Add("/Library/Fonts");
-                    if (home != "") folders.Add(Path.Combine(home, "Library", "Fonts"));
                 }
             }
             foreach (string folder in folders)

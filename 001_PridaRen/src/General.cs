@@ -312,16 +312,6 @@ namespace PridaRen
                     return b ? "1" : "0";
                 case DateTime d:
                     return "'" + d.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
-                case DateTimeOffset o:
-                    return "'" + o.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", CultureInfo.InvariantCulture) + "'";
-                case TimeSpan ts:
-                    return "'" + ts.ToString("c", CultureInfo.InvariantCulture) + "'";
-                case Guid g:
-                    return "'" + g.ToString() + "'";
-                case byte[] bytes:
-                    return "0x" + Convert.ToHexString(bytes);
-                case char c:
-                    return "'" + (c == '\'' ? "''" : c.ToString()) + "'";
                 case IFormattable f when value is byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal:
                     return f.ToString(null, CultureInfo.InvariantCulture);
                 default:
@@ -397,22 +387,10 @@ namespace PridaRen
         {
             Type t = column.DataType;
             if (t == typeof(string)) return value;
-            if (value.Trim() == "") return DBNull.Value;
             string v = value.Trim();
-            try
-            {
-                if (t == typeof(bool)) return IsTrue(v);
-                if (t == typeof(Guid)) return Guid.TryParse(v, out var g) ? g : DBNull.Value;
-                if (t == typeof(DateTime))
-                {
-                    if (DateTime.TryParse(v, CultureInfo.CurrentCulture, DateTimeStyles.None, out var d)) return d;
-                    if (DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
-                    return (object?)GetValidSequoiaDate(v) ?? DBNull.Value;
-                }
-                if (t == typeof(byte[])) return Convert.FromBase64String(v);
-                if (ColumnIsNumeric(column)) v = v.Replace(',', '.');
-                return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
-            }
+            if (v == "") return DBNull.Value;
+            if (t == typeof(bool)) return IsTrue(v);
+            try { return Convert.ChangeType(ColumnIsNumeric(column) ? v.Replace(',', '.') : v, t, CultureInfo.InvariantCulture); }
             catch { return DBNull.Value; }
         }
 

@@ -45,7 +45,7 @@ namespace PridaRen
         public const string SepLine = "¥";
         
         public PolyData() { }
-        public PolyData(string apiurl, string apikey, int timeout = 240) 
+        public PolyData(string apiurl, string apikey, int timeout = 240000) 
         { 
             ApiUrl = apiurl; 
             ApiKey = apikey; 

@@ -21,7 +21,6 @@ var roles = app.Configuration.GetSection("Keys").GetChildren()
     .ToDictionary(c => c.Key, c => c.Value ?? "", StringComparer.Ordinal);          // keys match case-sensitively
 var sources = new ConcurrentDictionary<string, NpgsqlDataSource>();
 
-app.MapGet("/", () => "OK");
 app.MapGet("/ping", () => "OK");
 app.MapPost("/post", async (HttpRequest req) =>
 {

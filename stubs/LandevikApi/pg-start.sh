@@ -12,4 +12,3 @@ as_pg "$PGBIN/initdb" -D "$PGROOT/data" -U postgres -A trust -E UTF8 --locale=C.
 as_pg "$PGBIN/pg_ctl" -D "$PGROOT/data" -l "$PGROOT/server.log" -w -t 30 \
   -o "-p $PGPORT -k $PGROOT -c listen_addresses=127.0.0.1 -c fsync=off -c max_connections=300 -c TimeZone=Europe/Paris -c DateStyle=ISO,DMY" start >/dev/null
 echo "export PGROOT=$PGROOT PGHOST=$PGROOT PGPORT=$PGPORT PGUSER=postgres"
-echo "export PGPID=$(head -1 "$PGROOT/data/postmaster.pid")"

@@ -1,5 +1,5 @@
 -- T-SQL helpers so that the app's T-SQL texts run unchanged on PostgreSQL 15 (what SQL cannot define, the API rewrites:
--- EXEC and CONVERT(type, x)). Loaded once per database, as postgres; functions are EXECUTE-able by PUBLIC.
+-- EXEC, CONVERT(type, x) and [NAME]). Loaded once per database, as postgres; functions are EXECUTE-able by PUBLIC.
 
 -- Dates are sent as 'dd/MM/yyyy'.
 DO $$ BEGIN EXECUTE format('ALTER DATABASE %I SET DateStyle = ''ISO, DMY''', current_database()); END $$;

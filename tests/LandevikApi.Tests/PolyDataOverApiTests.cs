@@ -25,7 +25,6 @@ public sealed class ApiFixture : IDisposable
               RETURN code || '|' || qte || '|' || to_char(date, 'YYYY-MM-DD') || '|' || coalesce(gps, 'NULL');
             END $$;
             """);
-        new PolyData(Server.Url, "key-jd", 30000);   // first call: JIT and pools, as the app's first screen
     }
 
     public void Dispose() => Server.Dispose();
@@ -79,6 +78,7 @@ public class PolyDataOverApiTests(ApiFixture fx) : IClassFixture<ApiFixture>
     public async Task Wrong_key_and_stopped_api_give_err()
     {
         Assert.Equal("ERR:Clé d'API inconnue", new PolyData(fx.Server.Url, "key-JD", 30000).Username);
+        Assert.StartsWith("ERR:COM:", $"{pold.GetDataScalar("SELECT pg_sleep(2)", timeout: 300)}");   // timeouts are ms
         fx.Server.Stop();
         try
         {
@@ -98,5 +98,6 @@ public class PolyDataOverApiTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [InlineData("SELECT CONVERT(Bit, IIF(2 > 1, 1, 0))", true)]
     [InlineData("SELECT convert ( bit , 0 )", false)]
     [InlineData("SELECT 'EXEC f @A = 1, CONVERT(Bit, 1)'", "EXEC f @A = 1, CONVERT(Bit, 1)")]
+    [InlineData("SELECT [VALEUR] + '[X]' FROM SYS_LISTE ORDER BY [CODIFICATION]", "CODE[X]")]
     public void Tsql_rewrite(string sql, object expected) => Assert.Equal(expected, pold.GetDataScalar(sql));
 }

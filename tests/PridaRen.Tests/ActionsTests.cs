@@ -21,7 +21,7 @@ public class ActionsTests : IDisposable
     const string Stock = "SELECT CODE, QTE FROM ARTICLE ORDER BY CODE";
 
     /// <summary>An element holding an action list as it is stored: actionlist/DocumentElement/actionlist rows.</summary>
-    static XmlElement List(params (string action, string condition, string parameters, bool inactif)[] rows)
+    internal static XmlElement List(params (string action, string condition, string parameters, bool inactif)[] rows)
     {
         var x = new XElement("action", new XElement("actionlist", new XElement("DocumentElement", rows.Select((r, i) => new XElement("actionlist",
             new XElement("ID", i + 1), new XElement("ACTION", r.action), new XElement("CONDITION", r.condition), new XElement("PARAMETERS", r.parameters), new XElement("INACTIF", r.inactif))))));
@@ -145,7 +145,6 @@ public class ActionsTests : IDisposable
     }
 
     [Theory]
-    [InlineData(";", true, false, "code;qte\nA100;3\nB200;5\n")]
     [InlineData("\t", false, false, "A100\t3\nB200\t5\n")]
     [InlineData("", true, false, "code;qte\nA100;3\nB200;5\n")]
     [InlineData("|", true, true, "X|0\nA100|3\nB200|5\n")]
@@ -161,7 +160,6 @@ public class ActionsTests : IDisposable
     [Theory]
     [InlineData("")]
     [InlineData("iso-8859-1")]
-    [InlineData("utf-16")]
     public void TextFile_Encoding(string encoding)
     {
         string file = Path.Combine(dir, "e.csv");

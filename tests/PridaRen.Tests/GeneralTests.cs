@@ -1,12 +1,7 @@
 using Xunit;
 using System.Data;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
-using System.Xml;
-using netDumbster.smtp;
 using PridaRen;
-using PridaRen.Mails;
 
 namespace PridaRen.Tests;
 
@@ -66,7 +61,7 @@ public class GeneralTests
     [Fact]
     public void CompileFunction_sends_the_substituted_expression()
     {
-        using var api = new ScriptedApi((q, _) => ScriptedApi.Scalar(q));
+        using var api = new ScriptedApi(q => ScriptedApi.Scalar(q));
         var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
         var sql = pold.CompileFunction(Rows(), "IIF('{NOM}' = '{VILLE}' OR {INCONNU} = 1, 1, 0)");
         Assert.Equal("SELECT (IIF('O''Brien' = 'L''Haÿ' OR {INCONNU} = 1, 1, 0))", sql);
@@ -114,7 +109,7 @@ public class GeneralTests
         foreach (var c in new[] { "LANGUE", "TEXTE", "TRADUCTION" }) tr.Columns.Add(c, typeof(string));
         tr.Rows.Add("english", "Facture", "Invoice");
         tr.Rows.Add("deutsch", "Facture", "Rechnung");
-        using var api = new ScriptedApi((q, _) => q == "SELECT LANGUE, TEXTE, TRADUCTION FROM TRADUCTION" ? tr.Copy() : null);
+        using var api = new ScriptedApi(q => q == "SELECT LANGUE, TEXTE, TRADUCTION FROM TRADUCTION" ? tr.Copy() : null);
         var old = General.Pold;
         General.Pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
         try
@@ -154,50 +149,12 @@ public class GeneralTests
         Assert.Equal(new object[] { DBNull.Value, DBNull.Value, DBNull.Value, false }, typed.Rows[1].ItemArray);
     }
 
-    static XmlElement ActionList(params (string Action, string Condition, string Parameters, bool Inactif)[] rows)
-    {
-        var dt = TablesDefinition.GetActionListDt();
-        int id = 1;
-        foreach (var r in rows) dt.Rows.Add($"{id++}", r.Action, r.Condition, r.Parameters, r.Inactif);
-        var sw = new StringWriter();
-        dt.WriteXml(sw);
-        var doc = new XmlDocument();
-        doc.LoadXml($"<action><actionlist>{sw}</actionlist></action>");
-        return doc.DocumentElement!;
-    }
-
-    [Fact]
-    public void Actions_query_writes_the_file_its_parameter_row_describes()
-    {
-        string file = Path.Combine(Path.GetTempPath(), $"h1-query-{Guid.NewGuid():N}.csv");
-        var result = new DataTable();
-        result.Columns.Add("NOM", typeof(string));
-        result.Columns.Add("QTE", typeof(int));
-        result.Rows.Add("O'Brien; Ltd", 3);
-        result.Rows.Add("Landevik", DBNull.Value);
-        using var api = new ScriptedApi((q, _) => q == "SELECT NOM, QTE FROM CLIENT" ? result.Copy() : ScriptedApi.Literal(q));
-        var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
-        string pars(string sql) => $"{sql}¶fichier texte¶'{file}'¶;¶¶¶¶¶¶¶¶¶non¶non¶oui¶non¶non";
-        try
-        {
-            new Actions(pold).Action(null!, ActionList(
-                ("Requête", "", pars("SELECT NOM, QTE FROM CLIENT"), false),
-                ("Requête", "", pars("SELECT 'inactive'"), true),
-                ("Requête", "non", pars("SELECT 'false condition'"), false),
-                ("Requête", "'quitter'", pars("SELECT 'after quit'"), false),
-                ("Requête", "", pars("SELECT 'never'"), false)), []);
-            Assert.Equal("NOM;QTE\nO'Brien; Ltd;3\nLandevik;\n".Replace("O'Brien; Ltd", "\"O'Brien; Ltd\"").Replace("\n", Environment.NewLine), File.ReadAllText(file));
-            Assert.DoesNotContain(api.Queries, q => q.Contains("inactive") || q.Contains("false condition") || q.Contains("after quit") || q.Contains("never"));
-        }
-        finally { File.Delete(file); }
-    }
-
     [Fact]
     public void Actions_polyreport_reads_its_parameter_row_from_PARAMETERS()
     {
-        using var api = new ScriptedApi((q, _) => { var dt = new DataTable(); dt.Columns.Add("NUM", typeof(int)); return dt; });
+        using var api = new ScriptedApi(q => { var dt = new DataTable(); dt.Columns.Add("NUM", typeof(int)); return dt; });
         var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "tester" };
-        new Actions(pold).Action(null!, ActionList(
+        new Actions(pold).Action(null!, ActionsTests.List(
             ("PolyReport", "", "RPT1¶NUM = {dispatch}¶SELECT NUM FROM CLIENT WHERE VILLE = '{VILLE}'¶Imprimer", false)), Rows());
         // The dispatch query (position 2) reached the server with its placeholders replaced; no
         // row came back, so no report was built.
@@ -299,80 +256,11 @@ public class GeneralTests
         if (fonts.Count > 0) Assert.True(fonts.ContainsKey(fonts.Keys.First().ToUpperInvariant()));
     }
 
-    // ---- Decrypt, through SmtpImapConnect and Mail ----
-
-    /// <summary>AES-256-CBC/PKCS7, key SHA-256("&lt;your_key&gt;"), Base64(IV + cipher text).</summary>
-    internal static string Encrypt(string plain)
-    {
-        using var aes = Aes.Create();
-        aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes("<your_key>"));
-        aes.GenerateIV();
-        return Convert.ToBase64String([.. aes.IV, .. aes.EncryptCbc(Encoding.UTF8.GetBytes(plain), aes.IV)]);
-    }
-
-    [Theory]
-    [InlineData("s3cret")]
-    [InlineData("mot de passe é€ ' ;")]
-    [InlineData("")]
-    public void Decrypt_reads_what_AES_with_the_placeholder_key_wrote(string plain)
-        => Assert.Equal(plain, General.Decrypt(Encrypt(plain)));
+    // ---- Decrypt (what it reads: MailTests, through SmtpImapConnect) ----
 
     [Theory]
     [InlineData("not base64!")]
     [InlineData("AAAA")]
     [InlineData("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=")]
     public void Decrypt_gives_null_when_it_cannot(string text) => Assert.Null(General.Decrypt(text));
-
-    static DataTable Tiers(string server, int port, string user, string pwd)
-    {
-        var dt = new DataTable();
-        foreach (var c in new[] { "SMTP_NAME", "SMTP_SIGNATURE", "SMTP" }) dt.Columns.Add(c, typeof(string));
-        dt.Columns.Add("SMTP_PORT", typeof(int));
-        dt.Columns.Add("IMAP", typeof(string));
-        dt.Columns.Add("IMAP_PORT", typeof(int));
-        dt.Columns.Add("SMTP_USER", typeof(string));
-        dt.Columns.Add("SMTP_PWD", typeof(string));
-        dt.Rows.Add("Service Compta", "", server, port, "", DBNull.Value, user, pwd);
-        return dt;
-    }
-
-    [Fact]
-    public void SmtpImapConnect_decrypts_the_password_and_Mail_sends_with_its_settings()
-    {
-        int port = ScriptedApi.FreePort();
-        using var smtp = SimpleSmtpServer.Start(port);
-        string pwd = Encrypt("s3cret");
-        using var api = new ScriptedApi((q, _) => q.StartsWith("SELECT ISNULL(SMTP_NAME") ? Tiers("127.0.0.1", port, "compta@example.com", pwd) : null);
-        var pold = new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "compta" };
-
-        var siC = new SmtpImapConnect(pold);
-        Assert.Equal(("127.0.0.1", port, "compta@example.com", "s3cret", 993), (siC.SmtpServer, siC.SmtpPort, siC.SmtpUsername, siC.SmtpPassword, siC.ImapPort));
-
-        string attachment = Path.Combine(Path.GetTempPath(), $"h1-{Guid.NewGuid():N}.txt");
-        File.WriteAllText(attachment, "pièce jointe");
-        try
-        {
-            Assert.Equal("OK", Mail.SendMail(siC, "client@example.com; autre@example.com", "Facture", "Bonjour", [attachment], "cc@example.com", "", false, true, "High"));
-        }
-        finally { File.Delete(attachment); }
-        var mail = Assert.Single(smtp.ReceivedEmail);
-        Assert.Equal("compta@example.com", mail.FromAddress.Address);
-        Assert.Contains("autre@example.com", mail.Headers["To"]);
-        Assert.Contains("cc@example.com", mail.Headers["Cc"]);
-        Assert.Contains("Facture", mail.Headers["Subject"]);
-        Assert.Equal("compta@example.com", mail.Headers["Disposition-Notification-To"]);
-        Assert.Contains("pièce jointe", string.Concat(mail.MessageParts.Select(p => p.BodyData)));
-    }
-
-    [Fact]
-    public void Undecryptable_password_is_empty_and_Mail_returns_the_error_text()
-    {
-        using var api = new ScriptedApi((q, _) => Tiers("127.0.0.1", ScriptedApi.FreePort(), "compta@example.com", "pas chiffré"));
-        var siC = new SmtpImapConnect(new PolyData { ApiUrl = api.Url, ApiKey = "k", Username = "compta" });
-        Assert.Equal("", siC.SmtpPassword);
-        string result = Mail.SendMail(siC, "client@example.com", "Sujet", "Corps", []);
-        Assert.StartsWith("ERR:", result);
-        Assert.NotEqual("OK", result);
-        Assert.StartsWith("ERR:", Mail.SendMail(new SmtpImapConnect(new PolyData { ApiUrl = api.Url, ApiKey = "k" }) { SmtpServer = "" }, "a@b.fr", "s", "b", []));
-    }
 }

@@ -1,4 +1,5 @@
 using Landevik.Testing;
+using System.Security.Cryptography;
 using netDumbster.smtp;
 using Xunit;
 
@@ -26,9 +27,18 @@ public sealed class JobsApi : IDisposable
             CREATE FUNCTION dbo.facture_x(id uuid) RETURNS text LANGUAGE sql
               AS $$ SELECT '<Invoice><ID>' || id || '</ID><Seller>Dupont & Fils</Seller></Invoice>' $$;
             INSERT INTO TIERS (DESIGNATION, UTILISATEUR_SEQUOIA, SMTP_SIGNATURE, SMTP, SMTP_PORT, IMAP, IMAP_PORT, SMTP_USER, SMTP_PWD)
-              VALUES ('mdurand', true, 'Cordialement', '127.0.0.1', {Smtp.Configuration.Port}, 'imap.landevik.fr', 993, 'mdurand@landevik.fr', '{GeneralTests.Encrypt("s3cret")}');
+              VALUES ('mdurand', true, 'Cordialement', '127.0.0.1', {Smtp.Configuration.Port}, 'imap.landevik.fr', 993, 'mdurand@landevik.fr', '{Encrypt("s3cret")}');
             """);
         Pold = new PolyData(Server.Url, "k-mdurand", 30000);
+    }
+
+    /// <summary>AES-256-CBC/PKCS7, key SHA-256("&lt;your_key&gt;"), Base64(IV + cipher text): what General.Decrypt reads.</summary>
+    static string Encrypt(string plain)
+    {
+        using var aes = Aes.Create();
+        aes.Key = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("<your_key>"));
+        aes.GenerateIV();
+        return Convert.ToBase64String([.. aes.IV, .. aes.EncryptCbc(System.Text.Encoding.UTF8.GetBytes(plain), aes.IV)]);
     }
 
     /// <summary>The mails received so far, parsed; waits up to 5 s for <paramref name="count"/>.</summary>

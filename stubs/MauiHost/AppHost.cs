@@ -9,10 +9,9 @@ namespace MauiHost;
 public sealed partial class AppHost
 {
     public UiLoop Loop { get; }
-    public Window Window { get; }
-    public Shell Shell { get; }
+    Window Window { get; }
+    Shell Shell { get; }
     public SolteDex.MainPage MainPage { get; }
-    public static readonly List<string> Alerts = new();
     readonly IMauiContext context;
 
     /// <summary>The page on top: the last modal, else the Shell's current page.</summary>
@@ -51,7 +50,7 @@ public sealed partial class AppHost
     Page Content(ShellContent content) => (Page)((IShellContentController)content).GetOrCreateContent();
 
     /// <summary>Shell navigation to a route: the content of that route is made and shown, and appears.</summary>
-    public void GoTo(string route)
+    void GoTo(string route)
     {
         var content = Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items)
             .FirstOrDefault(c => string.Equals(c.Route, route, StringComparison.OrdinalIgnoreCase))
@@ -80,19 +79,17 @@ public sealed partial class AppHost
     }
 
     /// <summary>Focus as the platform reports it: the focused element before loses it.</summary>
-    public static void SetFocus(VisualElement v, bool focus)
+    static void SetFocus(VisualElement v, bool focus)
     {
         if (focus && focused != v) { focused?.SetValue(VisualElement.IsFocusedPropertyKey, false); focused = v; }
         if (!focus && focused == v) focused = null;
         v.SetValue(VisualElement.IsFocusedPropertyKey, focus);
     }
-    public static void Unfocus() { if (focused != null) SetFocus(focused, false); }
+    static void Unfocus() { if (focused != null) SetFocus(focused, false); }
 
     static Task<bool> OnAlert(Page page, AlertArguments a)
     {
-        var text = $"{a.Title}: {a.Message} [{a.Accept ?? a.Cancel}]";
-        Alerts.Add(text);
-        Console.WriteLine("! Alerte " + text);
+        Console.WriteLine($"! Alerte {a.Title}: {a.Message} [{a.Accept ?? a.Cancel}]");
         return Task.FromResult(true);
     }
 

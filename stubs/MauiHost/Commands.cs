@@ -8,7 +8,7 @@ namespace MauiHost;
 
 public sealed partial class AppHost
 {
-    public const string Help =
+    const string Help =
         "Commandes (cible : numéro de ligne, x:Name ou texte affiché ; entre guillemets si elle a des espaces) :\n" +
         "  tap <cible>              toucher un bouton, une image, une entrée\n" +
         "  type <cible> <texte>     saisir dans une entrée (elle prend le focus)\n" +
@@ -79,7 +79,7 @@ public sealed partial class AppHost
     static string Unquote(string s) => s.Length > 1 && s[0] == '"' && s[^1] == '"' ? s[1..^1] : s;
 
     /// <summary>A line number of the last screen, an x:Name of the page, or a text shown.</summary>
-    public Element Target(string t)
+    Element Target(string t)
     {
         if (int.TryParse(t, out int n) && n >= 1 && n <= lines.Count) return lines[n - 1];
         if (CurrentPage.FindByName(t) is Element named) return named;

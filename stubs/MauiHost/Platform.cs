@@ -19,12 +19,9 @@ public static class HostPlatform
     public static readonly HostGeolocation Geolocation = new();
     public static readonly HostMediaPicker MediaPicker = new();
     public static readonly HostVibration Vibration = new();
-    public static readonly HostEmail Email = new();
-    public static readonly HostFileSystem FileSystem = new();
-    public static PermissionStatus Permission = PermissionStatus.Granted;
     static bool installed;
 
-    public static void Install()
+    internal static void Install()
     {
         if (installed) return;
         installed = true;
@@ -33,8 +30,8 @@ public static class HostPlatform
         SetInternal(typeof(Microsoft.Maui.Devices.Sensors.Geolocation), "SetDefault", Geolocation);
         SetInternal(typeof(Microsoft.Maui.Media.MediaPicker), "SetDefault", MediaPicker);
         SetInternal(typeof(Microsoft.Maui.Devices.Vibration), "SetDefault", Vibration);
-        SetInternal(typeof(Microsoft.Maui.ApplicationModel.Communication.Email), "SetDefault", Email);
-        SetInternal(typeof(Microsoft.Maui.Storage.FileSystem), "SetCurrent", FileSystem);
+        SetInternal(typeof(Microsoft.Maui.ApplicationModel.Communication.Email), "SetDefault", new HostEmail());
+        SetInternal(typeof(Microsoft.Maui.Storage.FileSystem), "SetCurrent", new HostFileSystem());
         var harmony = new Harmony("mauihost.platform");
         var perm = typeof(Permissions.BasePlatformPermission);
         harmony.Patch(AccessTools.Method(perm, nameof(Permissions.BasePermission.CheckStatusAsync)), new HarmonyMethod(typeof(HostPlatform), nameof(Status)));
@@ -44,7 +41,7 @@ public static class HostPlatform
 
     static void SetInternal(Type api, string method, object impl) =>
         api.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [impl]);
-    static bool Status(ref Task<PermissionStatus> __result) { __result = Task.FromResult(Permission); return false; }
+    static bool Status(ref Task<PermissionStatus> __result) { __result = Task.FromResult(PermissionStatus.Granted); return false; }
     static bool OpenRead(FileBase __instance, ref Task<Stream> __result) { __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath)); return false; }
 
     sealed class FontSizes : IFontNamedSizeService
@@ -119,23 +116,22 @@ public sealed class HostVibration : IVibration
     public void Cancel() { }
 }
 
-public sealed class HostEmail : IEmail
+sealed class HostEmail : IEmail
 {
-    public readonly List<EmailMessage> Sent = new();
     public bool IsComposeSupported => true;
     public Task ComposeAsync(EmailMessage? message)
     {
-        if (message != null) { Sent.Add(message); Console.WriteLine($"! Email à {string.Join(",", message.To ?? [])} : {message.Subject}"); }
+        if (message != null) { Console.WriteLine($"! Email à {string.Join(",", message.To ?? [])} : {message.Subject}"); }
         return Task.CompletedTask;
     }
 }
 
 /// <summary>The app package: the files of 002_SolteDex/src/Resources/Raw, copied beside the host as AppPackage/.</summary>
-public sealed class HostFileSystem : IFileSystem
+sealed class HostFileSystem : IFileSystem
 {
-    public string Root = System.IO.Path.Combine(AppContext.BaseDirectory, "AppPackage");
+    readonly string root = System.IO.Path.Combine(AppContext.BaseDirectory, "AppPackage");
     public string CacheDirectory => System.IO.Path.GetTempPath();
     public string AppDataDirectory => System.IO.Path.GetTempPath();
-    public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(System.IO.Path.Combine(Root, filename)));
-    public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(System.IO.Path.Combine(Root, filename)));
+    public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(System.IO.Path.Combine(root, filename)));
+    public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(System.IO.Path.Combine(root, filename)));
 }

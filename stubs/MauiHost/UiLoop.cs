@@ -8,8 +8,7 @@ namespace MauiHost;
 public sealed class UiLoop : SynchronizationContext
 {
     readonly BlockingCollection<(SendOrPostCallback cb, object? state)> queue = new();
-    public readonly int ThreadId = Environment.CurrentManagedThreadId;
-    public readonly List<Exception> Errors = new();
+    internal readonly int ThreadId = Environment.CurrentManagedThreadId;
 
     public override void Post(SendOrPostCallback d, object? state) => queue.Add((d, state));
     public override void Send(SendOrPostCallback d, object? state)
@@ -35,7 +34,7 @@ public sealed class UiLoop : SynchronizationContext
     }
 
     /// <summary>Runs what is queued, and what that queues, until the queue stays empty for idleMs.</summary>
-    public void Drain(int idleMs = 50)
+    internal void Drain(int idleMs = 50)
     {
         while (queue.TryTake(out var item, idleMs)) Run(item);
     }
@@ -43,11 +42,11 @@ public sealed class UiLoop : SynchronizationContext
     void Run((SendOrPostCallback cb, object? state) item)
     {
         try { item.cb(item.state); }
-        catch (Exception ex) { Errors.Add(ex); Console.WriteLine($"! Erreur : {ex.GetType().Name}: {ex.Message}"); }
+        catch (Exception ex) { Console.WriteLine($"! Erreur : {ex.GetType().Name}: {ex.Message}"); }
     }
 }
 
-public sealed class LoopDispatcher(UiLoop loop) : IDispatcher
+sealed class LoopDispatcher(UiLoop loop) : IDispatcher
 {
     public bool IsDispatchRequired => Environment.CurrentManagedThreadId != loop.ThreadId;
     public bool Dispatch(Action action) { loop.Post(_ => action(), null); return true; }
@@ -69,7 +68,7 @@ public sealed class LoopDispatcher(UiLoop loop) : IDispatcher
 }
 
 /// <summary>As on the platforms, only the UI thread has a dispatcher.</summary>
-public sealed class LoopDispatcherProvider(UiLoop loop) : IDispatcherProvider
+sealed class LoopDispatcherProvider(UiLoop loop) : IDispatcherProvider
 {
     readonly LoopDispatcher dispatcher = new(loop);
     public IDispatcher? GetForCurrentThread() => Environment.CurrentManagedThreadId == loop.ThreadId ? dispatcher : null;

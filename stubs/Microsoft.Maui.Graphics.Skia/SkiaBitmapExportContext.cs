@@ -28,8 +28,8 @@ namespace Microsoft.Maui.Graphics.Skia
         }
     }
 
-    /// <summary>An ICanvas over an SKCanvas: colours, stroke size, rectangles, lines and paths (what the app draws); other members are not supported.</summary>
-    public class SkiaCanvas : DispatchProxy
+    /// <summary>An ICanvas over an SKCanvas: colours, stroke size, a filled rectangle and paths (what the app draws); other members are not supported.</summary>
+    internal class SkiaCanvas : DispatchProxy
     {
         SKCanvas sk = null!;
         readonly SKPaint fill = new() { IsAntialias = true, Color = SKColors.White };
@@ -51,10 +51,7 @@ namespace Microsoft.Maui.Graphics.Skia
                 case "set_StrokeColor": stroke.Color = Sk((Color)a![0]!); break;
                 case "set_StrokeSize": stroke.StrokeWidth = F(0); break;
                 case "FillRectangle": sk.DrawRect(F(0), F(1), F(2), F(3), fill); break;
-                case "DrawRectangle": sk.DrawRect(F(0), F(1), F(2), F(3), stroke); break;
-                case "DrawLine": sk.DrawLine(F(0), F(1), F(2), F(3), stroke); break;
                 case "DrawPath": using (var p = Path((PathF)a![0]!)) sk.DrawPath(p, stroke); break;
-                case "FillPath": using (var p = Path((PathF)a![0]!)) sk.DrawPath(p, fill); break;
                 default: throw new NotSupportedException("SkiaCanvas." + method.Name + ": not used by the app");
             }
             return null;
@@ -73,7 +70,6 @@ namespace Microsoft.Maui.Graphics.Skia
                 {
                     case PathOperation.Move: p.MoveTo(pts[0].X, pts[0].Y); break;
                     case PathOperation.Line: p.LineTo(pts[0].X, pts[0].Y); break;
-                    case PathOperation.Close: p.Close(); break;
                 }
             }
             return p;

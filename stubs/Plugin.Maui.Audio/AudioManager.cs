@@ -1,7 +1,7 @@
 // Stand-in for Plugin.Maui.Audio (AudioManager, IAudioPlayer): takes the sound stream and records that it played.
 namespace Plugin.Maui.Audio
 {
-    public interface IAudioPlayer : IDisposable
+    public interface IAudioPlayer
     {
         void Play();
     }
@@ -28,7 +28,6 @@ namespace Plugin.Maui.Audio
         sealed class Player(byte[] sound) : IAudioPlayer
         {
             public void Play() { lock (Played) Played.Add(sound); Console.WriteLine($"! Son joué ({sound.Length} octets)"); }
-            public void Dispose() { }
         }
     }
 }

@@ -50,11 +50,7 @@ public sealed class Flash : IDisposable
           (gen_random_uuid(), 'Fait', 'Soldée', 'jdupont', true, NULL), (gen_random_uuid(), 'Autre', 'Pas à moi', 'pmartin', NULL, NULL);
         """;
 
-    public Flash()
-    {
-        Server.Sql(Seed);
-        new PridaRen.PolyData(Url, Key, 240000);   // the first query of a key opens its pool: done before the app's 240 ms login
-    }
+    public Flash() => Server.Sql(Seed);
 
     /// <summary>The app started in the host, with a saved connection (or none) and a saved procedure.</summary>
     public AppHost Start(string? procedure = null, bool connected = true, string? pending = null, bool fresh = true)
@@ -69,13 +65,9 @@ public sealed class Flash : IDisposable
         return new AppHost();
     }
 
-    /// <summary>Sets the rows of Flash_Regle: @V's LIBRE_1..4, and @W's LIBRE_2 and LIBRE_4.</summary>
-    public void Rule(string? control = null, string? list = null, string? kind = null, string? dflt = null, string? wList = null, string? wDefault = null)
-    {
-        static string Q(string? s) => s == null ? "NULL" : "'" + s.Replace("'", "''") + "'";
-        Server.Sql($"UPDATE SYS_LISTE SET LIBRE_1 = {Q(control)}, LIBRE_2 = {Q(list)}, LIBRE_3 = {Q(kind)}, LIBRE_4 = {Q(dflt)} WHERE VALEUR = '@V';" +
-                   $"UPDATE SYS_LISTE SET LIBRE_2 = {Q(wList)}, LIBRE_4 = {Q(wDefault)} WHERE VALEUR = '@W'");
-    }
+    /// <summary>Sets the default (LIBRE_4) of Flash_Regle's @W.</summary>
+    public void Rule(string? wDefault = null) =>
+        Server.Sql("UPDATE SYS_LISTE SET LIBRE_4 = " + (wDefault == null ? "NULL" : "'" + wDefault.Replace("'", "''") + "'") + " WHERE VALEUR = '@W'");
 
     public void Dispose() => Server.Dispose();
 }

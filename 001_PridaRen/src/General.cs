@@ -142,23 +142,9 @@ namespace PridaRen
                 return value ?? "";
             var sb = new StringBuilder();
             int pos = 0;
-            while (pos < value.Length)
+            foreach (var (at, next, token) in Tokens(value, start, end))
             {
-                int i = value.IndexOf(start, pos, StringComparison.Ordinal);
-                if (i < 0) break;
-                int j = value.IndexOf(end, i + start.Length, StringComparison.Ordinal);
-                if (j < 0) break;
-                string token = value[(i + start.Length)..j];
-                // A second start inside the token: the token really begins at the inner one.
-                int inner = token.LastIndexOf(start, StringComparison.Ordinal);
-                if (inner >= 0)
-                {
-                    sb.Append(value, pos, i + start.Length + inner - pos);
-                    i += start.Length + inner;
-                    token = value[(i + start.Length)..j];
-                }
-                else sb.Append(value, pos, i - pos);
-
+                sb.Append(value, pos, at - pos);
                 if (TryGetAccValue(rDatas, token, out object? v, out string format))
                 {
                     string text;
@@ -171,10 +157,10 @@ namespace PridaRen
                     if (doubleCot) text = text.Replace("'", "''");
                     sb.Append(text);
                 }
-                else sb.Append(value, i, j + end.Length - i);
-                pos = j + end.Length;
+                else sb.Append(value, at, next - at);
+                pos = next;
             }
-            if (pos < value.Length) sb.Append(value, pos, value.Length - pos);
+            sb.Append(value, pos, value.Length - pos);
             return sb.ToString();
         }
 
@@ -220,23 +206,26 @@ namespace PridaRen
 
         /// <summary>The texts of the start…end tokens, in order.</summary>
         public static List<string> GetAcc(string text, string start, string end)
+            => string.IsNullOrEmpty(text) || string.IsNullOrEmpty(start) || string.IsNullOrEmpty(end) ? [] : [.. Tokens(text, start, end).Select(t => t.Token)];
+
+        /// <summary>
+        /// The start…end tokens of a text: where each begins, where the text after it begins, and
+        /// its content. A second start inside a token: the token really begins at the inner one.
+        /// </summary>
+        static IEnumerable<(int At, int Next, string Token)> Tokens(string text, string start, string end)
         {
-            List<string> list = [];
-            if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(start) || string.IsNullOrEmpty(end)) return list;
             int pos = 0;
             while (pos < text.Length)
             {
                 int i = text.IndexOf(start, pos, StringComparison.Ordinal);
-                if (i < 0) break;
+                if (i < 0) yield break;
                 int j = text.IndexOf(end, i + start.Length, StringComparison.Ordinal);
-                if (j < 0) break;
-                string token = text[(i + start.Length)..j];
-                int inner = token.LastIndexOf(start, StringComparison.Ordinal);
-                if (inner >= 0) token = token[(inner + start.Length)..];
-                list.Add(token);
+                if (j < 0) yield break;
+                int inner = text.LastIndexOf(start, j - 1, j - i - start.Length, StringComparison.Ordinal);
+                if (inner >= 0) i = inner;
+                yield return (i, j + end.Length, text[(i + start.Length)..j]);
                 pos = j + end.Length;
             }
-            return list;
         }
 
         /// <summary>True when the value is exactly one {NAME} token.</summary>
@@ -280,13 +269,7 @@ namespace PridaRen
 
         #region # SQL and data #
 
-        public static bool ColumnIsNumeric(DataColumn? column)
-        {
-            if (column == null) return false;
-            Type t = column.DataType;
-            return t == typeof(byte) || t == typeof(sbyte) || t == typeof(short) || t == typeof(ushort) || t == typeof(int) || t == typeof(uint)
-                || t == typeof(long) || t == typeof(ulong) || t == typeof(float) || t == typeof(double) || t == typeof(decimal);
-        }
+        public static bool ColumnIsNumeric(DataColumn? column) => PolyData.DataColumnIsNumeric(column!);
 
         /// <summary>
         /// The comparison part of a WHERE on this column: " = literal", or " IS NULL" for a null
@@ -496,7 +479,7 @@ namespace PridaRen
         {
             if (string.IsNullOrWhiteSpace(color)) color = defaultColor ?? "";
             if (color.Trim().Equals("transparent", StringComparison.OrdinalIgnoreCase)) return null;
-            return ParseColor(color) ?? (string.IsNullOrWhiteSpace(defaultColor) || defaultColor.Trim().Equals("transparent", StringComparison.OrdinalIgnoreCase) ? null : ParseColor(defaultColor));
+            return ParseColor(color) ?? ParseColor(defaultColor);
         }
 
         static int[]? ParseColor(string? color)

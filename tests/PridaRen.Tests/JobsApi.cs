@@ -12,7 +12,7 @@ namespace PridaRen.Tests;
 public sealed class JobsApi : IDisposable
 {
     public LandevikServer Server { get; } = new("SQPX_PRIDAREN_JOBS", "k-mdurand=mdurand", "k-sansmail=sansmail");
-    public SimpleSmtpServer Smtp { get; } = SimpleSmtpServer.Start(ScriptedApi.FreePort());
+    public SimpleSmtpServer Smtp { get; } = SimpleSmtpServer.Start(LandevikServer.FreePort());
     public PolyData Pold { get; }
 
     public JobsApi()

@@ -1,3 +1,4 @@
+using Landevik.Testing;
 using MimeKit;
 using PridaRen.Mails;
 using Xunit;
@@ -48,7 +49,7 @@ public class MailTests : IDisposable
         Assert.Contains("Bonjour", m.TextBody);
         Assert.Contains("Cordialement", m.TextBody);
 
-        siC.SmtpPort = ScriptedApi.FreePort();
+        siC.SmtpPort = LandevikServer.FreePort();
         Assert.StartsWith("ERR:", Mail.SendMail(siC, "client@exemple.fr", "Votre bon", "Bonjour", []));
     }
 }

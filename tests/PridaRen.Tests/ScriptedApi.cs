@@ -1,6 +1,6 @@
 using System.Data;
 using System.Net;
-using System.Net.Sockets;
+using Landevik.Testing;
 using System.Text;
 using System.Xml;
 
@@ -21,19 +21,10 @@ public sealed class ScriptedApi : IDisposable
     public ScriptedApi(Func<string, DataTable?> script)
     {
         this.script = script;
-        Url = $"http://127.0.0.1:{FreePort()}";
+        Url = $"http://127.0.0.1:{LandevikServer.FreePort()}";
         listener.Prefixes.Add(Url + "/");
         listener.Start();
         _ = Task.Run(Loop);
-    }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     /// <summary>A one-row, one-column table, as the API answers a scalar.</summary>

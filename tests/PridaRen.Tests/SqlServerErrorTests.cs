@@ -1,3 +1,4 @@
+using Landevik.Testing;
 using Xunit;
 
 namespace PridaRen.Tests;
@@ -5,7 +6,7 @@ namespace PridaRen.Tests;
 /// <summary>PolyData over SQL Server with a server that can't be reached (nothing listens on the loopback port).</summary>
 public class SqlServerErrorTests
 {
-    static readonly string Cnx = $"Data Source=127.0.0.1,{ScriptedApi.FreePort()};Initial Catalog=SQPX_TEST;User ID=sa;Password=x;Encrypt=False;Connect Timeout=2";
+    static readonly string Cnx = $"Data Source=127.0.0.1,{LandevikServer.FreePort()};Initial Catalog=SQPX_TEST;User ID=sa;Password=x;Encrypt=False;Connect Timeout=2";
 
     [Fact]
     public void UnreachableServer_ErrorResults_AndWarningWhenAsked()

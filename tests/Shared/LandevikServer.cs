@@ -29,11 +29,18 @@ public sealed class LandevikServer : IDisposable
         foreach (var role in keyRoles.Select(k => k.Split('=')[1]).Distinct())
             Sql($"DO $$ BEGIN CREATE ROLE \"{role}\" LOGIN; EXCEPTION WHEN duplicate_object OR unique_violation THEN NULL; END $$;" +
                 $"GRANT SELECT, INSERT, UPDATE, DELETE ON ALL TABLES IN SCHEMA public TO \"{role}\";");
+        port = FreePort();
+        Start();
+    }
+
+    /// <summary>A loopback port no one listens on now.</summary>
+    public static int FreePort()
+    {
         var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
-        port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        int free = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        Start();
+        return free;
     }
 
     /// <summary>Runs SQL as postgres in the test database; returns psql's unaligned output.</summary>

@@ -206,6 +206,7 @@ namespace SolteDex
                         if (items.Count > 0 && Entry != null)
                         {
                             Entry.Text = items[0].Title;
+                            IdEntry = items[0].id ?? Entry.Text;
                         }
                     }
                 }
@@ -262,6 +263,9 @@ namespace SolteDex
 
         private void Entry_TextChanged(object sender, TextChangedEventArgs e)
         {
+            // A changed text is no longer the picked item: a pick or the first-item substitution
+            // sets the ID again after it.
+            IdEntry = "";
             if (StopEvt)
                 return;
             if (e.NewTextValue != null)

@@ -319,7 +319,6 @@ namespace SolteDex
             Label LblResult = landevikEntry.LblResult;
             Label LblGreenRed = landevikEntry.LblGreenRed;
             LblResult.Text = "";
-            LblGreenRed.Text = "";
             DataRow dr = landevikEntry.Dr;
             Entry Entry = landevikEntry.Entry;
 
@@ -446,6 +445,8 @@ namespace SolteDex
             if (dt == null) { return; }
             if (index < dt.Rows.Count-1)
             {
+                // A row without an input (@GPS) is stepped over.
+                if (dt.Rows[index + 1][Obj] == DBNull.Value) { ValidDatas(index + 1, clickBtn); return; }
                 CurrentDr = dt.Rows[index + 1];
                 if (CurrentDr[Obj].GetType() == typeof(LandevikEntry))
                 {

@@ -11,7 +11,7 @@ public sealed partial class AppHost
     public UiLoop Loop { get; }
     Window Window { get; }
     Shell Shell { get; }
-    public SolteDex.MainPage MainPage { get; }
+    SolteDex.MainPage MainPage { get; }
     readonly IMauiContext context;
 
     /// <summary>The page on top: the last modal, else the Shell's current page.</summary>

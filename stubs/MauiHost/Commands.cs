@@ -107,9 +107,6 @@ public sealed partial class AppHost
     }
     static T Want<T>(Element e) where T : Element => (T)Near(e, x => x is T, typeof(T).Name);
 
-    /// <summary>The T shown at a target of the screen (a field's title gives its input).</summary>
-    public T Find<T>(string target) where T : Element { Screen(); return Want<T>(Target(target)); }
-
     static T On<T>(Element root) where T : Element =>
         root.GetVisualTreeDescendants().OfType<T>().FirstOrDefault() ?? throw new ArgumentException($"Pas de {typeof(T).Name} sur la page");
 

@@ -109,10 +109,9 @@ public sealed class HostMediaPicker : IMediaPicker
 
 public sealed class HostVibration : IVibration
 {
-    public readonly List<TimeSpan> Done = new();
     public bool IsSupported => true;
     public void Vibrate() => Vibrate(TimeSpan.FromMilliseconds(500));
-    public void Vibrate(TimeSpan duration) { Done.Add(duration); Console.WriteLine($"! Vibration {duration.TotalMilliseconds} ms"); }
+    public void Vibrate(TimeSpan duration) => Console.WriteLine($"! Vibration {duration.TotalMilliseconds} ms");
     public void Cancel() { }
 }
 

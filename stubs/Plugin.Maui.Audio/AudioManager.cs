@@ -1,4 +1,4 @@
-// Stand-in for Plugin.Maui.Audio (AudioManager, IAudioPlayer): takes the sound stream and records that it played.
+// Stand-in for Plugin.Maui.Audio (AudioManager, IAudioPlayer): takes the sound stream and prints that it played.
 namespace Plugin.Maui.Audio
 {
     public interface IAudioPlayer
@@ -15,9 +15,6 @@ namespace Plugin.Maui.Audio
     {
         public static IAudioManager Current { get; } = new AudioManager();
 
-        /// <summary>The sounds played, in order: the bytes of each stream.</summary>
-        public static readonly List<byte[]> Played = new();
-
         public IAudioPlayer CreatePlayer(Stream audioStream)
         {
             var ms = new MemoryStream();
@@ -27,7 +24,7 @@ namespace Plugin.Maui.Audio
 
         sealed class Player(byte[] sound) : IAudioPlayer
         {
-            public void Play() { lock (Played) Played.Add(sound); Console.WriteLine($"! Son joué ({sound.Length} octets)"); }
+            public void Play() => Console.WriteLine($"! Son joué ({sound.Length} octets)");
         }
     }
 }

@@ -19,7 +19,7 @@ public sealed class Flash : IDisposable
         GRANT ALL ON PASSAGES TO jdupont;
         INSERT INTO TIERS (DESIGNATION, UTILISATEUR_SEQUOIA, GROUPE_UTILISATEUR) VALUES ('jdupont', true, 'ATELIER');
         INSERT INTO SYS_LISTE_ET VALUES ('Flash_Reception', 'Enregistrer', NULL, 'jdupont'), ('Flash_Inventaire', NULL, NULL, 'MAGASIN|ATELIER'),
-          ('Flash_Autre', NULL, NULL, 'pmartin'), ('Flash_Regle', 'Envoyer', NULL, 'jdupont');
+          ('Flash_Autre', NULL, NULL, 'pmartin'), ('Flash_Regle', 'Envoyer', NULL, 'jdupont'), ('Flash_Echo', NULL, NULL, 'jdupont');
         INSERT INTO SYS_LISTE VALUES
           ('Flash_Reception', 50, 'Remarque', '@REM', NULL, NULL, NULL, 'multi-lignes', NULL, false),
           ('Flash_Reception', 10, 'Article', '@CODE', 'Code ou désignation', NULL,
@@ -35,9 +35,10 @@ public sealed class Flash : IDisposable
           ('Flash_Inventaire', 30, 'Photo', '@PHOTO', NULL, NULL, NULL, 'photo', NULL, false),
           ('Flash_Inventaire', 40, 'Compte', '@QTE', NULL, NULL, NULL, 'numeric', NULL, false),
           ('Flash_Regle', 10, 'Valeur', '@V', NULL, NULL, NULL, NULL, NULL, false),
-          ('Flash_Regle', 20, 'Autre', '@W', NULL, NULL, NULL, NULL, NULL, false);
+          ('Flash_Regle', 20, 'Autre', '@W', NULL, NULL, NULL, NULL, NULL, false),
+          ('Flash_Echo', 10, 'Message', '@MSG', NULL, NULL, NULL, NULL, NULL, false), ('Flash_Echo', 20, 'GPS', '@GPS', NULL, NULL, NULL, NULL, NULL, false);
         CREATE FUNCTION Flash_Reception(code text, qte text, lieu text, date text, rem text, sign text, gps text) RETURNS text LANGUAGE sql AS $$
-          SELECT CASE WHEN qte = '13' THEN 'ERR:Quantité refusée' ELSE 'Reçu ' || qte || ' x ' || code || ' en ' || coalesce(lieu, 'NULL') || ' le ' || date
+          SELECT CASE WHEN qte = '13' THEN 'ERR:Quantité refusée' ELSE 'Reçu ' || qte || ' x ' || coalesce(code, 'NULL') || ' en ' || coalesce(lieu, 'NULL') || ' le ' || date
             || ' rem ' || coalesce(rem, 'NULL') || ' signature ' || coalesce(convert_from(substring(decode(nullif(sign, ''), 'base64') from 2 for 3), 'UTF8'), 'NULL')
             || ' gps ' || coalesce(gps, 'NULL') END $$;
         CREATE FUNCTION Flash_Inventaire(emp text, heure text, photo text, qte text) RETURNS text LANGUAGE sql AS $$
@@ -45,7 +46,7 @@ public sealed class Flash : IDisposable
           RETURNING MESSAGE $$;
         CREATE FUNCTION Flash_Regle(v text, w text) RETURNS text LANGUAGE sql AS $$ SELECT 'v=' || coalesce(v, 'NULL') || ';w=' || coalesce(w, 'NULL') $$;
         CREATE FUNCTION Flash_Regle() RETURNS text LANGUAGE sql AS $$ SELECT 'sans paramètre' $$;
-        CREATE FUNCTION Flash_Echo(msg text) RETURNS text LANGUAGE sql AS $$ SELECT msg $$;
+        CREATE FUNCTION Flash_Echo(msg text, gps text DEFAULT NULL) RETURNS text LANGUAGE sql AS $$ SELECT msg || coalesce(' gps ' || gps, '') $$;
         INSERT INTO Actions VALUES (gen_random_uuid(), 'Relancer client', 'Facture 42', 'jdupont', NULL, NULL), (gen_random_uuid(), 'Appeler', 'M. Durand', 'jdupont', false, NULL),
           (gen_random_uuid(), 'Fait', 'Soldée', 'jdupont', true, NULL), (gen_random_uuid(), 'Autre', 'Pas à moi', 'pmartin', NULL, NULL);
         """;
@@ -79,4 +80,20 @@ static class Screens
         screen.Split('\n').Where(l => l.StartsWith("       - ")).Select(l => l[9..].Split(" — ")[0].TrimEnd()).ToArray();
 
     public static Label Label(this AppHost h, string name) => h.CurrentPage.FindByName<Label>(name);
+
+    /// <summary>The input line shown under a field's title, without its number.</summary>
+    public static string Field(this string screen, string title)
+    {
+        var lines = screen.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        return lines.Skip(lines.FindIndex(l => l.EndsWith($". Label \"{title}\"")) + 1).Select(l => l[5..]).First(l => !l.StartsWith("Label "));
+    }
+
+    /// <summary>What the host prints (its "! …" lines, the screen aside) while a command runs.</summary>
+    public static string Printed(this AppHost h, string command)
+    {
+        var (was, printed) = (Console.Out, new StringWriter());
+        Console.SetOut(printed);
+        try { h.Execute(command); } finally { Console.SetOut(was); }
+        return printed.ToString();
+    }
 }

@@ -18,10 +18,7 @@ public class FlashTests(Flash flash)
         Assert.Equal(titles, titles.OrderBy(t => screen.IndexOf($"Label \"{t}\"")));
         Assert.Contains("Label \"Code ou désignation\" {Gray}", screen);
         Assert.Contains("Label \".\" {Red}", screen);
-        Assert.Equal(Keyboard.Numeric, h.Find<Entry>("Quantité").Keyboard);
-        h.Find<DatePicker>("Date");
-        h.Find<Editor>("Remarque");
-        h.Find<Image>("Signature");
+        Assert.Equal(["Entry(Numeric)", "Date", "Editor", "Image"], new[] { "Quantité", "Date", "Remarque", "Signature" }.Select(t => screen.Field(t).Split(' ')[0]));
         Assert.True(h.Label("LblGps").IsVisible);
         Assert.Contains("Bouton [Enregistrer]", screen);
 
@@ -30,8 +27,7 @@ public class FlashTests(Flash flash)
 
         h = flash.Start("Reception");
         h.Execute("type Article xyz");
-        h.Execute("tap refresh.png");
-        Assert.Equal("", h.Find<Entry>("Article").Text ?? "");
+        Assert.Equal("Entry \"\" *", h.Execute("tap refresh.png").Field("Article"));
     }
 
     [Fact]
@@ -39,8 +35,7 @@ public class FlashTests(Flash flash)
     {
         var h = flash.Start("Reception");
         Assert.Equal(["Écrou inox", "Rondelle"], h.Execute("type Article m8").Items());
-        h.Execute("pick Article Rondelle");
-        Assert.Equal("Rondelle", h.Find<Entry>("Article").Text);
+        Assert.Equal("Entry \"Rondelle\"", h.Execute("pick Article Rondelle").Field("Article"));
         Assert.Equal(["C300-1", "C300-2", "C300-3"], h.Execute("tap Lieu").Items());
         h.Execute("pick Lieu C300-2");
         h.Execute("tap Enregistrer");
@@ -51,23 +46,23 @@ public class FlashTests(Flash flash)
     public void Job3_DefaultsAndChecks()
     {
         var h = flash.Start("Reception");
-        Assert.Equal("1", h.Find<Entry>("Quantité").Text);
+        Assert.Equal("Entry(Numeric) \"1\"", h.Screen().Field("Quantité"));
         h.Execute("type Quantité 5");
-        h.Execute("complete Quantité");
-        Assert.Contains("Label \"Quantité OK\" {Green}", h.Screen());
+        Assert.Contains("Label \"Quantité OK\" {Green}", h.Execute("complete Quantité"));
         h.Execute("type Quantité 150");
-        h.Execute("complete Quantité");
-        Assert.Contains("Label \"ATT:Grosse quantité\" {Orange}", h.Screen());
+        var screen = h.Execute("complete Quantité");
+        Assert.Contains("Label \"ATT:Grosse quantité\" {Orange}", screen);
+        Assert.Contains("Label \".\" {Orange}", screen);
         h.Execute("type Quantité 0");
-        h.Execute("complete Quantité");
-        Assert.Contains("Label \"ERR:Quantité nulle\" {Red}", h.Screen());
-        Assert.Equal("", h.Find<Entry>("Quantité").Text);
+        screen = h.Execute("complete Quantité");
+        Assert.Contains("Label \"ERR:Quantité nulle\" {Red}", screen);
+        Assert.Equal("Entry(Numeric) \"\" *", screen.Field("Quantité"));
 
         h = flash.Start("Inventaire");
         h.Execute("type Heure 25h");
-        h.Execute("complete Heure");
-        Assert.Contains("Label \"ERR:Date invalide\" {Red}", h.Screen());
-        Assert.Equal("", h.Find<Entry>("Heure").Text);
+        screen = h.Execute("complete Heure");
+        Assert.Contains("Label \"ERR:Date invalide\" {Red}", screen);
+        Assert.Equal("Entry \"\" *", screen.Field("Heure"));
     }
 
     [Fact]
@@ -82,18 +77,15 @@ public class FlashTests(Flash flash)
         h.Execute("tap Enregistrer");
         Assert.Equal("Reçu 1 x B200 en L1 le 01/02/2025 rem C'est livré signature NULL gps NULL", h.Label("LblResult").Text);
         Assert.Equal(Colors.Green, h.Label("LblResult").TextColor);
-        Assert.Equal("", h.Find<Entry>("Article").Text);
-        Assert.Equal("1", h.Find<Entry>("Quantité").Text);
-        Assert.Equal("L1", h.Find<Entry>("Lieu").Text);
-        Assert.Equal("", h.Find<Editor>("Remarque").Text);
+        var screen = h.Screen();
+        Assert.Equal(["Entry \"\" *", "Entry(Numeric) \"1\"", "Entry \"L1\"", "Editor \"\""], new[] { "Article", "Quantité", "Lieu", "Remarque" }.Select(screen.Field));
 
-        int sounds = Plugin.Maui.Audio.AudioManager.Played.Count, vibrations = HostPlatform.Vibration.Done.Count;
         h.Execute("type Quantité 13");
-        h.Execute("tap Enregistrer");
+        var printed = h.Printed("tap Enregistrer");
         Assert.Equal("ERR:Quantité refusée", h.Label("LblResult").Text);
         Assert.Equal(Colors.Red, h.Label("LblResult").TextColor);
-        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "AppPackage/err.mp3")), Plugin.Maui.Audio.AudioManager.Played[sounds]);
-        Assert.Equal(vibrations + 1, HostPlatform.Vibration.Done.Count);
+        Assert.Contains($"! Son joué ({new FileInfo(Path.Combine(AppContext.BaseDirectory, "AppPackage/err.mp3")).Length} octets)", printed);
+        Assert.Contains("! Vibration 500 ms", printed);
     }
 
     [Fact]
@@ -122,10 +114,10 @@ public class FlashTests(Flash flash)
         var h = flash.Start("Reception");
         h.Execute("tap scanv.png");
         Assert.IsType<CB_QR>(h.CurrentPage);
-        h.Execute("scan B200");
-        Assert.Same(h.MainPage, h.CurrentPage);
-        Assert.Equal("B200", h.Find<Entry>("Article").Text);
-        Assert.True(h.Find<Entry>("Quantité").IsFocused);
+        var screen = h.Execute("scan B200");
+        Assert.StartsWith("=== MainPage", screen);
+        Assert.Equal("Entry \"B200\"", screen.Field("Article"));
+        Assert.EndsWith(" *", screen.Field("Quantité"));
     }
 
     [Fact]
@@ -136,9 +128,9 @@ public class FlashTests(Flash flash)
         var h = flash.Start("Inventaire");
         HostPlatform.MediaPicker.Photo = photo;
         h.Execute("type Emplacement E1");
-        h.Execute("tap Photo");
-        Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(photo)), Result(h.Find<Image>("Photo")));
-        Assert.True(h.Find<Entry>("Compte").IsFocused);
+        var screen = h.Execute("tap Photo");
+        Assert.Equal($"Image (image) (result {Convert.ToBase64String(File.ReadAllBytes(photo)).Length} car.)", screen.Field("Photo"));
+        Assert.EndsWith(" *", screen.Field("Compte"));
         h.Execute("complete Compte");
         Assert.Equal($"Inventaire E1 NULL photo {new FileInfo(photo).Length} qte NULL", h.Label("LblResult").Text);
 
@@ -149,9 +141,8 @@ public class FlashTests(Flash flash)
         h.Execute("tap Effacer");
         Assert.Contains("0 points", h.Screen());
         h.Execute("draw 20,100 340,100");
-        h.Execute("tap Valider");
-        Assert.Same(h.MainPage, h.CurrentPage);
-        using var png = SKBitmap.Decode(Convert.FromBase64String(Result(h.Find<Image>("Signature"))));
+        Assert.StartsWith("=== MainPage", h.Execute("tap Valider"));
+        using var png = SKBitmap.Decode(Convert.FromBase64String(Result(h.CurrentPage.GetVisualTreeDescendants().OfType<Image>().Single())));
         Assert.True(png.GetPixel(180, 100).Red < 64);
         h.Execute("type Article A100");
         h.Execute("tap Enregistrer");
@@ -186,6 +177,35 @@ public class FlashTests(Flash flash)
 
     // The rules the jobs rest on.
 
+    [Fact]
+    public void Rule_TheIdSentIsThatOfTheItemShown()
+    {
+        var h = flash.Start("Reception");
+        h.Execute("type Article m8");
+        h.Execute("pick Article Rondelle");
+        h.Execute("type Lieu L1");
+        h.Execute("tap Enregistrer");
+        h.Execute("tap Enregistrer");
+        Assert.StartsWith("Reçu 1 x NULL en L1", h.Label("LblResult").Text);
+
+        h.Execute("pick Article Rondelle");
+        h.Execute("type Article vis");
+        h.Execute("complete Article");
+        Assert.Equal(["B200-1", "B200-2", "B200-3"], h.Execute("tap Lieu").Items());
+        h.Execute("tap Enregistrer");
+        Assert.StartsWith("Reçu 1 x B200 en L1", h.Label("LblResult").Text);
+    }
+
+    [Fact]
+    public void Rule_NoButton_LastRowGps_SentOnTheLastEntry()
+    {
+        var h = flash.Start("Echo");
+        HostPlatform.Geolocation.Position = new(45.75, 4.85);
+        h.Execute("type Message m1");
+        h.Execute("complete Message");
+        Assert.StartsWith("m1 gps Latitude: 45.75, Longitude: 4.85", h.Label("LblResult").Text);
+    }
+
     [Theory]
     [InlineData("ecrou", new[] { "Écrou inox" })]
     [InlineData("V*bois", new[] { "Vis à bois" })]
@@ -206,8 +226,7 @@ public class FlashTests(Flash flash)
         flash.Rule(dflt);
         var h = flash.Start("Regle");
         h.Execute("type Valeur B");
-        h.Execute("complete Valeur");
-        Assert.Equal(expected, h.Find<Entry>("Autre").Text);
+        Assert.Equal($"Entry \"{expected}\" *", h.Execute("complete Valeur").Field("Autre"));
     }
 
     [Theory]
@@ -221,7 +240,7 @@ public class FlashTests(Flash flash)
         try
         {
             var h = flash.Start("Regle");
-            if (value != "") h.Find<Entry>("Valeur").Text = value;
+            if (value != "") h.Execute("type Valeur " + value);
             h.Execute("tap Envoyer");
             Assert.Equal(answer, h.Label("LblResult").Text);
         }

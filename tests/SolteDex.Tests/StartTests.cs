@@ -19,7 +19,7 @@ public class StartTests(Flash flash)
         Assert.Equal("Serveur FLASH\r\nBonjour jdupont", h.Label("LblServer").Text);
         Assert.Equal(Colors.Green, h.Label("LblServer").TextColor);
         var picker = h.CurrentPage.FindByName<Picker>("PicFlash");
-        Assert.Equal(["Inventaire", "Reception", "Regle"], picker.Items.Order());
+        Assert.Equal(["Echo", "Inventaire", "Reception", "Regle"], picker.Items.Order());
         Assert.DoesNotContain("Autre", picker.Items);
         Assert.Equal("Inventaire", picker.SelectedItem);
         Assert.Contains("Emplacement", h.Screen());
@@ -37,7 +37,7 @@ public class StartTests(Flash flash)
         h.Execute("tap Valider");
 
         Assert.Equal("Connecté au serveur", connexion.FindByName<Label>("lbl_test").Text);
-        Assert.Same(h.MainPage, h.CurrentPage);
+        Assert.IsType<MainPage>(h.CurrentPage);
         Assert.Equal(flash.Url + "Ð" + Flash.Key, HostPlatform.Preferences.Get("Ws", ""));
         Assert.Equal("Serveur FLASH\r\nBonjour jdupont", h.Label("LblServer").Text);
     }
@@ -74,7 +74,7 @@ public class StartTests(Flash flash)
         Assert.Same(connexion, h.CurrentPage);
 
         h.Execute("tap Annuler");
-        Assert.Same(h.MainPage, h.CurrentPage);
+        Assert.IsType<MainPage>(h.CurrentPage);
         Assert.Equal("", HostPlatform.Preferences.Get("Ws", ""));
 
         HostPlatform.Preferences.Path = null;

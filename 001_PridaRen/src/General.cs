@@ -29,6 +29,9 @@ namespace PridaRen
         // Placeholder key of the application, the same convention as PolyData.ConfianceKey.
         const string CryptKey = "<your_key>";
 
+        // The code-page encodings (windows-1252...) exist on .NET only once their provider is registered.
+        static General() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
         #region # State #
 
         /// <summary>The application connection used by the static code; the host sets it.</summary>

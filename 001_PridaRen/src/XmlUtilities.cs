@@ -183,7 +183,7 @@ namespace PridaRen
                 if (string.IsNullOrEmpty(path)) path = "Temp";
                 // The file is always named factur-x.xml inside the given folder, replacing any
                 // earlier export.
-                path += "\\factur-x.xml";
+                path = Path.Combine(path, "factur-x.xml");
                 xmlDocument.Save(path);
                 return path;
             }

@@ -124,7 +124,7 @@ namespace iText.Kernel.Font
 
     public static class PdfFontFactory
     {
-        public enum EmbeddingStrategy { FORCE_EMBEDDED, FORCE_NOT_EMBEDDED, PREFER_EMBEDDED, PREFER_NOT_EMBEDDED }
+        public enum EmbeddingStrategy { FORCE_EMBEDDED }
         private const string Liberation = "/usr/share/fonts/truetype/liberation2/", DejaVu = "/usr/share/fonts/truetype/dejavu/";
 
         /// <summary>One of the 12 standard names (Helvetica, Times, Courier and their styles), or a font file.</summary>

@@ -138,8 +138,8 @@ namespace iText.Kernel.Pdf
         public virtual PdfDocumentInfo SetSubject(string subject) { info.Subject = subject; return this; }
         public virtual PdfDocumentInfo SetKeywords(string keywords) { info.Keywords = keywords; return this; }
         public virtual PdfDocumentInfo SetCreator(string creator) { info.Creator = creator; return this; }
-        /// <summary>PDFsharp writes its own Producer entry on save.</summary>
-        public virtual PdfDocumentInfo SetProducer(string producer) => this;
+        /// <summary>Kept in the Producer entry; on save PDFsharp puts its own name before it ("PDFsharp … (Original: producer)").</summary>
+        public virtual PdfDocumentInfo SetProducer(string producer) { info.Elements.SetString("/Producer", producer); return this; }
     }
     public class PdfPage
     {

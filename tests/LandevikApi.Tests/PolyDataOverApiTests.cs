@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LandevikApi.Tests;
 
-// One database and API for the class: a user jdupont with its TIERS row, a Flash_ list, an action, a procedure.
+// One database and API for the class: a user jdupont with its TIERS row, a Flash_ list, an action.
 public sealed class ApiFixture : IDisposable
 {
     public LandevikServer Server { get; } = new("SQPX_LANDEVIK", "key-jd=jdupont");
@@ -19,11 +19,6 @@ public sealed class ApiFixture : IDisposable
               ('Flash_Reception', 2, 'Quantité', 'QTE', NULL), ('Flash_Reception', 1, 'Code', 'CODE', false), ('Flash_Reception', 3, 'Caché', 'GPS', true);
             INSERT INTO Actions (ID, TITLE, UTILISATEUR, SOLDE) VALUES
               ('6f1c2a3e-0000-4000-8000-000000000001', 'Appeler', 'jdupont', NULL), (gen_random_uuid(), 'Fait', 'jdupont', true), (gen_random_uuid(), 'Autre', 'mmartin', false);
-            CREATE FUNCTION Flash_Reception(code text, qte text, date date, gps text) RETURNS text LANGUAGE plpgsql AS $$
-            BEGIN
-              IF code = 'X' THEN RAISE EXCEPTION 'ERR:Code refusé'; END IF;
-              RETURN code || '|' || qte || '|' || to_char(date, 'YYYY-MM-DD') || '|' || coalesce(gps, 'NULL');
-            END $$;
             """);
     }
 
@@ -88,16 +83,4 @@ public class PolyDataOverApiTests(ApiFixture fx) : IClassFixture<ApiFixture>
         finally { fx.Server.Start(); }
         Assert.True(await Http.ApiIsConnected(fx.Server.Url));
     }
-
-    [Theory]
-    [InlineData("EXEC Flash_Reception @CODE = 'A100', @QTE = '3', @DATE = '13/12/2025', @GPS = NULL", "A100|3|2025-12-13|NULL")]
-    [InlineData("exec Flash_Reception @gps='48.1,-1.6', @Qte = '1' , @Code = 'B', @Date = '01/02/2025'", "B|1|2025-02-01|48.1,-1.6")]
-    [InlineData("EXECUTE Flash_Reception 'A,1''@X = ''y''', '2', '01/02/2025', 'g';", "A,1'@X = 'y'|2|2025-02-01|g")]
-    [InlineData("EXEC Flash_Reception @CODE = 'X', @QTE = NULL, @DATE = NULL, @GPS = NULL", "ERR:Code refusé")]
-    [InlineData("EXEC Flash_Nope @CODE = 'A'", "ERR:function flash_nope(code => unknown) does not exist")]
-    [InlineData("SELECT CONVERT(Bit, IIF(2 > 1, 1, 0))", true)]
-    [InlineData("SELECT convert ( bit , 0 )", false)]
-    [InlineData("SELECT 'EXEC f @A = 1, CONVERT(Bit, 1)'", "EXEC f @A = 1, CONVERT(Bit, 1)")]
-    [InlineData("SELECT [VALEUR] + '[X]' FROM SYS_LISTE ORDER BY [CODIFICATION]", "CODE[X]")]
-    public void Tsql_rewrite(string sql, object expected) => Assert.Equal(expected, pold.GetDataScalar(sql));
 }

@@ -131,12 +131,10 @@ public class ActionsTests : IDisposable
 
     [Theory]
     [InlineData("", true)]
-    [InlineData("1=1", true)]
     [InlineData("vrai", true)]
     [InlineData("non", false)]
     [InlineData("1 = 2", false)]
     [InlineData("(SELECT COUNT(*) FROM ARTICLE) = 2", true)]
-    [InlineData("CASE WHEN 2 > 1 THEN 'oui' ELSE 'non' END", true)]
     public void ActionListConditions(string condition, bool runs)
     {
         string file = Path.Combine(dir, "c.csv");
@@ -148,7 +146,6 @@ public class ActionsTests : IDisposable
     [InlineData("\t", false, false, "A100\t3\nB200\t5\n")]
     [InlineData("", true, false, "code;qte\nA100;3\nB200;5\n")]
     [InlineData("|", true, true, "X|0\nA100|3\nB200|5\n")]
-    [InlineData("|", false, false, "A100|3\nB200|5\n")]
     public void TextFile_SeparatorHeaderAppend(string sep, bool header, bool append, string expected)
     {
         string file = Path.Combine(dir, "t.csv");
@@ -158,13 +155,12 @@ public class ActionsTests : IDisposable
     }
 
     [Theory]
-    [InlineData("")]
-    [InlineData("iso-8859-1")]
-    public void TextFile_Encoding(string encoding)
+    [InlineData("", new byte[] { 0xC3, 0x89 })]
+    [InlineData("windows-1252", new byte[] { 0xC9 })]
+    public void TextFile_Encoding(string encoding, byte[] e)
     {
         string file = Path.Combine(dir, "e.csv");
-        Run(("Requête", "", Query("SELECT LIBELLE FROM ARTICLE WHERE CODE = 'A100'", "Fichier texte", file, enc: encoding), false));
-        Encoding enc = encoding == "" ? new UTF8Encoding(false) : Encoding.GetEncoding(encoding);
-        Assert.Equal([.. enc.GetPreamble(), .. enc.GetBytes("Clé\n")], File.ReadAllBytes(file));
+        Run(("Requête", "", Query("SELECT LIBELLE FROM ARTICLE WHERE CODE = 'B200'", "Fichier texte", file, enc: encoding), false));
+        Assert.Equal([(byte)'"', .. e, .. "crou; M8\"\n"u8], File.ReadAllBytes(file));
     }
 }

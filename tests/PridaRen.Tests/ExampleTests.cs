@@ -28,6 +28,7 @@ public class ExampleTests(JobsApi api) : IDisposable
         Assert.True(p.ExitCode == 0, output + err.Result);
         using (var doc = SpreadsheetDocument.Open(Path.Combine(dir, "exemple.xlsx"), false))
             Assert.Equal(["A100", "Écrou M8"], new[] { "C2", "D3" }.Select(c => XlsExportTests.Text(XlsExportTests.Cell(doc, "Sheet1", c))));
-        Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(dir, "exemple.pdf")));
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "exemple.pdf"));
+        Assert.Equal("A100 Clé plate B200 Écrou M8", string.Join(" ", pdf.GetPages().SelectMany(pg => pg.GetWords()).Select(w => w.Text)));
     }
 }

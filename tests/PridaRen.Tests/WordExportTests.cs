@@ -39,6 +39,8 @@ public class WordExportTests : IDisposable
 
         Assert.Equal(["Bonjour Dupont, commande C1.", "Montant : 12.5 € {INCONNU}", "Bonjour Martin, commande C2.", "Montant : 8 € {INCONNU}"], Paragraphs(dest));
         Assert.Equal("Bonjour {NOM}, commande {CMD}.", Paragraphs(tpl)[0]);
+        Directory.CreateDirectory("temp");
+        Assert.Equal(Path.GetFullPath("temp/modele.docx"), WordExport.Fusion(tpl, "", [.. dt.Rows.Cast<DataRow>()]));
         Assert.Equal("ERR:Fichier Inexistant", WordExport.Fusion(Path.Combine(dir, "absent.docx"), dest, [.. dt.Rows.Cast<DataRow>()]));
     }
 }

@@ -163,6 +163,13 @@ public class XlsExportTests : IDisposable
         Assert.Equal("C300", Text(Cell(d, "Données", "B5")));
         Assert.Null(Cell(d, "Données", "B6"));
         Assert.Null(Cell(d, "Autre", "B3"));
+        d.Dispose();
+
+        // With a header, the data rows end one row lower: the existing rows there are written once.
+        XlsExport.InsertData(file, dt, Columns(dt, "<column field='{CODE}'/>"), "Données", "B6", null, true);
+        using var h = SpreadsheetDocument.Open(file, false);
+        Assert.Equal("D400", Text(Cell(h, "Données", "B10")));
+        Assert.Equal([1u, 3u, 4u, 5u, 6u, 7u, 8u, 9u, 10u], Cell(h, "Données", "A10")!.Parent!.Parent!.Elements<Row>().Select(r => r.RowIndex!.Value));
     }
 
     [Theory]

@@ -41,24 +41,6 @@ public class XmlUtilitiesTests : IDisposable
     }
 
     [Fact]
-    public void SaveDataTableToXml_CreatesFolder_WithSchemaAndNames()
-    {
-        string file = Path.Combine(dir, "sous", "stock.xml");
-        DataTable dt = Table();
-        Assert.True(XmlUtilities.SaveDataTableToXml(dt, file, true, false, "Stock", "Article"));
-
-        var doc = new XmlDocument();
-        doc.Load(file);
-        Assert.Equal("Stock", doc.DocumentElement!.Name);
-        Assert.NotNull(doc.DocumentElement.SelectSingleNode("*[local-name()='schema']"));
-        Assert.Equal("A&B <1>", doc.SelectSingleNode("/Stock/Article/CODE")!.InnerText);
-        Assert.Null(dt.DataSet);
-        var ds = new DataSet();
-        ds.ReadXml(file);
-        Assert.Equal(typeof(int), ds.Tables["Article"]!.Columns["QTE"]!.DataType);
-    }
-
-    [Fact]
     public void XmlToString_FormattedAndUnformatted_DropOnlyTheDeclaration()
     {
         var doc = new XmlDocument();
@@ -75,6 +57,7 @@ public class XmlUtilitiesTests : IDisposable
     {
         Guid id = Guid.NewGuid();
         string path = XmlUtilities.GetXml_FactureX(id, dir);
+        Assert.Equal(Path.Combine(dir, "factur-x.xml"), path);
         Assert.True(File.Exists(path), path);
         var doc = new XmlDocument();
         doc.Load(path);

@@ -82,11 +82,8 @@ static class Screens
     public static Label Label(this AppHost h, string name) => h.CurrentPage.FindByName<Label>(name);
 
     /// <summary>The input line shown under a field's title, without its number.</summary>
-    public static string Field(this string screen, string title)
-    {
-        var lines = screen.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-        return lines.Skip(lines.FindIndex(l => l.EndsWith($". Label \"{title}\"")) + 1).Select(l => l[5..]).First(l => !l.StartsWith("Label "));
-    }
+    public static string Field(this string screen, string title) =>
+        screen.Split('\n').SkipWhile(l => !l.EndsWith($". Label \"{title}\"")).Skip(1).Select(l => l[5..]).First(l => !l.StartsWith("Label "));
 
     /// <summary>What the host prints (its "! …" lines, the screen aside) while a command runs.</summary>
     public static string Printed(this AppHost h, string command)

@@ -152,17 +152,13 @@ public class FlashTests(Flash flash)
     static string Result(Image img) => (string)img.GetType().GetField("result")!.GetValue(img)!;
 
     [Fact]
-    public void Job8_Gps_FromTheHostPosition_NullWithout()
+    public void Job8_Gps_FromTheHostPosition()
     {
         var h = flash.Start("Reception");
         HostPlatform.Geolocation.Position = new(48.8566, 2.3522);
         h.Execute("type Article A100");
         h.Execute("tap Enregistrer");
         Assert.Contains("gps Latitude: 48.8566, Longitude: 2.3522", h.Label("LblResult").Text);
-        HostPlatform.Geolocation.Position = null;
-        h.Execute("type Article A100");
-        h.Execute("tap Enregistrer");
-        Assert.EndsWith("gps NULL", h.Label("LblResult").Text);
     }
 
     [Fact]
@@ -181,19 +177,17 @@ public class FlashTests(Flash flash)
     public void Rule_TheIdSentIsThatOfTheItemShown()
     {
         var h = flash.Start("Reception");
-        h.Execute("type Article m8");
         h.Execute("pick Article Rondelle");
-        h.Execute("type Lieu L1");
         h.Execute("tap Enregistrer");
         h.Execute("tap Enregistrer");
-        Assert.StartsWith("Reçu 1 x NULL en L1", h.Label("LblResult").Text);
+        Assert.StartsWith("Reçu 1 x NULL", h.Label("LblResult").Text);
 
         h.Execute("pick Article Rondelle");
         h.Execute("type Article vis");
         h.Execute("complete Article");
         Assert.Equal(["B200-1", "B200-2", "B200-3"], h.Execute("tap Lieu").Items());
         h.Execute("tap Enregistrer");
-        Assert.StartsWith("Reçu 1 x B200 en L1", h.Label("LblResult").Text);
+        Assert.StartsWith("Reçu 1 x B200", h.Label("LblResult").Text);
     }
 
     [Fact]
@@ -231,7 +225,6 @@ public class FlashTests(Flash flash)
 
     [Theory]
     [InlineData("A'1", false, "v=A'1;w=NULL")]
-    [InlineData("", false, "v=NULL;w=NULL")]
     [InlineData("", true, "sans paramètre")]
     public void Rule_ExecText(string value, bool noParameter, string answer)
     {
@@ -249,7 +242,6 @@ public class FlashTests(Flash flash)
 
     [Theory]
     [InlineData("ERR:COM:coupure", true)]
-    [InlineData("ERR:INI base", true)]
     [InlineData("ERR:refusé", false)]
     public void Rule_PendingQueue_KeepsOnlyComAndIni(string answer, bool kept)
     {

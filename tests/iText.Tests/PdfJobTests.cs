@@ -54,6 +54,7 @@ public sealed class PdfJobTests : IDisposable
         using var doc = PdfDocument.Open(file);
         var info = doc.Information;
         Assert.Equal(("Titre é", "Auteur", "Sujet", "a, b", "Créateur"), (info.Title, info.Author, info.Subject, info.Keywords, info.Creator));
+        Assert.Contains("Velbetor Informatique", info.Producer);
         var catalog = doc.Structure.Catalog.CatalogDictionary;
         Assert.Equal("fr-FR", ((StringToken)catalog.Data["Lang"]).Data);
         var prefs = (DictionaryToken)doc.Structure.GetObject(((IndirectReferenceToken)catalog.Data["ViewerPreferences"]).Data).Data;
@@ -71,7 +72,7 @@ public sealed class PdfJobTests : IDisposable
     [InlineData(-1, false, "M1 M2 M3 X1 Y1 Y2")]
     [InlineData(0, true, "X1 Y1 Y2 M1 M2 M3")]
     [InlineData(2, true, "M1 M2 X1 Y1 Y2 M3")]
-    [InlineData(3, false, "M1 M2 M3 X1 Y1 Y2")]
+    [InlineData(9, false, "M1 M2 M3 X1 Y1 Y2")]
     public void MergePdfsAndAttachFiles_PagesInOrderAndAttachment(int insertAt, bool attach, string expected)
     {
         var main = MakePdf("main.pdf", "M1", "M2", "M3");

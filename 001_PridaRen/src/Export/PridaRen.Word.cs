@@ -22,7 +22,7 @@ namespace PridaRen.Export
             // With no destination given, the output goes to a temp folder under the working
             // directory, using the template's file name.
             if (fileDest == null || fileDest == "")
-                fileDest = Path.GetFullPath("temp\\" + fileName[(fileName.LastIndexOf('\\') + 1)..]);
+                fileDest = Path.GetFullPath(Path.Combine("temp", Path.GetFileName(fileName)));
 
             File.Copy(fileName, fileDest, true);
 

@@ -566,7 +566,7 @@ namespace PridaRen.Export
 
 						// Existing rows inside the range but below the last data row are kept
 						// whole, so nothing between the data and endRow is dropped.
-						int nextRow = startRow + dt.Rows.Count;
+						int nextRow = startRow + dt.Rows.Count + (withColumnHeader ? 1 : 0);
 						while (nextRow <= endRow)
 						{
 							row = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex != null && r.RowIndex == nextRow);

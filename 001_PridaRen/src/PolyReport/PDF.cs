@@ -191,9 +191,9 @@ namespace PridaRen.PolyReport
 
 						File.Copy(filename, tmpfileafter, true);
 						pdfdoc2 = new(new PdfReader(filename), new PdfWriter(tmpfileafter));
-						// Removes the first insertAt pages; for a 5-page file with insertAt 2,
-						// pages 3 to 5 remain.
-						for (int i = 1; i <= insertAt; i++)
+						// Removes the first insertAt pages, or all of them if filename has fewer;
+						// for a 5-page file with insertAt 2, pages 3 to 5 remain.
+						for (int i = 1; i <= insertAt && pdfdoc2.GetNumberOfPages() > 0; i++)
 							pdfdoc2.RemovePage(1);
 						// If nothing is left after the insertion point, the after part is skipped
 						// so no empty document gets merged.

@@ -121,11 +121,14 @@ public sealed partial class AppHost
             case ImageButton ib: Unfocus(); ((IButtonController)ib).SendClicked(); break;
             case View v when TapOf(v) is { } tap:
                 if (v is Entry en) SetFocus(en, true);
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, null]);
+                SendTapped(tap, v);
                 break;
             case VisualElement v: SetFocus(v, true); break;
         }
     }
+
+    static void SendTapped(TapGestureRecognizer tap, View v) =>
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, null]);
 
     void Pick(Element e, string choice)
     {
@@ -139,9 +142,16 @@ public sealed partial class AppHost
             case DatePicker dp: dp.Date = DateTime.ParseExact(choice, "dd/MM/yyyy", CultureInfo.InvariantCulture); break;
             case CollectionView cv:
                 var items = (cv.ItemsSource as System.Collections.IEnumerable)?.Cast<object>().ToList() ?? [];
-                cv.SelectedItem = items.FirstOrDefault(x => string.Equals(Prop(x, "Title"), choice, StringComparison.CurrentCultureIgnoreCase))
+                var item = items.FirstOrDefault(x => string.Equals(Prop(x, "Title"), choice, StringComparison.CurrentCultureIgnoreCase))
                     ?? items.FirstOrDefault(x => Prop(x, "Title")?.Contains(choice, StringComparison.CurrentCultureIgnoreCase) == true)
                     ?? throw new ArgumentException("Choix introuvable : " + choice);
+                // Already the selection: no SelectionChanged would come, so the finger taps the item's own view.
+                if (Equals(item, cv.SelectedItem) && cv.ItemTemplate?.CreateContent() is View v && TapOf(v) is { } tap)
+                {
+                    v.BindingContext = item;
+                    SendTapped(tap, v);
+                }
+                else cv.SelectedItem = item;
                 break;
         }
     }

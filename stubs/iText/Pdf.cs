@@ -167,7 +167,7 @@ namespace iText.Kernel.Pdf
     /// Write mode (writer): a new document saved on Close. Read mode (reader): pages and merge source.
     /// Both: the reader's file is opened for change and saved to the writer's file on Close.
     /// </summary>
-    public class PdfDocument
+    public class PdfDocument : IDisposable
     {
         internal readonly PS.PdfDocument Doc;
         private readonly PdfWriter? writer;
@@ -225,10 +225,11 @@ namespace iText.Kernel.Pdf
             if (c == null) d.Elements[key] = c = new PS.PdfDictionary();
             return c;
         }
-        /// <summary>Writes the file (write and change modes) and releases it; a document left with no page gets a blank one.</summary>
+        public void Dispose() => Close();
+        /// <summary>Writes the file (write and change modes) and releases it, once; a document left with no page gets a blank one.</summary>
         public virtual void Close()
         {
-            if (writer == null) return;
+            if (writer == null || !writer.Stream.CanWrite) return;
             if (pages.Count == 0) AddNewPage();
             foreach (var p in pages) p.EndDrawing();
             using var ms = new MemoryStream();

@@ -42,18 +42,19 @@ public sealed class PdfJobTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void GetNewPdf_WritesInfoLanguageAndXmp(bool pdfa)
+    [InlineData(false, "Sujet")]
+    [InlineData(true, "Sujet")]
+    [InlineData(true, "R&D <Nord>")]
+    public void GetNewPdf_WritesInfoLanguageAndXmp(bool pdfa, string subject)
     {
         var file = Path.Combine(dir, "new.pdf");
-        var pdf = PDF.GetNewPDF(file, pdfa, "Titre é", "Auteur", "Sujet", "a, b", "Créateur")!;
+        var pdf = PDF.GetNewPDF(file, pdfa, "Titre é", "Auteur", subject, "a, b", "Créateur")!;
         pdf.AddNewPage();
         pdf.Close();
 
         using var doc = PdfDocument.Open(file);
         var info = doc.Information;
-        Assert.Equal(("Titre é", "Auteur", "Sujet", "a, b", "Créateur"), (info.Title, info.Author, info.Subject, info.Keywords, info.Creator));
+        Assert.Equal(("Titre é", "Auteur", subject, "a, b", "Créateur"), (info.Title, info.Author, info.Subject, info.Keywords, info.Creator));
         Assert.Contains("Velbetor Informatique", info.Producer);
         var catalog = doc.Structure.Catalog.CatalogDictionary;
         Assert.Equal("fr-FR", ((StringToken)catalog.Data["Lang"]).Data);
@@ -64,6 +65,7 @@ public sealed class PdfJobTests : IDisposable
         Assert.Equal(pdfa, x.Contains("<pdfaid:part>3</pdfaid:part>"));
         if (!pdfa) return;
         Assert.Contains("<fx:DocumentFileName>factur-x.xml</fx:DocumentFileName>", x);
+        Assert.Contains(subject, xmp.GetXDocument().Descendants().Select(e => e.Value));
         var created = System.Text.RegularExpressions.Regex.Match(x, "<xmp:CreateDate>(.*)</xmp:CreateDate>").Groups[1].Value;
         Assert.True(DateTimeOffset.TryParse(created, out _), created);
     }
@@ -97,6 +99,18 @@ public sealed class PdfJobTests : IDisposable
         Assert.Equal("text/xml", ((NameToken)ef.StreamDictionary.Data["Subtype"]).Data);
         Assert.Matches(@"^D:\d{14}[+-]\d\d'\d\d'$", ((StringToken)((DictionaryToken)ef.StreamDictionary.Data["Params"]).Data["ModDate"]).Data);
         Assert.True(doc.TryGetXmpMetadata(out _));
+    }
+
+    [Fact]
+    public void MergePdfsAndAttachFiles_EveryAttachmentInAf()
+    {
+        var main = MakePdf("main.pdf", "M1");
+        File.WriteAllText("a.xml", "<a/>");
+        File.WriteAllText("b.xml", "<b/>");
+        Assert.True(PDF.MergePDFsAndAttachFiles(main, false, "T", "A", "S", "K", "C", null, ["a.xml", "b.xml"], -1));
+        using var doc = PdfDocument.Open(main);
+        var af = (ArrayToken)doc.Structure.Catalog.CatalogDictionary.Data["AF"];
+        Assert.Equal(["a.xml", "b.xml"], af.Data.Select(r => ((StringToken)((DictionaryToken)doc.Structure.GetObject(((IndirectReferenceToken)r).Data).Data).Data["F"]).Data));
     }
 
     [Fact]

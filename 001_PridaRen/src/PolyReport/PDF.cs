@@ -123,11 +123,11 @@ namespace PridaRen.PolyReport
 					</x:xmpmeta>
 					<?xpacket end="w"?>
 					""";
-				// Placeholders are replaced as plain text with no XML escaping, so a subject or
-				// author containing < or & makes the packet fail to parse.
-				value = value.Replace("{SUBJECT}", subject);
-				value = value.Replace("{AUTHOR}", author);
-				value = value.Replace("{CREATOR}", creator);
+				// Placeholders are replaced with XML-escaped text, so a subject or author containing
+				// < or & stays readable in the packet.
+				value = value.Replace("{SUBJECT}", System.Security.SecurityElement.Escape(subject));
+				value = value.Replace("{AUTHOR}", System.Security.SecurityElement.Escape(author));
+				value = value.Replace("{CREATOR}", System.Security.SecurityElement.Escape(creator));
 				value = value.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 				value = value.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 				byte[] buffer = System.Text.Encoding.UTF8.GetBytes(value);
@@ -148,7 +148,7 @@ namespace PridaRen.PolyReport
 		{
 			try
 			{
-				var Pdf = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
+				using var Pdf = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
 				PdfMerger pdfMerger = new PdfMerger(Pdf);
 				//Merge des PDF
 				if (mergeDocuments != null)
@@ -276,7 +276,7 @@ namespace PridaRen.PolyReport
 			{
 				try
 				{
-					PdfDocument pdfADD = new(new PdfReader(filename));
+					using PdfDocument pdfADD = new(new PdfReader(filename));
 					// A document with no pages is not passed to Merge, since a 1 to 0 page range
 					// would be invalid.
 					if (pdfADD.GetNumberOfPages() > 0)
@@ -295,6 +295,7 @@ namespace PridaRen.PolyReport
 			if (attachFiles != null)
 			{
 				string name;
+				PdfArray array = new();
 				foreach (string file in attachFiles)
 				{
 					name = Path.GetFileName(file);
@@ -304,10 +305,9 @@ namespace PridaRen.PolyReport
 					// whatever its real type.
 					PdfFileSpec fileSpec = PdfFileSpec.CreateEmbeddedFileSpec(pdf, File.ReadAllBytes(file), name, name, new PdfName("text/xml"), param, PdfName.Data);
 					pdf.AddFileAttachment(name, fileSpec);
-					PdfArray array = new();
 					array.Add(fileSpec.GetPdfObject().GetIndirectReference());
-					// AF is replaced on every pass, so with several attachments only the last one
-					// is listed in the catalog's AF array.
+					// AF is put again on every pass with the attachments so far, so the catalog's AF
+					// array lists them all.
 					pdf.GetCatalog().Put(new PdfName("AF"), array);
 				}
 			}
@@ -323,7 +323,7 @@ namespace PridaRen.PolyReport
 
 
 			//Dimension du fichier pdf
-			PdfDocument pdfDoc = new(new PdfReader(filename));
+			using PdfDocument pdfDoc = new(new PdfReader(filename));
 
 			// The size of page 1 is used for every page; it is swapped so the width is the shorter
 			// side, which makes every page render in portrait proportions.
@@ -354,11 +354,12 @@ namespace PridaRen.PolyReport
 
 			//Impression des images avec l'imprimante
 			PrintDocument pd = new() { PrinterSettings = new PrinterSettings() { PrinterName = printerName } };
-			// Each call prints the first remaining bitmap and removes it, so pages come out in
-			// order and the list ends up empty.
+			// Each call prints the first remaining bitmap, disposes and removes it, so pages come
+			// out in order and the list ends up empty.
 			pd.PrintPage += (object sender, PrintPageEventArgs e) =>
 			{
 				e.Graphics?.DrawImage(bmps[0], 0, 0);
+				bmps[0].Dispose();
 				bmps.RemoveAt(0);
 				e.HasMorePages = bmps.Count > 0;
 			};
@@ -371,6 +372,7 @@ namespace PridaRen.PolyReport
 			{
 				General.MessageView("Erreur d'impression" + "\n" + ex.Message, "", 0, General.TypeMessage.Error);
 			}
+			bmps.ForEach(b => b.Dispose());
 		}
 
 		private static System.Drawing.Bitmap? GetBitmapFromPdf(string fileName, int pageNumber, int width, int height)

@@ -105,9 +105,10 @@ public sealed class PdfJobTests : IDisposable
     public void MergePdfsAndAttachFiles_EveryAttachmentInAf()
     {
         var main = MakePdf("main.pdf", "M1");
-        File.WriteAllText("a.xml", "<a/>");
-        File.WriteAllText("b.xml", "<b/>");
-        Assert.True(PDF.MergePDFsAndAttachFiles(main, false, "T", "A", "S", "K", "C", null, ["a.xml", "b.xml"], -1));
+        string a = Path.Combine(dir, "a.xml"), b = Path.Combine(dir, "b.xml");
+        File.WriteAllText(a, "<a/>");
+        File.WriteAllText(b, "<b/>");
+        Assert.True(PDF.MergePDFsAndAttachFiles(main, false, "T", "A", "S", "K", "C", null, [a, b], -1));
         using var doc = PdfDocument.Open(main);
         var af = (ArrayToken)doc.Structure.Catalog.CatalogDictionary.Data["AF"];
         Assert.Equal(["a.xml", "b.xml"], af.Data.Select(r => ((StringToken)((DictionaryToken)doc.Structure.GetObject(((IndirectReferenceToken)r).Data).Data).Data["F"]).Data));

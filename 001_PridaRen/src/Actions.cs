@@ -342,9 +342,13 @@ namespace PridaRen
                 string body = $"{pold.CompileFunction(rDatas, $"{drParam["MAIL_BODY"]}", false)}";
 
                 // In event mode the mail is sent through the UI path with the direct-send flag.
-                // Otherwise it runs in the background and its result is never checked.
+                // Otherwise it runs in the background and a failure is shown as an error message.
                 if (doEventMail) General.SendMailDoEvent(mailTo, subject, body, [fileDest], cc, cci, false, false, "Normal", General.IsTrue($"{dtParam.Rows[0]["MAIL_DIRECTSEND"]}"));
-                else Task.Run(() => Mail.SendMail(siC, mailTo, subject, body, [fileDest], cc, cci, false, false, "Normal"));
+                else Task.Run(() =>
+                {
+                    string sent = Mail.SendMail(siC, mailTo, subject, body, [fileDest], cc, cci, false, false, "Normal");
+                    if (sent != "OK") General.MessageView(sent, "ActionXlsFusion", -1, General.TypeMessage.Error);
+                });
             }
             else
                 if (!General.IsTrue($"{dtParam.Rows[0]["NOT_OPEN"]}")) General.FollowHyperlink(fileDest, "");
@@ -356,7 +360,7 @@ namespace PridaRen
             string[] bms = $"{dr["PARAMETERS"]}".Split("¥");
             // At least five "¥" parts are needed because indexes 0, 1, 3 and 4 are read; part 2 is
             // unused.
-            if (bms.Length <= 3) return "";
+            if (bms.Length <= 4) return "";
             List<DataRow> drBms = [];
             string filename = $"{pold.CompileFunction(rDatas, bms[0], false)}";
             if (!File.Exists(filename))
@@ -411,9 +415,10 @@ namespace PridaRen
         
         private string LoadPolyReport(SmtpImapConnect siC, DataRow drp)
         {
-            PolyReport.PolyReport pdfPr = new(Pold.ConnectionString, $"{drp["PDFNAME"]}", $"{drp["PARAMETRE"]}");
+            PolyReport.PolyReport pdfPr = new(Pold.ConnectionString, $"{drp["PDFNAME"]}", $"{drp["PARAMETRE"]}") { Pold = Pold };
             string pdfFileName = pdfPr.Load($"{drp["ID"]}", $"{drp["FILTER"]}", $"{drp["FUSION"]}".Split("\r\n"));
             if (pdfFileName == "NoData") return "NoData";
+            string sent = "";
             switch ($"{drp["TYPE"]}".ToLower())
             {
                 case "imprimer":
@@ -432,7 +437,7 @@ namespace PridaRen
                         }
                     }
                     if (siC.DoEvent) General.SendMailDoEvent($"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", approvedAttach, $"{drp["CC"]}", $"{drp["CCI"]}", General.IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), General.IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}"), $"{drp["IMPORTANCE_MAIL"]}", General.IsTrue($"{drp["DIRECTSEND"]}"));
-                    else return Mail.SendMail(siC, $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", approvedAttach, $"{drp["CC"]}", $"{drp["CCI"]}", General.IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), General.IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}"), $"{drp["IMPORTANCE_MAIL"]}"); 
+                    else sent = Mail.SendMail(siC, $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", approvedAttach, $"{drp["CC"]}", $"{drp["CCI"]}", General.IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), General.IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}"), $"{drp["IMPORTANCE_MAIL"]}"); 
                     break;
             }
             if ($"{drp["COPY_PDF"]}" != "")
@@ -468,7 +473,8 @@ namespace PridaRen
                     }
                 }
             }
-            return Path.GetFullPath(pdfFileName);
+            // A mail that could not be sent gives its error in place of the PDF path.
+            return sent.StartsWith("ERR:") ? sent : Path.GetFullPath(pdfFileName);
         }
         
         public string Image(string pars)
@@ -544,7 +550,7 @@ namespace PridaRen
                         if (File.Exists($"{fileN}{extension}"))
                         {
                             // on supprime l'image
-                            if (dt.TableName == "IMAGE") Pold.ExecuteQuery($"UPDATE IMAGE SET IMAGE = NULL, DOCUMENT_LIE = '{fileN.Replace("'", "''")}' WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
+                            if (dt.TableName == "IMAGE") Pold.ExecuteQuery($"UPDATE IMAGE SET IMAGE = NULL, DOCUMENT_LIE = '{(fileN + extension).Replace("'", "''")}' WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
                             else if (dr.Table.Columns.Contains("ID")) Pold.ExecuteQuery($"DELETE IMAGE WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
                         }
                     }

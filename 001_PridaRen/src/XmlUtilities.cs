@@ -139,7 +139,7 @@ namespace PridaRen
 
             string? path = System.IO.Path.GetDirectoryName(fileName);
             // Creates the target folder first, since WriteXml does not create missing directories.
-            if (!System.IO.Directory.Exists(path) && path != null) System.IO.Directory.CreateDirectory(path);
+            if (!string.IsNullOrEmpty(path) && !System.IO.Directory.Exists(path)) System.IO.Directory.CreateDirectory(path);
             dataSet.WriteXml(fileName, withSchema ? XmlWriteMode.WriteSchema : XmlWriteMode.DiffGram);
             // Detaches the table again so it can be added to another DataSet later; a table can
             // belong to only one at a time.

@@ -101,6 +101,23 @@ public class ActionsTests : IDisposable
     }
 
     [Fact]
+    public void PolyReport_ByMail_CopiesThePdf_ReturnsItsPath()
+    {
+        api.Server.Sql("INSERT INTO POLYREPORT (ID, XML) VALUES ('stock', '<polyreport><params><sql>SELECT CODE FROM ARTICLE</sql></params><details><detail height=\"8\"><cell left=\"0\" top=\"0\" width=\"40\" height=\"6\">{CODE}</cell></detail></details></polyreport>')");
+        DataRow p = TablesDefinition.GetPolyReportParams().Rows.Add("stock", "", "", "Envoi par mail", $"h4-{Guid.NewGuid():N}", "", "client@exemple.fr", "Stock", "", "", "", "", $"{dir}/copie\\stock.pdf");
+        string pdf = "";
+        try { pdf = new Actions(api.Pold).PolyReport(siC, p, null!); }
+        finally { api.Server.Sql("DELETE FROM POLYREPORT"); }
+        try
+        {
+            Assert.Equal($"{p["PDFNAME"]}", pdf);
+            Assert.True(File.Exists($"{dir}/copie\\stock.pdf"));
+            Assert.Equal("Stock", Assert.Single(api.Mails(1)).Subject);
+        }
+        finally { File.Delete(pdf); }
+    }
+
+    [Fact]
     public void Action_Publipostage_MergesTheSelectedRows()
     {
         string tpl = Path.Combine(dir, "lettre.docx"), dest = Path.Combine(dir, "lettres.docx");

@@ -83,4 +83,14 @@ public class PolymorpheTests
         DataTable c = PolymorpheFunctions.GetDedoubleValue([.. dt.Rows.Cast<DataRow>()], "__backcolor__VILLE");
         Assert.Equal(["#FF0000", ""], c.Rows.Cast<DataRow>().Select(r => $"{r["__BackColor__VALUE"]}"));
     }
+
+    [Fact]
+    public void Column_TakesTheVariationsOfItsGroup()
+    {
+        var dt = new DataTable();
+        foreach (string c in new[] { "CODE", "__hidden__group__Stock", "__readonly__group__Stock", "__format__group__Stock", "__format__all" }) dt.Columns.Add(c);
+        DataRow dr = dt.Rows.Add("A100", "1", "vrai", "0.00", "0");
+        var col = new PolyColumn((XmlElement)Xml("<column field='{CODE}' group='Stock'/>").SelectSingleNode("//column")!, dt);
+        Assert.Equal((true, true, "0.00"), (col.Hidden(dr), col.ReadOnly(dr), col.Format(dr)));
+    }
 }

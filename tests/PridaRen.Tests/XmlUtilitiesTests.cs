@@ -41,6 +41,20 @@ public class XmlUtilitiesTests : IDisposable
     }
 
     [Fact]
+    public void SaveDataTableToXml_BareFileName()
+    {
+        string name = $"h4-{Guid.NewGuid():N}.xml";
+        try
+        {
+            Assert.True(XmlUtilities.SaveDataTableToXml(Table(), name, false, false, "", ""));
+            var doc = new XmlDocument();
+            doc.Load(name);
+            Assert.Equal("A&B <1>", doc.SelectSingleNode("//data/CODE")!.InnerText);
+        }
+        finally { File.Delete(name); }
+    }
+
+    [Fact]
     public void XmlToString_FormattedAndUnformatted_DropOnlyTheDeclaration()
     {
         var doc = new XmlDocument();

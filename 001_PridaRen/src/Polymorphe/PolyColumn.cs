@@ -313,8 +313,8 @@ namespace PridaRen.Polymorphe
                 // Recherche sur __<type>__<nom du champ>
                 vColumn = "__" + type + "__" + Field;
                 if (dr.Table.Columns.Contains(vColumn) && $"{dr[vColumn]}" != "") return $"{dr[vColumn]}";
-                // Recherche sur __<type>__group__<nom du champ>
-                vColumn = "__" + type + "__group__" + Field;
+                // Recherche sur __<type>__group__<nom du groupe>
+                vColumn = "__" + type + "__group__" + Group;
                 if (dr.Table.Columns.Contains(vColumn) && $"{dr[vColumn]}" != "") return $"{dr[vColumn]}";
                 // Recherche sur __<type>__all
                 vColumn = "__" + type + "__all";
@@ -335,8 +335,8 @@ namespace PridaRen.Polymorphe
                 // Recherche sur __<type>__<nom du champ>
                 vColumn = "__" + type + "__" + Field;
                 if (dr.Table.Columns.Contains(vColumn)) return General.IsTrue($"{dr[vColumn]}");
-                // Recherche sur __<type>__group__<nom du champ>
-                vColumn = "__" + type + "__group__" + Field;
+                // Recherche sur __<type>__group__<nom du groupe>
+                vColumn = "__" + type + "__group__" + Group;
                 if (dr.Table.Columns.Contains(vColumn)) return General.IsTrue($"{dr[vColumn]}");
                 // Recherche sur __<type>__all
                 vColumn = "__" + type + "__all";

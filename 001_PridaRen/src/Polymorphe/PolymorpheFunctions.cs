@@ -271,7 +271,7 @@ namespace PridaRen.Polymorphe
                             if (!e1.OuterXml.Contains("field=\"{", StringComparison.CurrentCultureIgnoreCase))
                                 continue;
 
-                            xml.Append($"<row title=\"{ww}\">");
+                            xml.Append($"<row title=\"{XmlUtilities.GetEscapeXml(ww)}\">");
                             if (e1.Name == "cell")
                                 SetCleanCol(xml, e1);
                             else
@@ -317,7 +317,7 @@ namespace PridaRen.Polymorphe
                     if (isXd)
                     {
                         if (e.SelectSingleNode("Action/actionlist/DocumentElement/actionlist/PARAMETERS") is XmlElement ePars)
-                            xml.Append($"<{e.Name} pars=\"{ePars.InnerText}\"/>");
+                            xml.Append($"<{e.Name} pars=\"{XmlUtilities.GetEscapeXml(ePars.InnerText)}\"/>");
                         continue;
                     }
                     SetPolyAction(e, xml);
@@ -341,7 +341,7 @@ namespace PridaRen.Polymorphe
             // A shortcut entry only references another menu, so none of its content is stored.
             if (e.GetAttribute("raccourci") != "")
             {
-                sb.Append($"<menu shortcut=\"{e.GetAttribute("raccourci")}\"/>");
+                sb.Append($"<menu shortcut=\"{XmlUtilities.GetEscapeXml(e.GetAttribute("raccourci"))}\"/>");
                 return;
             }
             sb.Append("<menu>");
@@ -443,7 +443,7 @@ namespace PridaRen.Polymorphe
             {
                 using (Drawing.Image img = Drawing.Image.FromStream(strm))
                 {
-                    Drawing.Bitmap res = new Drawing.Bitmap(width, height);
+                    using Drawing.Bitmap res = new Drawing.Bitmap(width, height);
                     res.SetResolution(dpi, dpi);
                     using (Drawing.Graphics g = Drawing.Graphics.FromImage(res))
                     {

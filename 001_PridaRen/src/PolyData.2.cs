@@ -66,7 +66,7 @@ namespace PridaRen
             Server = cnx.DataSource.ToUpper();
             Database = cnx.Database.ToUpper();
             cnx.Close();
-            WinCnx = ConnectionString.Contains("integratedsecurity=sspi") | ConnectionString.Contains("trusted_connection=true;");
+            WinCnx = new SqlConnectionStringBuilder(ConnectionString).IntegratedSecurity;
 
             SetUserAndGroup();
             if (Database.StartsWith("SQPX_"))
@@ -113,7 +113,7 @@ namespace PridaRen
             try
             {
                 SqlDependency.Start(ConnectionString);
-                SqlConnection cnx = new(ConnectionString);
+                using SqlConnection cnx = new(ConnectionString);
                 SqlCommand cmd = new("SELECT MESSAGE FROM dbo.MESSAGE", cnx);
                 cnx.Open();
                 SqlDependency dependency = new(cmd);
@@ -215,6 +215,7 @@ namespace PridaRen
             }
             #endregion
 
+            int retry = 0;
             while (true)
             {
                 try
@@ -280,7 +281,6 @@ namespace PridaRen
                             return dt;
                         }
                     }
-                    nbRetry = 0;
                     adapter.Fill(dt);
                     if (dt.Columns.Count == 1)
                     {
@@ -295,7 +295,7 @@ namespace PridaRen
                             dt.Rows.Add(js);
                         }
                     }
-                    FillPolyDataCumul(dt);
+                    FillPolyDataCumul(dt, warning);
                     execCd = null;
                     if (nothingIfZero && dt.Rows.Count == 0)
                     {
@@ -305,9 +305,9 @@ namespace PridaRen
                 }
                 catch (SqlException ex)
                 {
-                    if (SQLError(ex, sql, warning) == "retry" && nbRetry < 5)
+                    if (SQLError(ex, sql, warning) == "retry" && retry < 5)
                     {
-                        nbRetry++;
+                        retry++;
                         continue;
                     }
                     if (throwException) throw new Exception(ex.Message);
@@ -340,7 +340,7 @@ namespace PridaRen
             if (dr.RowState == DataRowState.Deleted)
             {
                 #region # Corbeille #
-                if (t.TableName == "ET_GLOBAL" && (string)dr["TYPE", DataRowVersion.Original] != "Corbeille" && t.Columns.Contains("TYPE") && t.Columns.Contains("TYPE_CORBEILLE"))
+                if (t.TableName == "ET_GLOBAL" && $"{dr["TYPE", DataRowVersion.Original]}" != "Corbeille" && t.Columns.Contains("TYPE") && t.Columns.Contains("TYPE_CORBEILLE"))
                 {
                     string tYPE = (string?)General.Isnull(dr["TYPE", DataRowVersion.Original], "") ?? "";
                     if (((bool?)GetDataScalar($"SELECT ISNULL(STOP_CORBEILLE, 0) FROM FLUX_TYPE WHERE FLUX_TYPE = '{tYPE.Replace("'", "''")}'") ?? false) == false)
@@ -351,7 +351,7 @@ namespace PridaRen
                         {
                             dr.RejectChanges();
                             ExecuteQuery($"UPDATE ET_GLOBAL SET REF_INTERNE = '_' + REF_INTERNE WHERE REF_INTERNE LIKE '%{$"{dr["REF_INTERNE"]}".Replace("'", "''")}' AND TYPE = 'Corbeille'");
-                            ExecuteQuery($"UPDATE ET_GLOBAL SET TYPE = 'Corbeille', REF_INTERNE = '_' + REF_INTERNE, TYPE_CORBEILLE = '{((string)dr["TYPE"]).Replace("'", "''")}' WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
+                            ExecuteQuery($"UPDATE ET_GLOBAL SET TYPE = 'Corbeille', REF_INTERNE = '_' + REF_INTERNE, TYPE_CORBEILLE = '{$"{dr["TYPE"]}".Replace("'", "''")}' WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
                             dr["TYPE"] = "Corbeille";
                             dr["REF_INTERNE"] = $"_{dr["REF_INTERNE"]}";
                             OnWarning("Votre document a été mis dans la corbeille, menu Historique.", "", false);
@@ -426,7 +426,7 @@ namespace PridaRen
             }
 
             string _sql;
-            if (dr.RowState == DataRowState.Added) { _sql = ins[..^1] + ")" + upd[..^1]; }
+            if (dr.RowState == DataRowState.Added) { _sql = ins[..^1] + ")" + upd[..^1] + (_identity != "" ? " SELECT SCOPE_IDENTITY()" : ""); }
             else
             {
                 string wh = GetPrimaryWhere(dr);
@@ -434,6 +434,11 @@ namespace PridaRen
                 {
                     dr.RejectChanges();
                     return SaveResponse.NoPrimaryKey;
+                }
+                if (upd.EndsWith(" SET "))
+                {
+                    dr.AcceptChanges();
+                    return SaveResponse.UnChanged;
                 }
                 _sql = upd[..^1] + wh;
             }
@@ -445,7 +450,7 @@ namespace PridaRen
             {
                 try
                 {
-                    execCd.ExecuteNonQuery();
+                    object? identity = execCd.ExecuteScalar();
                     cnx.Close();
                     if (_identity != "" && dr.RowState == DataRowState.Added)
                     {
@@ -456,7 +461,7 @@ namespace PridaRen
                             {
                                 col.AutoIncrement = false;
                                 col.ReadOnly = false;
-                                dr[col.ColumnName] = GetDataScalar("SELECT IDENT_CURRENT('" + dr.Table.TableName + "')");
+                                dr[col.ColumnName] = identity;
                                 col.AutoIncrement = true;
                                 col.ReadOnly = true;
                             }
@@ -585,7 +590,7 @@ namespace PridaRen
         }
 
         #region # Fill base #
-        private void FillPolyDataCumul(DataTable dt)
+        private void FillPolyDataCumul(DataTable dt, bool warning)
         {
             string lCol;
             foreach (DataColumn c in dt.Columns)
@@ -595,25 +600,25 @@ namespace PridaRen
                 {
                     c.ReadOnly = false;
                     lCol = lCol[9..];
-                    FillPolyDataCumul(dt, lCol[(lCol.StartsWith("cumul_") ? 6 : 7)..], lCol, !lCol.StartsWith("cumul_"));
+                    FillPolyDataCumul(dt, lCol[(lCol.StartsWith("cumul_") ? 6 : 7)..], c.ColumnName, !lCol.StartsWith("cumul_"), warning);
                     c.ReadOnly = true;
                 }
             }
         }
 
-        private void FillPolyDataCumul(DataTable dt, string originField, string field, bool zOrder)
+        private void FillPolyDataCumul(DataTable dt, string originField, string field, bool zOrder, bool warning)
         {
             if (!dt.Columns.Contains(originField)) return;
             if (DataColumnIsNumeric(dt.Columns[originField]) & DataColumnIsNumeric(dt.Columns[originField]))
             {
                 try
                 {
-                    decimal cumul = (decimal)(dt.Rows[0][field] ?? 0);
+                    decimal cumul = dt.Rows.Count == 0 ? 0 : Convert.ToDecimal(General.Isnull(dt.Rows[0][field], 0));
                     if (zOrder)
                     {
                         for (int i = dt.Rows.Count - 1; i >= 0; i--)
                         {
-                            cumul += (decimal)(dt.Rows[i][originField, DataRowVersion.Original] ?? 0);
+                            cumul += Convert.ToDecimal(General.Isnull(dt.Rows[i][originField, DataRowVersion.Original], 0));
                             dt.Rows[i][field] = cumul;
                         }
                     }
@@ -621,14 +626,14 @@ namespace PridaRen
                     {
                         for (int i = 0; i < dt.Rows.Count; i++)
                         {
-                            cumul += (decimal)(dt.Rows[i][originField, DataRowVersion.Original] ?? 0);
+                            cumul += Convert.ToDecimal(General.Isnull(dt.Rows[i][originField, DataRowVersion.Original], 0));
                             dt.Rows[i][field] = cumul;
                         }
                     }
                 }
                 catch (Exception ex) 
                 {
-                    OnWarning(ex.Message, "", false); 
+                    OnWarning(ex.Message, "", warning);
                 }
             }
         }
@@ -723,7 +728,7 @@ namespace PridaRen
             return "'" + (Username ?? "").Replace("'", "''") + "'" + (ug != "" ? ",'" + ug + "'" : "");
         }
 
-        public DateTime GetDate() => (DateTime?)GetDataScalar("SELECT GETDATE()") ?? DateTime.Now;
+        public DateTime GetDate() => GetDataScalar("SELECT GETDATE()") as DateTime? ?? DateTime.Now;
 
         public string PassWord()
         {
@@ -738,7 +743,7 @@ namespace PridaRen
             return "";
         }
 
-        public bool SQLNotificationIsActive() => (bool?)GetDataScalar("SELECT IS_BROKER_ENABLED FROM SYS.DATABASES WHERE NAME = '" + (Database ?? "").Replace("'", "''") + "'") ?? false;
+        public bool SQLNotificationIsActive() => GetDataScalar("SELECT IS_BROKER_ENABLED FROM SYS.DATABASES WHERE NAME = '" + (Database ?? "").Replace("'", "''") + "'") as bool? ?? false;
 
         public void UpdateDataBase()
         {
@@ -900,9 +905,8 @@ namespace PridaRen
                     .Replace("LEFT JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase)
                     .Replace("RIGHT JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase)
                     .Replace("CROSS JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase)
-                    .Replace("FULL JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase)
-                    .Replace("JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase)
-                    .Replace("AS", "", StringComparison.CurrentCultureIgnoreCase);
+                    .Replace("FULL JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase);
+            sql = Regex.Replace(Regex.Replace(sql, @"\bJOIN\b", "FROM", RegexOptions.IgnoreCase), @"\bAS\b", "", RegexOptions.IgnoreCase);
             Dictionary<string, string> tooo = new(StringComparer.OrdinalIgnoreCase);
 
             var matches = Rg_AnalyseSqlTable().Matches(sql);
@@ -925,7 +929,7 @@ namespace PridaRen
         [GeneratedRegex(@"\bFROM\s+([^\s]+)\s+([^\s]+)", RegexOptions.IgnoreCase, "fr-FR")]
         private static partial Regex Rg_AnalyseSqlTable();
 
-        public string GetContentObject(string name) => (string?)GetDataScalar("SELECT c.text FROM sysobjects o INNER JOIN syscomments c on o.id = c.id WHERE o.name = '" + name.Replace("'", "''") + "' ORDER BY colid") ?? "";
+        public string GetContentObject(string name) => string.Concat(GetDataQuery("SELECT c.text FROM sysobjects o INNER JOIN syscomments c on o.id = c.id WHERE o.name = '" + name.Replace("'", "''") + "' ORDER BY colid")?.Rows.Cast<DataRow>().Select(r => $"{r[0]}") ?? []);
 
 
         internal static bool IsTrivialEquality(string fl)

@@ -67,6 +67,15 @@ public class GeneralTests
         Assert.Equal("SELECT (IIF('O''Brien' = 'L''Haÿ' OR {INCONNU} = 1, 1, 0))", sql);
     }
 
+    [Fact]
+    public void Table_aliases_and_object_text_come_whole()
+    {
+        var aliases = PolyData.ExtractTableAliases("SELECT * FROM Passage as p INNER JOIN CONJOINT cj ON p.ID = cj.ID_PASSAGE LEFT JOIN BASES b ON b.ID = p.ID_BASE");
+        Assert.Equal(["b=BASES", "cj=CONJOINT", "p=Passage"], aliases.Select(a => $"{a.Key}={a.Value}").Order());
+        using var api = new ScriptedApi(q => { var dt = new DataTable(); dt.Columns.Add("text"); dt.Rows.Add("CREATE PROCEDURE P AS "); dt.Rows.Add("SELECT 1"); return dt; });
+        Assert.Equal("CREATE PROCEDURE P AS SELECT 1", new PolyData { ApiUrl = api.Url, ApiKey = "k" }.GetContentObject("P"));
+    }
+
     // ---- Truth tests ----
 
     [Theory]

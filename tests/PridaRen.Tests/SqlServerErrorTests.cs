@@ -19,6 +19,8 @@ public class SqlServerErrorTests
         Assert.Equal("", pold.GetDataScalar("SELECT 1"));
         Assert.Null(pold.GetDataQuery("SELECT * FROM ARTICLE"));
         Assert.Equal(-2, pold.ExecuteQuery("DELETE ARTICLE"));
+        Assert.InRange(pold.GetDate(), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));   // the fallbacks
+        Assert.False(pold.SQLNotificationIsActive());
         Assert.Empty(warnings);
 
         Assert.Equal("", pold.GetDataScalar("SELECT 2", true));

@@ -245,4 +245,80 @@ public sealed class ReportTests : IClassFixture<ReportDb>, IDisposable
         if (images == 1 && !kind.StartsWith("rtf"))
             Assert.Equal(10 * Mm, page.GetImages().Single().Bounds.Width, 0.01);
     }
+
+    [Theory]
+    [InlineData("nested")]
+    [InlineData("double")]
+    [InlineData("firstofgroup")]
+    [InlineData("wildcard")]
+    [InlineData("drawing")]
+    [InlineData("floor")]
+    [InlineData("backcolor")]
+    [InlineData("rtf-pagenumber")]
+    [InlineData("embedded-pdf")]
+    public void Report_ElementsAndBreaks(string kind)
+    {
+        string Group(string attrs, string body) => $"""<group fieldname="c" {attrs}><details><detail height="6">{body}</detail></details></group>""";
+        const string sub = """<subreport left="0" top="0" width="100" height="5" linkparent="k" linkchild="k" reportname=""";
+        PdfDocument doc;
+        switch (kind)
+        {
+            case "nested": // a sub-report of a sub-report runs onto page 2; the middle one repeats its group header
+                var mid = Definition("SELECT 1 AS k, 'G' AS c", "", Group("""repeatoneachpage="true" """, sub + "\"leaf\"/>")
+                    .Replace("<details>", """<headers><header height="6"><cell left="0" top="0" width="50" height="5">Groupe {c}</cell></header></headers><details>"""));
+                var leaf = Definition("SELECT 1 AS k, n FROM generate_series(1, 40) n", """<cell left="0" top="0" width="50" height="5">Ligne {n}</cell>""", "", "10");
+                db.Sql($"DELETE FROM POLYREPORT WHERE ID IN ('mid', 'leaf'); INSERT INTO POLYREPORT VALUES ('mid', '{mid.Replace("'", "''")}'), ('leaf', '{leaf}')");
+                var t = Task.Run(() => Run(kind, Definition("SELECT 1 AS k", sub + "\"mid\"/>")));
+                Assert.True(t.Wait(TimeSpan.FromSeconds(30)), "génération bloquée");
+                Assert.Contains("GroupeG", t.Result.GetPage(2).Text);
+                return;
+            case "double": // a repeated fixed-size value is hidden without growing its row
+                doc = Run(kind, Definition("SELECT n, 'Même' AS t FROM generate_series(1, 3) n",
+                    """<cell left="0" top="0" width="30" height="5" fixedsize="true" deleteifdouble="true">{t}</cell><cell left="40" top="0" width="30" height="5">L{n}</cell>""", "", "6"));
+                Assert.Equal(1, doc.NumberOfPages);
+                Assert.Equal("MêmeL1L2L3", doc.GetPage(1).Text);
+                return;
+            case "firstofgroup":
+                doc = Run(kind, Definition("SELECT * FROM (VALUES ('A', 1), ('A', 2), ('B', 3), ('B', 4)) v(c, n)", "",
+                    Group("""sort2="n" """, """<cell left="0" top="0" width="60" height="5">{n}{firstrecordofgroup}</cell>""")));
+                Assert.Equal("1true2false3true4false", doc.GetPage(1).Text);
+                return;
+            case "wildcard": // each file the pattern matches is printed, each on its page
+                File.WriteAllBytes(Path.Combine(dir, "img1.png"), Convert.FromHexString(Png(4, 2, SKColors.Red)));
+                File.WriteAllBytes(Path.Combine(dir, "img2.png"), Convert.FromHexString(Png(2, 4, SKColors.Blue)));
+                doc = Run(kind, Definition("SELECT 1 AS k", $"""<image left="0" top="0" width="10" height="10" fixedsize="true">{dir}\img*.png</image>"""));
+                Assert.Equal([2, 4], doc.GetPages().SelectMany(p => p.GetImages()).Select(i => i.WidthInSamples).Order());
+                return;
+            case "drawing": // a row without scale is drawn in millimetres; shapes without background are not filled
+                doc = Run(kind, Definition("SELECT 1 AS k", """<drawing left="0" top="0" width="100" height="50">SELECT 't' AS "TYPE", 10 AS "X", 200 AS "Y", 60 AS "X1", 10 AS "Y1", 'Dessin' AS "CONTENU", NULL::real AS "ECHELLE", NULL AS "POINTS" UNION ALL SELECT 'c', 20, 20, 40, 40, '', 1, NULL UNION ALL SELECT 'p', 0, 0, 0, 0, '', 1, '60,10;90,10;75,40'</drawing>"""));
+                var page = doc.GetPage(1);
+                Assert.Contains("Dessin", page.Text);
+                Assert.Contains(page.Paths, p => p.IsStroked);
+                Assert.DoesNotContain(page.Paths, p => p.IsFilled);
+                return;
+            case "floor": // the font of a fixed cell stops shrinking at 3 pt (less the 0.2 margin step)
+                doc = Run(kind, Definition($"SELECT repeat('{Long} ', 10) AS t", """<cell left="0" top="0" width="30" height="5" fixedsize="true">{t}</cell>"""));
+                Assert.Equal(2.8, doc.GetPage(1).Letters.Min(l => l.PointSize), 0.01);
+                return;
+            case "backcolor": // the key colour of the decoded image becomes transparent
+                doc = Run(kind, Definition($"SELECT decode('{Png(4, 4, SKColors.White)}', 'hex') AS img",
+                    """<image left="0" top="0" width="10" height="10" fixedsize="true" backColor="white">{img}</image>"""));
+                Assert.NotNull(doc.GetPage(1).GetImages().Single().MaskImage);
+                return;
+            case "rtf-pagenumber":
+                doc = Run(kind, Definition($@"SELECT '{{\rtf1\ansi{{\fonttbl{{\f0 Arial;}}}}\pard\f0\fs20 Page \''7bpagenumber\''7d {{\pict\pngblip\picw6\pich3\picwgoal240\pichgoal120 {Png(6, 3, SKColors.Blue)}}}\par}}' AS r",
+                    """<cell left="0" top="0" width="80" height="10">{r}</cell>"""));
+                Assert.Contains("Page1", doc.GetPage(1).Text);
+                Assert.Single(doc.GetPage(1).GetImages());
+                return;
+            default: // a numbering restart before an embedded PDF: the PDF takes the page reserved for it
+                var annex = new PdfDocumentBuilder();
+                annex.AddPage(PageSize.A4).AddText("Annexe", 14, new UglyToad.PdfPig.Core.PdfPoint(50, 700), annex.AddStandard14Font(Standard14Font.Helvetica));
+                File.WriteAllBytes(Path.Combine(dir, "annex.pdf"), annex.Build());
+                doc = Run(kind, Definition($"SELECT * FROM (VALUES ('A', ''), ('B', '{dir}\\annex.pdf')) v(c, f)", "",
+                    Group("""reinitpagenumber="true" linefeed="after" """, """<cell left="0" top="0" width="60" height="5">Cat {c}</cell><image left="0" top="6" width="10" height="10">{f}</image>""")));
+                Assert.Equal(["CatA", "CatB", "Annexe"], doc.GetPages().Select(p => p.Text));
+                return;
+        }
+    }
 }

@@ -244,7 +244,7 @@ namespace PridaRen.PolyReport
 								current.Config = current.Config + rtf[(i + 1)..posStart];
 								current.Text = rtf[(posStart + 1)..];
 								current.Text = current.Text[..current.Text.IndexOf('}')];
-								i = i + current.Config.Length - 5 + current.Text.Length;
+								i = i + current.Config.Length - 4 + current.Text.Length;
 								current.Text = current.Text.Replace(RtfSepLine, "");
 							}
 						}

@@ -16,6 +16,7 @@ using iText.Layout.Element;
 using iText.Layout.Layout;
 using iText.Layout.Properties;
 using iText.Layout.Renderer;
+using SkiaSharp;
 using Color = iText.Kernel.Colors.Color;
 using Rectangle = iText.Kernel.Geom.Rectangle;
 using Canvas = iText.Layout.Canvas;
@@ -234,12 +235,15 @@ public partial class PolyReport
             if (page.PdfName != null)
             {
                 const string tempGenerate = @".\temp\merge.pdf"; // PDF fusionné temporaire
+                // Page holds the number printed within its numbering run; the file's page is the
+                // position in Pinf.
+                var pn = Pinf.IndexOf(page) + 1;
                 var mergeDoc = new PdfDocument(new PdfReader(Filename), new PdfWriter(tempGenerate));
                 for (var i = 1; i <= page.pdfTotalPageCount; i++)
-                    mergeDoc.RemovePage(page.Page);
+                    mergeDoc.RemovePage(pn);
                 mergeDoc.Close();
                 File.Copy(tempGenerate, Filename, true);
-                PridaRen.PolyReport.PDF.MergePDFsAndAttachFiles(Filename, false, "", "Sequoia PX", "", "", "Example Publisher", [page.PdfName], null, page.Page - 1);
+                PridaRen.PolyReport.PDF.MergePDFsAndAttachFiles(Filename, false, "", "Sequoia PX", "", "", "Example Publisher", [page.PdfName], null, pn - 1);
             }
         }
 
@@ -328,11 +332,11 @@ public partial class PolyReport
         {
             OnRepeatGroupOnEachPage = true;
             var p3 = pr.Groups.Where(o => o.RepeatOnEachPage).ToList();
-            var bf = false;
             // Collects repeating groups from the parent reports as well, climbing one level for
             // each repeating group found; the walk stops at the first level that adds none.
             while (pr?.Parent != null)
             {
+                var bf = false;
                 foreach (var p in pr.Parent.Groups.Where(o => o.RepeatOnEachPage).ToList())
                 {
                     p3.Add(p);
@@ -793,7 +797,7 @@ public partial class PolyReport
                 if (deleteifdouble)
                 {
                     pr.DoubleDelete.TryAdd(elt, "");
-                    if (pr.DoubleDelete[elt] == value) return fix ? Height : 0;
+                    if (pr.DoubleDelete[elt] == value) return fix ? h : 0;
                     pr.DoubleDelete[elt] = value;
                 }
 
@@ -811,14 +815,14 @@ public partial class PolyReport
             if (deleteifdouble)
             {
                 pr.DoubleDelete.TryAdd(elt, "");
-                if (pr.DoubleDelete[elt] == value) return fix ? Height : 0;
+                if (pr.DoubleDelete[elt] == value) return fix ? h : 0;
                 pr.DoubleDelete[elt] = value;
             }
 
             if (pr.DrPrint.Table.Columns.Contains("LANGUE"))
             {
                 var l = $"{pr.DrPrint["LANGUE"]}";
-                if ((l != "" && l != "française") || l != "français")
+                if (l != "" && l != "française" && l != "français")
                     value = General.GetTraduction(value, l);
             }
 
@@ -1308,6 +1312,8 @@ public partial class PolyReport
                                         if (i == 0)
                                             Pinf[^1].PdfName = f;
                                     }
+
+                                    f1.Close();
                                 }
                                 catch (Exception e)
                                 {
@@ -1316,7 +1322,7 @@ public partial class PolyReport
                             }
                             else
                             {
-                                b ??= File.ReadAllBytes(f);
+                                b = File.ReadAllBytes(f);
                                 if (b != null)
                                 {
                                     // A wildcard path that is not an existing file puts each
@@ -1369,10 +1375,14 @@ public partial class PolyReport
         if (b != null)
         {
             var backColor = elt.GetAttribute("backColor");
-            // The array is changed in place, before the comparison, so the cache holds the altered
-            // bytes.
+            // The image is decoded to BGRA pixels, changed, and encoded again as PNG before the
+            // comparison, so the cache holds the altered image.
             if (backColor != "")
-                SetTransparentImage(b);
+            {
+                using var bmp = SKBitmap.Decode(b, SKBitmap.DecodeBounds(b).WithColorType(SKColorType.Bgra8888).WithAlphaType(SKAlphaType.Unpremul));
+                SetTransparentImage(bmp.GetPixelSpan());
+                b = bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+            }
             PdfImageXObject? _image = null;
             foreach (var polyImg in ImgDatas)
                 if (ImagesIsEquals(polyImg.ImageBytes, b))
@@ -1511,8 +1521,8 @@ public partial class PolyReport
         AddInfo("r", elt, "r", xd, yd, wd, hd);
         foreach (DataRow dr in dt.Rows)
         {
-            // Without ECHELLE, or when X is null, the scale is 1 mm.
-            var ech = e ? Convert.IsDBNull(dr["X"]) ? MmPt : MmPt / Convert.ToSingle(dr["ECHELLE"]) : MmPt;
+            // Without ECHELLE, or when it is null, the scale is 1 mm.
+            var ech = e ? Convert.IsDBNull(dr["ECHELLE"]) ? MmPt : MmPt / Convert.ToSingle(dr["ECHELLE"]) : MmPt;
             var x = Convert.IsDBNull(dr["X"]) ? 0 : Convert.ToSingle(dr["X"]) * ech;
             var y = Convert.IsDBNull(dr["Y"]) ? 0 : Convert.ToSingle(dr["Y"]) * ech;
             var x1 = Convert.IsDBNull(dr["X1"]) ? 0 : Convert.ToSingle(dr["X1"]) * ech;
@@ -1960,7 +1970,9 @@ public partial class PolyReport
                     case "p":
                         exp = PageNumber.ToString();
                         break;
-                    case var _ when v.Contains("firstrecord"):
+                    // The first row of the table is also the first of its group.
+                    case var _ when v == "firstrecord" ||
+                                    (v == "firstrecordofgroup" && ReferenceEquals(fl, pr.Datas.Rows[0])):
                         exp = ReferenceEquals(fl, pr.Datas.Rows[0]) ? "true" : "false";
                         break;
                     default:
@@ -2109,7 +2121,7 @@ public partial class PolyReport
             pg = (Paragraph)inf.Obj;
             // Only Text children are rewritten. Both placeholders are matched without regard to
             // case.
-            foreach (var txt in pg.GetChildren().Cast<Text>())
+            foreach (var txt in pg.GetChildren().OfType<Text>())
             {
                 try
                 {
@@ -2629,7 +2641,7 @@ public partial class PolyReport
     private static void DrawCircle(string[] border, PdfCanvas pcv, string backColor, float x, float y, float w, float h)
     {
         DrawPreparePDFCanvas(pcv, backColor, border);
-        pcv.Arc(x, y, x + w, y + h, 0, 360).FillStroke();
+        pcv.Arc(x, y, x + w, y + h, 0, 360).Stroke();
         if (backColor != "" && backColor != "transparent")
             pcv.Arc(x, y, x + w, y + h, 0, 360).Fill();
     }
@@ -2658,7 +2670,10 @@ public partial class PolyReport
                     pcv.LineTo(x, y);
             }
 
-            pcv.FillStroke();
+            if (backColor != "" && backColor != "transparent")
+                pcv.FillStroke();
+            else
+                pcv.Stroke();
         }
         catch
         {
@@ -2801,10 +2816,10 @@ public partial class PolyReport
     }
 
     /// <summary>
-    /// Treats the bytes as 4-byte pixels and takes the first pixel's first three bytes as the key
-    /// colour. Every pixel matching it gets its fourth byte set to 100.
+    /// Takes BGRA pixels and takes the first pixel's first three bytes as the key colour. Every
+    /// pixel matching it gets its fourth byte (alpha) set to 100.
     /// </summary>
-    private static void SetTransparentImage(byte[] bytes)
+    private static void SetTransparentImage(Span<byte> bytes)
     {
         var b = bytes[0];
         var g = bytes[1];
@@ -2994,8 +3009,8 @@ public partial class PolyReport
         var ht = GetHeight(p, width);
         while (ht > height)
         {
-            // When even the measured height is under the minimum size, the minimum size is used.
-            if (ht <= minFonSize)
+            // The size does not go below the minimum size.
+            if (maxFontSize <= minFonSize)
             {
                 maxFontSize = minFonSize;
                 break;

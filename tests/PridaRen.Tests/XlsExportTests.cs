@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.Xml;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -170,6 +171,57 @@ public class XlsExportTests : IDisposable
         using var h = SpreadsheetDocument.Open(file, false);
         Assert.Equal("D400", Text(Cell(h, "Données", "B10")));
         Assert.Equal([1u, 3u, 4u, 5u, 6u, 7u, 8u, 9u, 10u], Cell(h, "Données", "A10")!.Parent!.Parent!.Elements<Row>().Select(r => r.RowIndex!.Value));
+    }
+
+    [Fact]
+    public void InsertData_Values_AreWrittenAsTheFormatReadsThem_WhateverTheCulture()
+    {
+        var dt = new DataTable();
+        foreach (Type t in new[] { typeof(long), typeof(short), typeof(float), typeof(double), typeof(decimal), typeof(bool), typeof(DateTime) })
+            dt.Columns.Add(t.Name, t);
+        dt.Rows.Add(3L, (short)4, 1.5f, 2.25d, 12.5m, true, new DateTime(2024, 3, 12, 14, 5, 0));
+        string file = Path.Combine(dir, "n.xlsx");
+        CultureInfo culture = CultureInfo.CurrentCulture, comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator, comma.DateTimeFormat.TimeSeparator) = (",", " ", ".");
+        CultureInfo.CurrentCulture = comma;
+        try { XlsExport.InsertData(file, dt, null, "Sheet1", "A1", null, false); }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        using var doc = SpreadsheetDocument.Open(file, false);
+        var cells = new[] { "A1", "B1", "C1", "D1", "E1", "F1", "G1" }.Select(r => Cell(doc, "Sheet1", r)!).ToList();
+        Assert.Equal(["3", "4", "1.5", "2.25", "12.5", "1", "2024-03-12T14:05:00Z"], cells.Select(Text));
+        Assert.All(cells.Take(5), c => Assert.Equal(CellValues.Number, c.DataType!.Value));
+    }
+
+    [Fact]
+    public void InsertData_ExistingSheet_KeepsTheHeaderRowAndColumnWidths_AndAdjustPrintTwice()
+    {
+        string file = Path.Combine(dir, "feuille.xlsx");
+        Workbook(file, "Autre", "Mes données");
+        using (var doc = SpreadsheetDocument.Open(file, true))
+        {
+            Worksheet ws = doc.WorkbookPart!.WorksheetParts.Last().Worksheet;
+            ws.InsertBefore(new Columns(new Column { Min = 1, Max = 4, Width = 20, CustomWidth = true }), ws.GetFirstChild<SheetData>());
+            ws.GetFirstChild<SheetData>()!.Append(new Row(new Cell { CellReference = "A2", DataType = CellValues.String, CellValue = new CellValue("Rapport") },
+                new Cell { CellReference = "E2", DataType = CellValues.String, CellValue = new CellValue("fin") }) { RowIndex = 2, Height = 30, CustomHeight = true });
+            ws.Append(new PageMargins { Left = 1, Right = 1, Top = 1, Bottom = 1, Header = 0.5, Footer = 0.5 }, new HeaderFooter());
+        }
+        DataTable dt = Articles();
+        XlsExport.InsertData(file, dt, Columns(dt, "<column field='{CODE}' title='Code'/><column field='{QTE}' title='Qté'/>"), "Mes données", "B2", null, true, autoColumnWith: true);
+        XlsExport.AdjustPrint(file, "Mes données", "$B$2:$C$5", "$2:$2");
+        XlsExport.AdjustPrint(file, "Mes données", "$B$2:$C$5", "$2:$2");
+
+        using var d = SpreadsheetDocument.Open(file, false);
+        Assert.Equal(["Rapport", "Code", "Qté", "fin"], new[] { "A2", "B2", "C2", "E2" }.Select(r => Text(Cell(d, "Mes données", r))));
+        Row header = (Row)Cell(d, "Mes données", "A2")!.Parent!;
+        Assert.Equal(30d, header.Height!.Value);
+        Worksheet w = (Worksheet)header.Parent!.Parent!;
+        Assert.Empty(new OpenXmlValidator().Validate(w.WorksheetPart!).Select(e => e.Description));
+        Assert.Equal([(1u, 1u, true), (2u, 2u, false), (3u, 3u, false), (4u, 4u, true)],
+            w.Elements<Columns>().Single().Elements<Column>().Select(c => (c.Min!.Value, c.Max!.Value, c.Width! == 20)));
+        Assert.True(w.SheetProperties!.PageSetupProperties!.FitToPage!.Value);
+        Assert.Equal(["_xlnm.Print_Area 1 'Mes données'!$B$2:$C$5", "_xlnm.Print_Titles 1 'Mes données'!$2:$2"],
+            d.WorkbookPart!.Workbook.DefinedNames!.Elements<DefinedName>().Select(n => $"{n.Name} {n.LocalSheetId} {n.Text}"));
     }
 
     [Theory]

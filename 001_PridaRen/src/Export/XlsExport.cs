@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
@@ -163,7 +164,13 @@ namespace PridaRen.Export
                             cxfIndex = (uint)cellFormats.ChildElements.Count - 1;
 
                             colIndex = startColumn;
-                            sb.Append($"<x:row r=\"{rowIndex}\">");
+                            // An existing header row keeps its attributes and its cells outside
+                            // the exported columns, as data rows do.
+                            row = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex != null && r.RowIndex == rowIndex);
+                            System.Xml.XmlElement? xh = row == null ? null : General.GetXmlElementFromString(row.OuterXml);
+                            sb.Append(xh == null ? $"<x:row r=\"{rowIndex}\">" : $"<x:row{string.Concat(xh.Attributes.Cast<System.Xml.XmlAttribute>().Select(a => $" {a.Name}=\"{a.Value}\""))}>");
+                            if (row != null)
+                                InsertCell(row, 0, startColumn - 1, sb);
                             foreach (PolyColumn pc in pcs)
                             {
                                 sb.Append($"<x:c r=\"{GetCellRef(colIndex, rowIndex)}\" s=\"{cxfIndex}\" t=\"str\"><x:v>{WebUtility.HtmlEncode(pc.Title)}</x:v></x:c>");
@@ -172,6 +179,8 @@ namespace PridaRen.Export
                                 if (++colIndex > endColumn)
                                     break;
                             }
+                            if (row != null)
+                                InsertCell(row, endColumn + 1, 99999, sb);
                             sb.Append("</x:row>");
                             rowIndex++;
                         }
@@ -255,9 +264,9 @@ namespace PridaRen.Export
 								string dataType = GetXlsStringDataType(pc.Column!, c);
                                 sb.Append($"<x:c r=\"{celRef}\" t=\"{dataType}\"");
 
-								// Booleans are written as lowercase true/false text.
-								if (dataType == "b")
-									c = c.ToLower();
+								// Booleans are written as 1/0, as the format requires.
+								if (dataType == "b" && c != "")
+									c = Convert.ToBoolean(c) ? "1" : "0";
 
 								// Format number
 								PolyFont pf = pc.Font(dr);
@@ -276,7 +285,12 @@ namespace PridaRen.Export
 
 										xlsFormat = XlsFormat(xlsFormat);
 										if (c != "")
+										{
 											value = Convert.ToDouble(c).ToString(xlsFormat);
+											// The cell stores the number with a point, whatever
+											// the culture.
+											c = Convert.ToDouble(c).ToString(CultureInfo.InvariantCulture);
+										}
 										break;
 									case "d":
 										if (xlsFormat == "" && c != "")
@@ -347,7 +361,7 @@ namespace PridaRen.Export
                                             // The cell stores the date as ISO text, which a cell
                                             // of type "d" expects. value keeps the display form
                                             // for width measuring.
-                                            c = Convert.ToDateTime(c).ToString("yyyy-MM-ddTHH:mm:ssZ");
+                                            c = Convert.ToDateTime(c).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
                                         }
 										break;
 								}
@@ -596,8 +610,29 @@ namespace PridaRen.Export
 							foreach (KeyValuePair<int, double> kvp in dColWidth)
 								columns.Append(new Column { Min = (uint)kvp.Key, Max = (uint)kvp.Key, Width = kvp.Value + 3d, BestFit = true });
 
+							// The sheet's own column entries are kept, cut around the columns
+							// sized here, so that no column is described twice.
+							Columns? oldColumns = wsPart.Worksheet!.GetFirstChild<Columns>();
+							foreach (Column oc in oldColumns?.Elements<Column>() ?? [])
+							{
+								uint from = oc.Min!;
+								foreach (uint k in dColWidth.Keys.Select(k => (uint)k).Where(k => k >= oc.Min! && k <= oc.Max!).Order().Append(oc.Max! + 1))
+								{
+									if (k > from)
+									{
+										Column part = (Column)oc.CloneNode(true);
+										(part.Min, part.Max) = (from, k - 1);
+										columns.Append(part);
+									}
+									from = k + 1;
+								}
+							}
+
 							if (columns.ChildElements.Count > 0)
-								wsPart.Worksheet!.InsertBefore(columns, sheetData);
+							{
+								oldColumns?.Remove();
+								wsPart.Worksheet!.InsertBefore(new Columns(columns.Elements<Column>().OrderBy(c => c.Min!.Value).Select(c => c.CloneNode(true))), sheetData);
+							}
 						}
 
 						// Rows below the range come last, keeping row order ascending.
@@ -651,10 +686,21 @@ namespace PridaRen.Export
 
             DefinedNames definedNames = spreadsheet.WorkbookPart.Workbook.DefinedNames ?? new();
 
+            // The names belong to the sheet (its position in the workbook); a name other than
+            // letters, digits, '_' and '.' is quoted. A new call replaces the sheet's names.
+            List<Sheet> sheets = [.. spreadsheet.WorkbookPart.Workbook.Descendants<Sheet>()];
+            uint localSheetId = (uint)sheets.FindIndex(s => s.Id?.Value == spreadsheet.WorkbookPart.GetIdOfPart(wsPart));
+            sheetName = sheets[(int)localSheetId].Name!;
+            if (!sheetName.All(ch => char.IsLetterOrDigit(ch) || ch == '_' || ch == '.') || char.IsDigit(sheetName[0]))
+                sheetName = $"'{sheetName.Replace("'", "''")}'";
+            foreach (DefinedName dn in definedNames.Elements<DefinedName>().Where(n => n.LocalSheetId?.Value == localSheetId && (n.Name == "_xlnm.Print_Area" || (printTitleRow != "" && n.Name == "_xlnm.Print_Titles"))).ToList())
+                dn.Remove();
+
             // Zone d'impression
             DefinedName printAreaDefinedName = new()
             {
                 Name = "_xlnm.Print_Area",
+                LocalSheetId = localSheetId,
                 Text = $"{sheetName}!{printArea}"
             };
             definedNames.AppendChild(printAreaDefinedName);
@@ -665,6 +711,7 @@ namespace PridaRen.Export
                 DefinedName printTitlesDefinedName = new()
                 {
                     Name = "_xlnm.Print_Titles",
+                    LocalSheetId = localSheetId,
                     Text = $"{sheetName}!{printTitleRow}"
                 };
                 definedNames.AppendChild(printTitlesDefinedName);
@@ -685,7 +732,8 @@ namespace PridaRen.Export
                 Header = 0.3,
                 Footer = 0.3
             };
-            worksheet.Append(pageMargins);
+            // Each element replaces the sheet's own and takes its place in the schema order.
+            worksheet.AddChild(pageMargins);
 
             // Échelle, orientation et position de la feuille
             PageSetup pageSetup = new()
@@ -695,7 +743,10 @@ namespace PridaRen.Export
                 FitToHeight = 0,
                 PaperSize = pageSizeA4
             };
-            worksheet.Append(pageSetup);
+            worksheet.AddChild(pageSetup);
+            // FitToWidth only applies when the sheet is set to fit to page.
+            worksheet.SheetProperties ??= new SheetProperties();
+            (worksheet.SheetProperties.PageSetupProperties ??= new PageSetupProperties()).FitToPage = true;
 
             spreadsheet.WorkbookPart.Workbook.Save();
         }
@@ -891,7 +942,7 @@ namespace PridaRen.Export
 			if (dc == null)
 				return "str";
 			else
-				if (dc.DataType == typeof(int) || dc.DataType == typeof(double) || dc.DataType == typeof(decimal))
+				if (General.ColumnIsNumeric(dc))
 					return "n";
 				else
 					if (dc.DataType == typeof(DateTime))

@@ -84,6 +84,7 @@ public partial class CB_QR : ContentPage
 
     private void BtnCancel_Clicked(object sender, EventArgs e)
     {
+        foreach (var cb in SL.Children.OfType<CameraBarcodeReaderView>()) cb.DisconnectHandlers();
         Navigation.PopModalAsync();
     }
 }

@@ -74,9 +74,10 @@ public partial class Connexion : ContentPage
             {
                 if (line.StartsWith("LANDEVIK_Mobility_API"))
                 {
-                    // The expected layout is "LANDEVIK_Mobility_API;url;key"; fewer than three
-                    // fields throws IndexOutOfRangeException.
+                    // The expected layout is "LANDEVIK_Mobility_API;url;key"; a line with fewer
+                    // fields is not taken.
                     string[] S = line.Split(";");
+                    if (S.Length < 3) continue;
                     entUrl.Text = S[1];
                     entKey.Text = S[2];
                     break;
@@ -120,10 +121,12 @@ public partial class Connexion : ContentPage
     private void Url_TextChanged(object sender, TextChangedEventArgs e)
     {
         // Pasting the whole QR text into the URL field splits it here; setting entUrl.Text
-        // re-enters this handler with the plain URL, which no longer matches.
+        // re-enters this handler with the plain URL, which no longer matches. A text without
+        // the url and key fields stays as typed.
         if (entUrl.Text.StartsWith("LANDEVIK_Mobility_API"))
         {
             string[] s = entUrl.Text.Split(";");
+            if (s.Length < 3) return;
             entUrl.Text = s[1];
             entKey.Text = s[2];
         }

@@ -106,7 +106,7 @@ namespace SolteDex
         {
             RectF img = new RectF(0, 0, (int)Width, (int)Height);
             Stream stream = new MemoryStream();
-            SkiaBitmapExportContext skia = new SkiaBitmapExportContext((int)Width, (int)Height, 1, 72, true, true);
+            using SkiaBitmapExportContext skia = new SkiaBitmapExportContext((int)Width, (int)Height, 1, 72, true, true);
             ICanvas canvas = skia.Canvas;
             backcolor = Colors.White;
             Draw(canvas, img);

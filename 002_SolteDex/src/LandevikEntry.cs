@@ -233,8 +233,8 @@ namespace SolteDex
         }
         private void Cv_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // CurrentSelection can be empty when the selection is cleared, and indexing [0] then
-            // throws.
+            // CurrentSelection is empty when the selection is cleared: there is no item to take.
+            if (e.CurrentSelection.Count == 0) return;
             SelectedItem((Item)e.CurrentSelection[0]);
         }
         private void OnItemTapped(Item item)
@@ -269,7 +269,7 @@ namespace SolteDex
             if (StopEvt)
                 return;
             if (e.NewTextValue != null)
-                if (e.NewTextValue.EndsWith("\\r") || e.NewTextValue.EndsWith("\\n"))
+                if (e.NewTextValue.EndsWith("\r") || e.NewTextValue.EndsWith("\n"))
                 {
                     Entry_Completed(Entry, new EventArgs());
                     return;

@@ -35,6 +35,7 @@ namespace SolteDex
         string BtnValidText = "";
         string ApiUrl = "";
         bool ExecWaitDatas = false;
+        Task? PendingLoop;
         DataRow? currentDr;
 
         public MainPage()
@@ -54,7 +55,7 @@ namespace SolteDex
             LoadProfile();
         }
 
-        void LoadProfile()
+        async void LoadProfile()
         {
             string App = Preferences.Get("Ws", "");
             if (App == "")
@@ -68,7 +69,7 @@ namespace SolteDex
             string[] AApp = App.Split("Ð");
             ApiUrl = AApp[0];
 
-            if (!ApiIsConnected())
+            if (!await ApiIsConnected())
             {
                 LblServer.Text = "Serveur API non connecté";
                 LblServer.TextColor = Colors.Red;
@@ -109,9 +110,9 @@ namespace SolteDex
             }
         }
 
-        public bool ApiIsConnected()
+        public Task<bool> ApiIsConnected()
         {
-            return Http.ApiIsConnected(ApiUrl).Result;
+            return Http.ApiIsConnected(ApiUrl);
         }
 
         void BtnConnexion_Clicked(object sender, EventArgs e)
@@ -141,7 +142,7 @@ namespace SolteDex
                     if (CurrentDr != null)
                     {
                         LandevikEntry landevikEntry = (LandevikEntry)CurrentDr[Obj];
-                        landevikEntry.Entry.Text = result[0];
+                        landevikEntry.Entry.Text = result[0].TrimEnd('\r', '\n');
                         LandevikEntry_TextCompleted(landevikEntry);
                         _ = Navigation.PopModalAsync();
                     }
@@ -158,9 +159,9 @@ namespace SolteDex
             LoadParameter();
         }
 
-        void LoadParameter()
+        async void LoadParameter()
         {
-            if (!ApiIsConnected())
+            if (!await ApiIsConnected())
             {
                 LblResult.Text = "Serveur non connecté";
                 LblResult.TextColor = Colors.Red;
@@ -297,7 +298,7 @@ namespace SolteDex
                             {
                                 LoadList(landevikEntry);
                             }
-                            SetDefaultValue(landevikEntry);
+                            await SetDefaultValue(landevikEntry);
                             landevikEntry.StopEvt = false;
                         }
                         if (CurrentDr == null) { CurrentDr = dr; }
@@ -314,7 +315,7 @@ namespace SolteDex
             }
         }
 
-        void LandevikEntry_TextCompleted(LandevikEntry landevikEntry)
+        async void LandevikEntry_TextCompleted(LandevikEntry landevikEntry)
         {
             Label LblResult = landevikEntry.LblResult;
             Label LblGreenRed = landevikEntry.LblGreenRed;
@@ -322,7 +323,7 @@ namespace SolteDex
             DataRow dr = landevikEntry.Dr;
             Entry Entry = landevikEntry.Entry;
 
-            string value = (Entry.Text ?? "").Replace("\\r", "").Replace("\\n", "");
+            string value = (Entry.Text ?? "").Replace("\r", "").Replace("\n", "");
             if (General.IsNumeric(value)) { value = value.Replace(",", "."); }
             Entry.Text = value;
 
@@ -385,7 +386,7 @@ namespace SolteDex
                             }
                             if ((landevikEntryTest.DefaultValue ?? "").Contains("{" + landevikEntry.Variable + "}"))
                             {
-                                SetDefaultValue(landevikEntryTest);
+                                await SetDefaultValue(landevikEntryTest);
                             }
                         }
                     }
@@ -404,9 +405,9 @@ namespace SolteDex
 
         }
 
-        void SetDefaultValue(LandevikEntry landevikEntry)
+        async Task SetDefaultValue(LandevikEntry landevikEntry)
         {
-            if ((landevikEntry.DefaultValue ?? "") != "" && ApiIsConnected())
+            if ((landevikEntry.DefaultValue ?? "") != "" && await ApiIsConnected())
             {
                 try
                 {
@@ -503,7 +504,7 @@ namespace SolteDex
                     }
                 }
 
-                if (ApiIsConnected())
+                if (await ApiIsConnected())
                 {
                     while (ExecWaitDatas) { await Task.Delay(100); }
                     LblResult.Text = $"{GF.Pold.GetDataScalar(SQL.TrimEnd(' ', ','))}";
@@ -530,7 +531,7 @@ namespace SolteDex
                         landevikEntry.LblResult.Text = "";
                         landevikEntry.LblResult.IsVisible=false;
                         landevikEntry.LblGreenRed.TextColor = Colors.Red;
-                        SetDefaultValue(landevikEntry);
+                        await SetDefaultValue(landevikEntry);
                         if (!focus)
                         {
                             landevikEntry.Entry.Focus();
@@ -560,14 +561,14 @@ namespace SolteDex
 
         private void ExecutePendingData()
         {
-            Task.Run(async () =>
+            PendingLoop ??= Task.Run(async () =>
             {
                 while (true)
                 {
                     string SQLwait = Preferences.Get(PDatas, "");
                     if (SQLwait != "")
                     {
-                        if (ApiIsConnected())
+                        if (await ApiIsConnected())
                         {
                             ExecWaitDatas = true;
                             string lSQLwait = "";
@@ -580,9 +581,10 @@ namespace SolteDex
                                     if (Ok.StartsWith("ERR:COM:") || Ok.StartsWith("ERR:INI"))
                                         lSQLwait += sql + "¥";
                                 }
-                                Preferences.Set(PDatas, lSQLwait);
-                                ExecWaitDatas = false;
                             }
+                            // What was saved while replaying stays queued after what is to send again.
+                            Preferences.Set(PDatas, lSQLwait + Preferences.Get(PDatas, "")[SQLwait.Length..]);
+                            ExecWaitDatas = false;
                         }
                     }
                     await Task.Delay(10000);
@@ -599,6 +601,7 @@ namespace SolteDex
                 IAudioManager _audioManager = AudioManager.Current;
                 Stream streamSon = await FileSystem.OpenAppPackageFileAsync("err.mp3");
                 IAudioPlayer player = _audioManager.CreatePlayer(streamSon);
+                player.PlaybackEnded += (s, e) => { player.Dispose(); streamSon.Dispose(); };
                 player.Play();
 
                 if (await Permissions.CheckStatusAsync<Permissions.Vibrate>() != PermissionStatus.Granted)
@@ -631,7 +634,8 @@ namespace SolteDex
                     Microsoft.Maui.Graphics.IImage image = PlatformImage.FromStream(stream);
                     if (float.TryParse(Lib4, out float max))
                     {
-                        stream = image.Downsize(max).AsStream(ImageFormat.Jpeg, 0.5f);
+                        using (Stream photoStream = stream)
+                            stream = image.Downsize(max).AsStream(ImageFormat.Jpeg, 0.5f);
                     }
                 }
 

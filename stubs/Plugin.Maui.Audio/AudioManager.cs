@@ -1,8 +1,9 @@
-// Stand-in for Plugin.Maui.Audio (AudioManager, IAudioPlayer): takes the sound stream and prints that it played.
+// Stand-in for Plugin.Maui.Audio (AudioManager, IAudioPlayer): takes the sound stream and prints that it played; the playback ends at once.
 namespace Plugin.Maui.Audio
 {
-    public interface IAudioPlayer
+    public interface IAudioPlayer : IDisposable
     {
+        event EventHandler PlaybackEnded;
         void Play();
     }
 
@@ -24,7 +25,9 @@ namespace Plugin.Maui.Audio
 
         sealed class Player(byte[] sound) : IAudioPlayer
         {
-            public void Play() => Console.WriteLine($"! Son joué ({sound.Length} octets)");
+            public event EventHandler? PlaybackEnded;
+            public void Play() { Console.WriteLine($"! Son joué ({sound.Length} octets)"); PlaybackEnded?.Invoke(this, EventArgs.Empty); }
+            public void Dispose() { }
         }
     }
 }

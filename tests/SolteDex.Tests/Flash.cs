@@ -14,7 +14,7 @@ public sealed class Flash : IDisposable
     public readonly LandevikServer Server = new("SQPX_FLASH", Key + "=jdupont");
     public string Url => Server.Url;
 
-    const string Seed = """
+    internal const string Seed = """
         CREATE TABLE PASSAGES (MESSAGE text);
         GRANT ALL ON PASSAGES TO jdupont;
         INSERT INTO TIERS (DESIGNATION, UTILISATEUR_SEQUOIA, GROUPE_UTILISATEUR) VALUES ('jdupont', true, 'ATELIER');

@@ -200,6 +200,16 @@ public class FlashTests(Flash flash)
         Assert.StartsWith("m1 gps Latitude: 45.75, Longitude: 4.85", h.Label("LblResult").Text);
     }
 
+    [Fact]
+    public void Rule_ListSelectionCleared_KeepsTheEntry()
+    {
+        var h = flash.Start("Reception");
+        h.Execute("pick Article Rondelle");
+        // What the platform does when a filter replaces the items under a selection.
+        h.CurrentPage.GetVisualTreeDescendants().OfType<CollectionView>().First().SelectedItem = null;
+        Assert.Equal("Entry \"Rondelle\"", h.Screen().Field("Article"));
+    }
+
     [Theory]
     [InlineData("ecrou", new[] { "Écrou inox" })]
     [InlineData("V*bois", new[] { "Vis à bois" })]
@@ -238,6 +248,39 @@ public class FlashTests(Flash flash)
             Assert.Equal(answer, h.Label("LblResult").Text);
         }
         finally { flash.Server.Sql("UPDATE SYS_LISTE SET VALEUR = CASE CODIFICATION WHEN 10 THEN '@V' ELSE '@W' END WHERE SYS_LISTE = 'Flash_Regle'"); }
+    }
+
+    [Fact]
+    public void Rule_PendingQueue_OneLoop_HoldsTheQueueAndTheFormUntilTheReplayEnds()
+    {
+        // A server of its own, the fixture's stopped: the loops of the earlier pages can't replay.
+        using var api = new Landevik.Testing.LandevikServer("SQPX_FLASH_ATTENTE", Flash.Key + "=jdupont");
+        api.Sql(Flash.Seed + "CREATE FUNCTION lent(m text) RETURNS text LANGUAGE sql AS $$ SELECT pg_sleep(1); " +
+            "INSERT INTO PASSAGES VALUES (m); SELECT 'ERR:COM:encore' $$;");
+        string sent() => api.Sql("SELECT string_agg(MESSAGE, ',') FROM PASSAGES");
+        const string pending = "¥SELECT lent('p1')¥SELECT lent('p2')";
+        flash.Server.Stop();
+        try
+        {
+            HostPlatform.Preferences.Path = null;
+            HostPlatform.Geolocation.Position = null;
+            HostPlatform.Preferences.Set("Ws", api.Url + "Ð" + Flash.Key);
+            HostPlatform.Preferences.Set("Flash_Procedure", "Echo");
+            HostPlatform.Preferences.Set("pendingDatas", pending);
+            var h = new AppHost();
+            h.Execute("type Message m1");
+            Assert.True(h.Loop.PumpUntil(() => sent() == "p1", 5000));
+            Assert.Equal(pending, HostPlatform.Preferences.Get("pendingDatas", ""));
+            h.Execute("complete Message");
+            Assert.True(h.Loop.PumpUntil(() => h.Label("LblResult").Text != "", 5000));
+            Assert.Equal(("m1", "p1,p2"), (h.Label("LblResult").Text, sent()));
+            Assert.Equal("SELECT lent('p1')¥SELECT lent('p2')¥", HostPlatform.Preferences.Get("pendingDatas", ""));
+
+            h.Execute("tap logo.png");
+            h.Execute("tap Valider");
+            Assert.False(h.Loop.PumpUntil(() => sent() != "p1,p2", 3000));
+        }
+        finally { flash.Server.Start(); }
     }
 
     [Theory]

@@ -60,6 +60,39 @@ public class StartTests(Flash flash)
         Assert.Equal("Serveur FLASH\r\nBonjour jdupont", h.Label("LblServer").Text);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Connexion_QrTextWithoutUrlAndKey_IsNotTaken(bool scanned)
+    {
+        var h = flash.Start(connected: false);
+        h.Execute("tap logo.png");
+        var qr = "LANDEVIK_Mobility_API;" + flash.Url;
+        if (scanned) { h.Execute("tap QRCode"); h.Execute("scan " + qr); }
+        else h.Execute("type entUrl " + qr);
+        Assert.IsType<Connexion>(h.CurrentPage);
+        Assert.Equal(scanned ? "" : qr, h.CurrentPage.FindByName<Entry>("entUrl").Text ?? "");
+    }
+
+    [Fact]
+    public void Start_ApiThatDoesNotAnswer_TheScreenAnswersMeanwhile()
+    {
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            HostPlatform.Preferences.Path = null;
+            HostPlatform.Preferences.Set("Ws", $"http://{silent.LocalEndpoint}Ð{Flash.Key}");
+            var h = new AppHost();
+            Assert.NotEqual("Serveur API non connecté", h.Label("LblServer").Text);
+            h.Execute("tap logo.png");
+            Assert.IsType<Connexion>(h.CurrentPage);
+            h.Execute("back");
+            Assert.True(h.Loop.PumpUntil(() => h.Label("LblServer").Text == "Serveur API non connecté", 8000));
+        }
+        finally { silent.Stop(); }
+    }
+
     [Fact]
     public void ErrorPaths_WrongKey_Cancel_ApiDown()
     {

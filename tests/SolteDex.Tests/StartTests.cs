@@ -47,12 +47,7 @@ public class StartTests(Flash flash)
     [InlineData(true)]
     public void Connexion_QrText_TypedOrScanned_FillsBothFields(bool scanned)
     {
-        var h = flash.Start(connected: false);
-        h.Execute("tap logo.png");
-        var qr = $"LANDEVIK_Mobility_API;{flash.Url};{Flash.Key}";
-        if (scanned) { h.Execute("tap QRCode"); h.Execute("scan " + qr); }
-        else h.Execute("type entUrl " + qr);
-
+        var h = QrText($"LANDEVIK_Mobility_API;{flash.Url};{Flash.Key}", scanned);
         Assert.IsType<Connexion>(h.CurrentPage);
         Assert.Equal(flash.Url, h.CurrentPage.FindByName<Entry>("entUrl").Text);
         Assert.Equal(Flash.Key, h.CurrentPage.FindByName<Entry>("entKey").Text);
@@ -65,13 +60,20 @@ public class StartTests(Flash flash)
     [InlineData(true)]
     public void Connexion_QrTextWithoutUrlAndKey_IsNotTaken(bool scanned)
     {
-        var h = flash.Start(connected: false);
-        h.Execute("tap logo.png");
         var qr = "LANDEVIK_Mobility_API;" + flash.Url;
-        if (scanned) { h.Execute("tap QRCode"); h.Execute("scan " + qr); }
-        else h.Execute("type entUrl " + qr);
+        var h = QrText(qr, scanned);
         Assert.IsType<Connexion>(h.CurrentPage);
         Assert.Equal(scanned ? "" : qr, h.CurrentPage.FindByName<Entry>("entUrl").Text ?? "");
+    }
+
+    /// <summary>The connection page, given a QR text typed in the URL field or scanned.</summary>
+    AppHost QrText(string qr, bool scanned)
+    {
+        var h = flash.Start(connected: false);
+        h.Execute("tap logo.png");
+        if (scanned) { h.Execute("tap QRCode"); h.Execute("scan " + qr); }
+        else h.Execute("type entUrl " + qr);
+        return h;
     }
 
     [Fact]

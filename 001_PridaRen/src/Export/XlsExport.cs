@@ -167,10 +167,14 @@ namespace PridaRen.Export
                             // An existing header row keeps its attributes and its cells outside
                             // the exported columns, as data rows do.
                             row = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex != null && r.RowIndex == rowIndex);
-                            System.Xml.XmlElement? xh = row == null ? null : General.GetXmlElementFromString(row.OuterXml);
-                            sb.Append(xh == null ? $"<x:row r=\"{rowIndex}\">" : $"<x:row{string.Concat(xh.Attributes.Cast<System.Xml.XmlAttribute>().Select(a => $" {a.Name}=\"{a.Value}\""))}>");
-                            if (row != null)
+                            sb.Append("<x:row");
+                            if (row == null)
+                                sb.Append($" r=\"{rowIndex}\">");
+                            else
+                            {
+                                AppendRowAttributes(row, sb);
                                 InsertCell(row, 0, startColumn - 1, sb);
+                            }
                             foreach (PolyColumn pc in pcs)
                             {
                                 sb.Append($"<x:c r=\"{GetCellRef(colIndex, rowIndex)}\" s=\"{cxfIndex}\" t=\"str\"><x:v>{WebUtility.HtmlEncode(pc.Title)}</x:v></x:c>");
@@ -222,11 +226,7 @@ namespace PridaRen.Export
                             }
                             else
                             {
-                                System.Xml.XmlElement? xe = General.GetXmlElementFromString(row.OuterXml);
-                                if (xe != null)
-                                    for (int i = 0; i < xe.Attributes.Count; i++)
-                                        sb.Append($" {xe.Attributes[i].Name}=\"{xe.Attributes[i].Value}\"");
-                                sb.Append('>');
+                                AppendRowAttributes(row, sb);
 
                                 // Existing cells from column 0 up to just before the export range
                                 // are written first, keeping column order within the row.
@@ -587,11 +587,7 @@ namespace PridaRen.Export
 							if (row != null)
 							{
 								sb.Append("<x:row");
-								System.Xml.XmlElement? xe = General.GetXmlElementFromString(row.OuterXml);
-								if (xe != null)
-									for (int j = 0; j < xe.Attributes.Count; j++)
-										sb.Append($" {xe.Attributes[j].Name}=\"{xe.Attributes[j].Value}\"");
-								sb.Append('>');
+								AppendRowAttributes(row, sb);
 
 								InsertCell(row, 0, 99999, sb);
 
@@ -658,6 +654,16 @@ namespace PridaRen.Export
 
                 General.MessageView("Export terminé en " + General.GetDifTimeSecond(t0, DateTime.Now), "");
 			}
+		}
+
+		// Writes the existing row's attributes, then closes the opening row tag.
+		static void AppendRowAttributes(Row row, StringBuilder sb)
+		{
+			System.Xml.XmlElement? xe = General.GetXmlElementFromString(row.OuterXml);
+			if (xe != null)
+				for (int i = 0; i < xe.Attributes.Count; i++)
+					sb.Append($" {xe.Attributes[i].Name}=\"{xe.Attributes[i].Value}\"");
+			sb.Append('>');
 		}
 
 		static void InsertCell(Row row, int startColumn, int endColumn, StringBuilder sb)
